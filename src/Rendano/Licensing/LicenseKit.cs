@@ -6,7 +6,7 @@ namespace Rendano.Licensing {
 /// </summary>
 public interface ILicenseTransport { Dictionary<string, object> Post(string endpoint, Dictionary<string, object> fields); }
 public interface IDemoActivationProof { string Sign(string context, string challengeId, string deviceId, string hardware, string challenge); }
-public enum LeaseState { NotActivated, Pending, Valid, Expired, Invalid, ClockInvalid,
+public enum LeaseState { NotActivated, Pending, Valid, TimeExpired, Invalid, ClockInvalid,
   HardwareChanged, DeviceDisconnected }
 /// <summary>
 /// How the last contact with the licensing service ended.
