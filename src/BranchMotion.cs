@@ -244,8 +244,8 @@ namespace DesktopFir {
   void AddBough(int plane,Point tip,Point hinge,bool facesViewer){
    // X is scaled by the aspect so lengths and normals are isotropic. Deform divides X offsets by
    // photoAspect again to return to normalized units.
-   var root=new Point(hinge.X*photoAspect,hinge.Y),endpoint=new Point(tip.X*photoAspect,tip.Y);
-   var d=endpoint-root;double length=d.Length;var axis=d/length,normal=new Vector(-axis.Y,axis.X);
+   Point root=new Point(hinge.X*photoAspect,hinge.Y),endpoint=new Point(tip.X*photoAspect,tip.Y);
+   var d=endpoint-root;double length=d.Length;Vector axis=d/length,normal=new Vector(-axis.Y,axis.X);
    // A deterministic pseudo-noise varies the curvature per bough.
    double n=.5+.5*Math.Sin(57*tip.X+95*tip.Y),curve=normal.Y*(.004+.015*tip.Y)*(n-.37);
    // Shorter boughs are stiffer. With length 0.3 and n = 0.5, Spring ≈ 117.5 and Damping ≈ 7.9.
@@ -360,7 +360,7 @@ namespace DesktopFir {
    if(weight<.002)return;
    int x=index%41,y=index/41;
    b.Left=Math.Min(b.Left,x);b.Right=Math.Max(b.Right,x);b.Top=Math.Min(b.Top,y);b.Bottom=Math.Max(b.Bottom,y);
-   var r=p-b.Root,outer=p-b.Joint;double along=r*b.Axis;
+   Vector r=p-b.Root,outer=p-b.Joint;double along=r*b.Axis;
    // TipWeight is 0 up to half the length and reaches 1 at 73 %, so the extra bend acts only on
    // the outer part beyond Joint.
    b.Skin.Add(new Link{Index=index,Weight=weight,TipWeight=Smooth((along/b.Length-.5)/.23),RadiusX=r.X,RadiusY=r.Y,OuterX=outer.X,OuterY=outer.Y,Along=along});
