@@ -390,6 +390,7 @@ internal sealed class TreeLibrary {
         // A failed telemetry pass is an unknown, not an authoritative zero.
         // Restored rows keep their last known count visibly marked as such.
         private bool likesStale;
+        internal bool HasLiveMarketLikes { get { return MarketLikes.HasValue && !likesStale; } }
         public string Detail {
             get { return AppLanguage.T("Украшений: ") + Data.Element("fir")
                 .Elements("toy").Count() + (MarketLikes.HasValue
