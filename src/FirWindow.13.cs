@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 namespace DesktopFir {
     internal sealed partial class FirWindow : System.Windows.Window {
-        private static async System.Threading.Tasks.Task<System.Windows.Media.Imaging.BitmapSource> RenderApplicationPreviewAsync(TreeLibrary.Entry entry) {
+        private static async System.Threading.Tasks.Task<System.Windows.Media.Imaging.BitmapSource> CaptureSavedTreeAsync(TreeLibrary.Entry entry) {
             if (entry == null || entry.Data == null || entry.Data.Element("fir") == null) {
                 throw new System.ArgumentException("A saved tree is required.");
             }
@@ -103,82 +103,6 @@ namespace DesktopFir {
                     editor.SetNetworkThumbnail(id, generation, null, MarketThumbnailLoader.Transient(ex));
                 }
             }
-        }
-        private System.Threading.Tasks.Task DownloadAvailableUpdate(UpdateClient.Release release, bool rollback) {
-            bool english = October();
-            var progress = new UpdateDownloadProgress(AppLanguage.T("Загрузка обновления"), () => updater.ReadReleaseNotes(release, english));
-            // Cleared on close so the completion callback never closes a window the user already
-            // closed.
-            progress.Closed += (sender, args) => progress = null;
-            progress.Owner = this;
-            progress.Show();
-            return System.Threading.Tasks.Task.Run(async () => {
-                string file = null;
-                System.Exception error = null;
-                try {
-                    if (rollback) {
-                        updater.RecheckPrevious(release, System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
-                    }
-                    if (!updater.IsPrivate) {
-                        file = updater.Download(release, UpdateDirectory);
-                    } else {
-                        file = await updater.DownloadPrivateAsync(release, licensing.Client, UpdateDirectory).ConfigureAwait(false);
-                    }
-                } catch (System.Exception ex) {
-                    // Only these two are rethrown. Every other failure is carried to the UI thread
-                    // and shown to the user.
-                    if (ex is System.OutOfMemoryException || ex is System.Threading.ThreadAbortException) {
-                        throw;
-                    }
-                    error = ex;
-                }
-                await Dispatcher.BeginInvoke(new System.Action(() => {
-                    if (progress != null) {
-                        progress.Close();
-                    }
-                    // Reset before the quitting check so the busy flag is always released.
-                    System.Threading.Interlocked.Exchange(ref updateBusy, 0);
-                    if (quitting) {
-                        return;
-                    }
-                    updateItem.Enabled = true;
-                    if (error != null) {
-                        SetAvailableUpdate(null);
-                        RendanoMessageBox.Show(AppLanguage.T(DescribeUpdateDownloadError(error)), Title, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation, false);
-                        return;
-                    }
-                    try {
-                        // Rechecked after the download, since installation or activation may have
-                        // changed meanwhile. Throwing here keeps the app open.
-                        if (!InstalledHere() || (updater.IsPrivate && !PrivateUpdateEligible())) {
-                            throw new System.InvalidOperationException(AppLanguage.T("Установка или активация изменилась."));
-                        }
-                        if (editing) {
-                            FinishEditing();
-                        }
-                        SaveScene();
-                        // A failed save leaves the scene dirty. The update stops rather than close
-                        // with unsaved work.
-                        if (dirty) {
-                            throw new System.IO.IOException(AppLanguage.T("Не удалось сохранить композицию."));
-                        }
-                        desktopSnowSettings.Save(desktopSnowPath);
-                        // Trailing separators are trimmed, e.g. "C:\App\" becomes "C:\App".
-                        var folder = System.IO.Path.GetFullPath(System.AppDomain.CurrentDomain.BaseDirectory).TrimEnd(new[] {
-                            System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar,
-                        });
-                        UpdateWorker.Launch(file, release, folder, rollback, System.IO.Path.GetDirectoryName(statePath), System.IO.Path.GetDirectoryName(AppLanguage.PreferencePath));
-                        // The window closes only after the worker launched. Any earlier failure
-                        // keeps the app open.
-                        Close();
-                    } catch (System.Exception ex) {
-                        if (ex is System.OutOfMemoryException || ex is System.Threading.ThreadAbortException) {
-                            throw;
-                        }
-                        RendanoMessageBox.Show(AppLanguage.T("Обновление отменено: не удалось сохранить настройки или запустить установщик. Приложение остаётся открытым."), Title, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation, false);
-                    }
-                }));
-            });
         }
         private struct TransportMonitorInfo {
             internal int Size;

@@ -278,28 +278,7 @@ namespace DesktopFir
             embeddedProfile.ActivateEmbedded();
         }
 
-        private async void LoadInbox(string after)
-        {
-            try
-            {
-                MarketInboxPage page = await marketAccount.InboxAsync(null, after);
-                // The window may be closing by the time the reply arrives.
-                if (!quitting) editor.SetInbox(page);
-            }
-            catch (Exception e) { if (!quitting) editor.InboxMessage((AppLanguage.IsEnglish ? "Could not open the letters: " : "Не удалось открыть письма: ") + e.Message); }
-        }
 
-        private async void ReadInboxLetter(string id)
-        {
-            try
-            {
-                MarketScreenshot letter = await marketAccount.ReadInboxAsync(id);
-                if (quitting || letter == null) return;
-                MarketProfileStatistics stats = MarketProfileStatistics.FromEntries(library == null ? new TreeLibrary.Entry[0] : library.Entries);
-                new MarketScreenshotWindow(letter, stats, () => editor.MarkInboxRead(id)) { Title = (AppLanguage.IsEnglish ? "FinLand letter #" : "Письмо FinLand #") + letter.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), Owner = this }.Show();
-            }
-            catch (Exception e) { if (!quitting) editor.InboxMessage((AppLanguage.IsEnglish ? "Could not open the letter: " : "Не удалось открыть письмо: ") + e.Message); }
-        }
 
         /// <summary>
         /// Kept in the same folder as the state file.
@@ -502,67 +481,8 @@ namespace DesktopFir
             }
         }
 
-        private async Task RefreshNetworkFavorites()
-        {
-            int generation = marketSessionGeneration;
-            networkFavorites.Clear();
-            MarketNetworkPage page = await marketNetwork.FavoritesAsync();
-            // A reply that arrives after a session change or during shutdown is dropped.
-            if (quitting || generation != marketSessionGeneration) return;
-            foreach (MarketNetworkTree item in page.Items) networkFavorites[item.Id] = RemoteEntry(item);
-            editor.SetFavoriteTrees(networkFavorites.Values);
-            if (marketNetwork.LastPageWasTruncated)
-                editor.NetworkMessage(AppLanguage.IsEnglish
-                    ? "Showing the first " + networkFavorites.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + " liked ornaments."
-                    : "Показаны первые " + networkFavorites.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + " понравившихся ёлочек.");
-            // Thumbnails are requested only after the list is shown; each checks the generation
-            // itself.
-            foreach (MarketNetworkTree item in page.Items) LoadFavoriteThumbnail(item.Id, generation);
-        }
 
-        private async void LoadFavoriteThumbnail(string id, int generation)
-        {
-            try
-            {
-                MarketNetworkTree tree = await marketNetwork.TreeAsync(id);
-                TreeLibrary.Entry entry;
-                // Dropped if the session changed or the favourite was removed while the tree
-                // downloaded.
-                if (tree == null || quitting || generation != marketSessionGeneration || !networkFavorites.TryGetValue(id, out entry)) return;
-                FirSnow.Accumulation mass; Scene design = TreeLibrary.ReadDesign(RemoteEntry(tree), out mass);
-                RenderTargetBitmap bitmap = TreeLibrary.RenderThumbnail(design, mass);
-                MarketThumbnail thumbnail = MarketThumbnail.Png(bitmap);
-                // Checked again before the thumbnail is shown.
-                if (generation == marketSessionGeneration && networkFavorites.ContainsKey(id)) editor.SetFavoriteTreeThumbnail(id, thumbnail.ToBitmap());
-            }
-            catch { }
-        }
 
-        private void RemoveFavoriteTree(string id)
-        {
-            if (marketAccount == null || !marketAccount.IsConfigured || !marketAccount.LoggedIn)
-            {
-                editor.NetworkMessage(AppLanguage.T("Сначала войдите в аккаунт FinLand. Закладка хранится на сервере."));
-                return;
-            }
-            int generation = marketSessionGeneration;
-            // Sends an unlike; the continuation runs on the dispatcher and reads Result only after
-            // the fault check.
-            Task<MarketNetworkTreeState> task = marketNetwork.HeartAsync(id, false);
-            task.ContinueWith(_ => Dispatcher.BeginInvoke(new Action(() =>
-            {
-                if (quitting || generation != marketSessionGeneration) return;
-                if (task.IsFaulted)
-                {
-                    Exception e = task.Exception == null ? null : task.Exception.GetBaseException();
-                    if (NetworkLabError(e)) editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not save the ornament: " : "Не удалось сохранить ёлочку: ") + MarketFailure.Message(e));
-                    return;
-                }
-                networkFavorites.Remove(id);
-                editor.SetFavoriteTrees(networkFavorites.Values);
-                editor.NetworkMessage(task.Result.Liked ? AppLanguage.T("Ёлочка оставлена в понравившихся.") : AppLanguage.T("Ёлочка убрана из понравившихся."));
-            })));
-        }
 
         private void OpenMarketAccount()
         {
@@ -581,31 +501,6 @@ namespace DesktopFir
                 || e is System.Net.WebException || e is NotSupportedException;
         }
 
-        private async void RefreshNetworkMarket(NetworkMarketFilter filter)
-        {
-            if (marketAccount == null || !marketAccount.IsConfigured) return;
-            // While busy, only the latest filter is kept; the finally block of the running request
-            // replays it.
-            if (marketNetwork.Busy) { pendingNetworkFilter = filter; return; }
-            // A null filter means the default filter.
-            filter = filter ?? new NetworkMarketFilter();
-            int generation = marketSessionGeneration;
-            try
-            {
-                MarketNetworkPage page = await marketNetwork.BrowseAsync(filter);
-                if (quitting || generation != marketSessionGeneration) return;
-                editor.SetNetworkPage(page, false);
-                if (marketNetwork.LastPageWasTruncated)
-                    editor.NetworkMessage((AppLanguage.IsEnglish ? "Showing the first " : "Показаны первые ") + page.Items.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + (AppLanguage.IsEnglish ? " ornaments." : " ёлочек."));
-                foreach (MarketNetworkTree item in page.Items) LoadNetworkThumbnail(item.Id, generation);
-            }
-            catch (Exception e)
-            {
-                if (quitting || generation != marketSessionGeneration || !NetworkLabError(e)) return;
-                editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not load the ornaments: " : "Не удалось загрузить ёлочки: ") + MarketFailure.Message(e));
-            }
-            finally { if (pendingNetworkFilter != null) Dispatcher.BeginInvoke(new Action(RunPendingMarketFilter)); }
-        }
 
         private void RunPendingMarketFilter()
         {
@@ -614,40 +509,6 @@ namespace DesktopFir
             if (filter != null && !quitting) RefreshNetworkMarket(filter);
         }
 
-        private async void PublishNetworkTree(MarketPublishRequest request)
-        {
-            // Only the tree that is saved and currently loaded can be published.
-            if (library == null || request == null || request.EntryId == null || request.Title == null || request.Description == null || request.EntryId != currentSavedTree) { editor.NetworkPublishMessage(AppLanguage.T("Сначала сохраните текущую ёлку в «Моих ёлках».")); return; }
-            if (marketAccount == null || !marketAccount.IsConfigured || !marketAccount.LoggedIn) { editor.NetworkPublishMessage(AppLanguage.T("Войдите в аккаунт FinLand")); return; }
-            try
-            {
-                TreeLibrary.Entry entry = library.Find(currentSavedTree);
-                FirSnow.Accumulation mass; Scene design = TreeLibrary.ReadDesign(entry, out mass);
-                // The caller's request is left unchanged; a missing thumbnail is rendered from the
-                // saved entry, including snow only when asked.
-                MarketPublishRequest safe = request.Clone();
-                if (safe.Thumbnail == null) safe.Thumbnail = MarketThumbnail.Measure(TreeLibrary.RenderThumbnail(design, request.IncludeSnow ? mass : null));
-                Task<PreparedMarketPublish> prepare = marketNetwork.PreparePublicationAsync(design, snow.CaptureAccumulation(), safe);
-                safe.PortableData = await prepare;
-                MarketNetworkTree remote = await marketNetwork.PublishAsync(safe);
-                // The remote id is stored on the entry, and the library file is rewritten.
-                entry.SetMarketPublication(remote.Id, false);
-                library.Save();
-                editor.SetSavedTrees(library.Entries, currentSavedTree);
-                editor.RememberLibraryLikes(remote.Id, remote.Likes);
-                marketAccount.ExactTotal = 0;
-                LinkMarketLicense();
-                editor.NetworkPublishMessage(AppLanguage.T("Ёлочка добавлена на локальный маркет."));
-                request.PortableData = null;
-                RefreshNetworkMarket(new NetworkMarketFilter());
-                RefreshFavoritesAfterSession();
-            }
-            catch (Exception e)
-            {
-                if (!quitting && NetworkLabError(e)) editor.NetworkPublishMessage((AppLanguage.IsEnglish ? "Could not publish the ornament: " : "Не удалось опубликовать ёлочку: ") + MarketFailure.Message(e));
-            }
-            finally { request.PortableData = null; }
-        }
 
         /// <summary>
         /// Builds an in-memory entry in library format, marked as coming from the market. Missing
@@ -669,51 +530,7 @@ namespace DesktopFir
             return entry;
         }
 
-        private async void ApplyNetworkTree(string id)
-        {
-            if (marketNetwork.Busy || string.IsNullOrEmpty(id) || quitting) return;
-            try
-            {
-                MarketNetworkTree remote = await marketNetwork.TreeAsync(id);
-                if (string.IsNullOrEmpty(id) || id == currentSavedTree || LoadLibraryTree(RemoteEntry(remote), true)) editor.NetworkMessage(AppLanguage.T("Ёлочка загружена в рабочую область."));
-            }
-            catch (Exception e)
-            {
-                if (!quitting && NetworkLabError(e)) editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not load the ornament: " : "Не удалось загрузить ёлочку: ") + MarketFailure.Message(e));
-            }
-        }
 
-        private TreeLibrary.Entry SaveNetworkTreeDesign(MarketNetworkTree remote)
-        {
-            // The title must be 1 to 60 characters, not blank, with no control characters.
-            if (library == null || remote == null || remote.Design == null || remote.Design.Scene == null
-                || string.IsNullOrWhiteSpace(remote.Title) || remote.Title.Length > 60
-                || remote.Title.Any(char.IsControl)) throw new InvalidDataException("Invalid network tree.");
-            // Сохраняем в «Мои ёлки» тот же переносимый снимок, который сначала
-            // вернул сервер; параметры чужого Scene не переходят напрямую в библиотеку.
-            PortableTreeDesign design = PortableTreeCodec.ImportWithSnow(PortableTreeCodec.ExportWithSnow(remote.Design.Scene, remote.Design.Snow));
-            // Saved without a preview image.
-            TreeLibrary.Entry entry = library.SaveImported(remote.Title, remote.Author, remote.AuthorId, remote.Id, design.Scene, design.Snow, (BitmapSource)null);
-            editor.SetSavedTrees(library.Entries, currentSavedTree);
-            editor.RememberLibraryLikes(remote.Id, remote.Likes);
-            return entry;
-        }
 
-        private async void SaveNetworkTree(string id)
-        {
-            if (library == null || string.IsNullOrEmpty(id)) return;
-            if (marketAccount == null || !marketAccount.IsConfigured || !marketAccount.LoggedIn) { editor.NetworkMessage(AppLanguage.T("Войдите в аккаунт FinLand")); return; }
-            try
-            {
-                editor.NetworkMessage(AppLanguage.T("Сохраняем в «Моих ёлках»…"));
-                MarketNetworkTree remote = await marketNetwork.TreeAsync(id);
-                TreeLibrary.Entry entry = SaveNetworkTreeDesign(remote);
-                editor.NetworkMessage(AppLanguage.T("Ёлка сохранена в «Моих ёлках»: «") + entry.Name + "».");
-            }
-            catch (Exception e)
-            {
-                if (!quitting && NetworkLabError(e)) editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not save the ornament: " : "Не удалось сохранить ёлочку: ") + MarketFailure.Message(e));
-            }
-        }
     }
 }

@@ -18,34 +18,7 @@ namespace DesktopFir
 {
     sealed partial class FirWindow : Window
     {
-        async void HeartNetworkTree(string id, bool on)
-        {
-            string failure = null;
-            try { await SetNetworkHeart(id, on); }
-            catch (HttpRequestException e) { failure = e.Message; }
-            // The await may finish after shutdown has begun; touching the dispatcher then is
-            // skipped.
-            if (quitting || this.Dispatcher.HasShutdownStarted) return;
-            this.Dispatcher.Invoke(delegate
-            {
-                if (editor.IsVisible) editor.LibraryMessage(failure == null
-                    ? (on ? AppLanguage.T("Сердечко сохранено.") : AppLanguage.T("Сердечко убрано."))
-                    : failure);
-            });
-        }
 
-        async Task SetNetworkHeart(string id, bool on)
-        {
-            string question = on ? "/.well-known/xmas/tree-heart" : "/.well-known/xmas/tree-unheart";
-            // The id is escaped and a null id becomes empty. The body is empty, so Content-Length
-            // is 0.
-            string request = "POST /xmas/tree/" + Uri.EscapeDataString(id ?? "") + question + " HTTP/1.1\r\nHost: rendano.example\r\nConnection: close\r\nOrigin: https://rendano.example\r\nSec-Fetch-Site: same-origin\r\nX-Xmas-Version: " + AppVersion.Current + "\r\nContent-Length: 0\r\n\r\n";
-            HttpStatusCode status = (await MarketClient.Send(request, JalmeZa.web, MarketClient.Capability.XmasTrees)).Status;
-            // Any status other than 200 becomes an HttpRequestException, which HeartNetworkTree
-            // reports as text.
-            if (status != HttpStatusCode.OK)
-                throw new HttpRequestException(NetworkStatusText(status, AppLanguage.T("Не удалось сохранить сердечко")));
-        }
 
         void RestoreDesign(Scene loaded, FirSnow.Accumulation mass)
         {
@@ -107,23 +80,6 @@ namespace DesktopFir
             }
         }
 
-        async Task<int?> ReadLibraryLikeCount(string id)
-        {
-            try
-            {
-                // Asks for a single popular entry filtered by this id; a missing or different
-                // entry yields null.
-                TreeLibrary.RemoteSearch query = await library.FetchRemote(0, 1, CancellationToken.None, TreeLibrary.RemoteKind.Config, id, "popular", false);
-                foreach (TreeLibrary.Entry item in query.Entries)
-                    if (item.Id == id) return item.LikeCount;
-            }
-            catch (OperationCanceledException) { throw; }
-            catch
-            {
-                // The submitted vote is authoritative; only the optional local refresh failed.
-            }
-            return null;
-        }
 
         void NotifyMarketAccountError(string reason)
         {
@@ -235,20 +191,6 @@ namespace DesktopFir
             }
         }
 
-        async void BlockNetworkTree(string id)
-        {
-            if (MessageBox.Show(editor, AppLanguage.T("Заблокировать эту ёлку в сообществе? Все пользователи перестанут её получать, а у автора откроется обращение в поддержку."), "Снег и Ёлка", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-            CloseMarketInspection();
-            // The yield lets the status message render before the request starts.
-            editor.LibraryMessage(AppLanguage.T("Блокируем ёлку и обращение пользователя…")); await Task.Yield();
-            HttpStatusCode status = await RequestNetworkBlock(id, "True");
-            if (status != HttpStatusCode.OK) { editor.LibraryMessage(NetworkStatusText(status, AppLanguage.T("Не удалось заблокировать ёлку"))); return; }
-            // The cached remote entry is dropped so the refreshed search cannot show the blocked
-            // tree.
-            library.ForgetRemote(NetworkTreeKey(id));
-            if (editor.IsVisible) SearchNetworkTrees();
-            editor.LibraryMessage(AppLanguage.T("Ёлка заблокирована. Автор получил обращение в поддержку."));
-        }
 
         void CloseMarketInspection()
         {
@@ -259,81 +201,10 @@ namespace DesktopFir
             if (inspected != null) inspected.Close();
         }
 
-        async void InspectNetworkTree(string id)
-        {
-            if (string.IsNullOrWhiteSpace(id)) return;
-            CloseMarketInspection();
-            editor.LibraryMessage(AppLanguage.T("Проверяем ёлку перед вставкой…"));
-            await Task.Yield();
-            DesktopSnowSettings inspectionSettings = desktopSnowSettings.Copy();
-            // Ёлка уже вставлена на основной экран. Отдельное окно нужно только для превью:
-            // любые графические настройки работают внутри него, но не создают второй снег.
-            inspectionSettings.DesktopEffects = false; inspectionSettings.WindowGarlands = false;
-            marketInspection = new MarketTreeWindow(id, AppendLightImport, inspectionSettings, RenderBackend);
-            // Clears the field only if it still holds this window, so an older window closing
-            // cannot wipe a newer inspection.
-            marketInspection.Owner = this; marketInspection.Closed += delegate(object s, EventArgs a) { if (ReferenceEquals(marketInspection, s)) marketInspection = null; };
-            marketInspection.Show();
-            editor.LibraryMessage("");
-        }
 
 
-        async void LinkMarketLicense()
-        {
-            // Runs at most once per license state; LicenseChanged clears the linked account to
-            // allow a relink.
-            if (licensing == null || !licensing.Required || licensing.Client == null || linkedMarketAccount != null)
-                return;
-            await MarketClient.Send(BuildRequest("GET", MarketEndpoint("MarketAccount.aspx", "Request="), true, null, null), authenticatedMarket).ContinueWith(async delegate(Task<HttpResult> ready)
-            {
-                try
-                {
-                    if (quitting || Dispatcher.HasShutdownStarted) return;
-                    HttpResult result = ready.Result;
-                    // Only 2xx responses are parsed.
-                    if ((int)result.Status < 200 || (int)result.Status >= 300) return;
-                    MessageDocument document = MessageDocument.Read(result.Body);
-                    TreeMarketAccount.Account account = new TreeMarketAccount.Account(document, (int)result.Status, "GET", "MarketAccount.aspx");
-                    // Only this account model with a market id is linked.
-                    if (account.AccountModel != "DaltetoMarket.Account.V2" || string.IsNullOrWhiteSpace(account.MarketId)) return;
-                    LicenseClient.LinkResult linked = await licensing.Client.LinkMarket(account);
-                    if (quitting || Dispatcher.HasShutdownStarted) return;
-                    Dispatcher.BeginInvoke((Action)delegate
-                    {
-                        // The link is recorded even when LinkMarket returned an error, so the
-                        // linking is not retried until the license changes.
-                        linkedMarketAccount = account.MarketId;
-                        if (!string.IsNullOrWhiteSpace(linked.Error)) NotifyMarketAccountError(linked.Error);
-                    });
-                } catch (Exception expected)
-                {
-                    // Failures are swallowed; they are written out only while a debugger is
-                    // attached.
-                    if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debug.WriteLine("Licence/JalmeZa market link failed: " + expected.Message);
-                }
-            }, TaskScheduler.Default);
-        }
 
-        async void ReportNetworkTree(string id, string reason)
-        {
-            if (string.IsNullOrWhiteSpace(id)) return;
-            editor.LibraryMessage(AppLanguage.T("Отправляем жалобу в поддержку…")); await Task.Yield();
-            HttpStatusCode status = await RequestNetworkModeration(id, "report", reason);
-            if (editor.IsVisible) editor.LibraryMessage(status == HttpStatusCode.OK ? AppLanguage.T("Жалоба отправлена в поддержку.") : NetworkStatusText(status, AppLanguage.T("Не удалось отправить жалобу")));
-        }
 
-        async void WithdrawNetworkTree(string id)
-        {
-            if (MessageBox.Show(editor, AppLanguage.T("Снять эту ёлку с публикации? Она останется только как ваша сохранённая ёлка."), "Снег и Ёлка", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-            editor.LibraryMessage(AppLanguage.T("Снимаем ёлку с публикации…")); await Task.Yield();
-            HttpStatusCode status = await RequestNetworkModeration(id, "withdraw", null);
-            if (status != HttpStatusCode.OK) { editor.LibraryMessage(NetworkStatusText(status, AppLanguage.T("Не удалось снять ёлку с публикации"))); return; }
-            // The cached remote entry is dropped so a refreshed search no longer lists the
-            // withdrawn tree.
-            library.ForgetRemote(NetworkTreeKey(id));
-            if (editor.IsVisible) SearchNetworkTrees();
-            editor.LibraryMessage(AppLanguage.T("Ёлка снята с публикации и остаётся только у вас."));
-        }
 
         // The editor may schedule expensive motion preparation, but this module owns the app
         // lifecycle: stale work is abandoned before Close(), suspension and occlusion.

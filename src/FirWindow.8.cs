@@ -269,9 +269,6 @@ void InitializeShareCards() {
 editor.ShareCardRequested += OpenShareCard;
 Closed += delegate { if (shareCard != null) shareCard.Close(); };
 }
-async void OpenShareCard() {
-await OpenShareCardAsync();
-}
 ShareCardWindow CreateShareCard(Window owner, BitmapSource image, ShareCardStatistics statistics,
 ShareAuthorPolicy attribution) {
 ShareCardWindow window = new ShareCardWindow(owner, image, statistics, attribution,
@@ -309,35 +306,6 @@ void OpenRemoteShareCard(Window owner, MarketNetworkTree remote, BitmapSource pi
 if (quitting || remote == null || picture == null) return;
 CreateShareCard(owner, picture, ShareCardStatistics.FromScene(remote.Design.Scene),
 ShareAuthorPolicy.Imported(remote.Author)).ShowDialog();
-}
-async void OpenSavedShareCard(string id) {
-var window = Window.GetWindow(editor); if (window == null) return;
-var entry = library == null ? null : library.Find(id);
-BitmapSource picture = entry == null ? null : await CaptureSavedTreeAsync(entry);
-// The window may have started quitting during the capture await.
-if (quitting) return;
-if (entry == null || picture == null) {
-editor.ShowShareCardError(AppLanguage.T("Сначала откройте и сохраните эту ёлку."));
-return;
-}
-CreateShareCard(window, picture, ShareCardStatistics.FromScene(entry.Scene),
-ShareAuthorPolicy.Saved(entry)).ShowDialog();
-}
-/// <summary>
-/// Builds a separate, unshown FirWindow for the entry. The finally block releases it whether
-/// capture succeeds, is cancelled (returns null) or throws.
-/// </summary>
-internal static async Task<BitmapSource> CaptureSavedTreeAsync(TreeLibrary.Entry entry) {
-var window = new FirWindow(entry);
-try {
-window.Owner = null; window.editor.Owner = null;
-BitmapSource[] frames = await window.ShareCardFramesAsync();
-return frames.Length == 0 ? null : frames[0];
-} catch (OperationCanceledException) {
-return null;
-} finally {
-ReleaseSavedPreview(window);
-}
 }
 static void ReleaseSavedPreview(FirWindow window) {
 // With quitting set and dirty cleared, late ticks and handlers on this throwaway window neither
@@ -389,21 +357,6 @@ editor.SetNetworkThumbnail(item.Id, generation, null, false);
 continue;
 }
 LoadNetworkThumbnail(item.Id, generation, cancel);
-}
-}
-/// <summary>
-/// This is async void, so an escaping exception would crash the process. Cancellation is silent;
-/// any other failure marks the thumbnail failed so it can be retried. The generation lets the
-/// editor ignore results for an older page.
-/// </summary>
-async void LoadNetworkThumbnail(string id, int generation, CancellationToken cancel) {
-try {
-string path = await networkThumbnailLoader.GetAsync(id, cancel);
-if (!quitting) editor.SetNetworkThumbnail(id, generation, path, false);
-} catch (OperationCanceledException) {
-} catch (Exception ex) when (!(ex is OutOfMemoryException) &&
-!(ex is StackOverflowException)) {
-if (!quitting) editor.SetNetworkThumbnail(id, generation, null, true);
 }
 }
 void AddTrayToggles(Forms.ContextMenuStrip menu) {
