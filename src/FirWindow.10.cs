@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using FirSnow;
 
 namespace DesktopFir {
     internal sealed partial class FirWindow : Window {

@@ -8,7 +8,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Xml.Linq;
-using FirSnow;
 using Microsoft.Win32;
 using Rendano.Licensing;
 
@@ -23,8 +22,8 @@ namespace DesktopFir
             var generation = marketSessionGeneration;
             CloseMarketInspection();
             var window = new MarketTreeWindow(editor, AppLanguage.T("Ёлка с рынка"), "",
-                () => { if (quitting || clips.Count == 0) return; editor.Clipboard = clips[0]; editor.SelectClip(0); editor.LaunchPasteStamp(clips[0], AppLanguage.T("вклеена на холст")); },
-                () => { if (quitting || clips.Count == 0) return; BeginStrandPaste(clips[0]); });
+                () => { if (!quitting) ApplyNetworkTree(id); },
+                () => { if (!quitting) SaveNetworkTree(id); });
             marketInspection = window;
             // Only clear the field if it still points at this window, so closing an older card
             // never clears a newer one.
@@ -48,8 +47,8 @@ namespace DesktopFir
                 window.SetManagement(
                     own ? null : (Action<string>)(reason => ReportMarketTreeAsync(id, reason)),
                     own ? (Action)(() => WithdrawMarketTreeAsync(id)) : null,
-                    own ? null : (Action)(() => _ = InspectMarketTreeAuthorAsync(id)));
-                window.SetShare(() => _ = ShareRemoteTreeAsync(RemoteEntry(remote)));
+                    own ? null : (Action)(() => BlacklistAuthor(id)));
+                window.SetShare(() => OpenRemoteShareCard(window, remote, image));
             }
             catch (Exception failure) when (NetworkLabError(failure) || LibraryError(failure))
             {

@@ -322,6 +322,7 @@ internal sealed partial class FirWindow : Window {
             pointerTimer.Start();
             QueueLight();
             SetTreeVisible(desktopSnowSettings.TreeVisible, false);
+            performanceReport = new LocalPerformanceReport(this, Program.PerformanceReportEventName);
         };
         Closing += delegate { quitting = true; };
         Closed += delegate {
@@ -338,6 +339,8 @@ internal sealed partial class FirWindow : Window {
             baseLightTimer.Stop();
             branches.Stop();
             snow.Stop();
+            lampLight.RaiseEvent(new RoutedEventArgs(FrameworkElement.UnloadedEvent));
+            if (performanceReport != null) { performanceReport.Dispose(); performanceReport = null; }
             if (snowWindow != null) { snowWindow.Dispose(); snowWindow = null; }
             // Unsaved light or other dirty changes are written here, after all timers and
             // animations have stopped.

@@ -57,7 +57,7 @@ namespace DesktopFir {
         /// 400x600 crown gives (208, 150) pixels.
         /// </summary>
         Point AtCrown(Point anchor, int plane=-1) {
-            Point offset = plane<0 ? branches.OffsetAt(anchor) : branches.OffsetAt(anchor, plane);
+            Vector offset = plane<0 ? branches.OffsetAt(anchor) : branches.OffsetAt(anchor, plane);
             Point local = anchor + (Vector)offset;
             return new Point(local.X*crown.ActualWidth, local.Y*crown.ActualHeight);
         }

@@ -337,6 +337,11 @@ namespace DesktopFir
             });
         }
 
+        /// <summary>
+        /// Closes the window as the tray's Exit does; its Closed handler shuts the app down.
+        /// </summary>
+        void RequestShutdown() { Close(); }
+
         string DescribeUpdateDownloadError(Exception error)
         {
             TransportFailure transport = error as TransportFailure;

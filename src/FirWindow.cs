@@ -127,6 +127,7 @@ namespace DesktopFir {
         private int updateBusy;
         private bool onboardingQueued;
         private DispatcherTimer onboardingWait;
+        private LocalPerformanceReport performanceReport;
 
         /// <summary>
         /// The EntryPoint values keep the real user32 export names. The managed names are only

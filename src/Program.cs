@@ -14,14 +14,16 @@ namespace DesktopFir
     {
         private const string InstanceName = "Local\\DesktopFir.Next.PortableWidget.1";
         private const string EditorEventName = "Local\\DesktopFir.Next.OpenPalette.1";
+        internal const string PerformanceReportEventName = "Local\\DesktopFir.Next.PerformanceReport.1";
 
         [STAThread]
         static void Main(string[] args)
         {
-            // Exits with code 3 without starting anything.
+            // Asks the running copy for a performance report and exits with
+            // LocalPerformanceReport.Request's code, without starting anything.
             if (args.Length == 1 && args[0] == "--local-performance-report")
             {
-                Environment.ExitCode = 3;
+                Environment.ExitCode = RequestPerformanceReport();
                 return;
             }
             if (args.Length == 1 && args[0] == "--internal-license-release-worker")
@@ -42,6 +44,14 @@ namespace DesktopFir
                 return;
             }
             RunApplication(args);
+        }
+        /// <summary>
+        /// Not inlined: LocalPerformanceReport holds a FirWindow, so Main itself must not name it.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int RequestPerformanceReport()
+        {
+            return LocalPerformanceReport.Request(PerformanceReportEventName);
         }
         /// <summary>
         /// Kept out of Main and not inlined, so the types it uses are resolved only when this path
