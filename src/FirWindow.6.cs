@@ -247,7 +247,7 @@ namespace DesktopFir
         {
             editor.ProfileSectionChanged += ShowEmbeddedProfile;
             editor.InboxRequested += LoadInbox;
-            editor.InboxReadRequested += ReadInboxLetter;
+            editor.InboxReadRequested += MarkLetterRead;
             // The inbox is polled only while signed in and not quitting.
             inboxTimer.Tick += (_, __) => { if (marketAccount.LoggedIn && !quitting) LoadInbox(""); };
             inboxTimer.Start();
@@ -305,19 +305,19 @@ namespace DesktopFir
             editor.SaveTreeRequested += SaveNamedTree;
             editor.LoadTreeRequested += LoadNamedTree;
             editor.DeleteTreeRequested += DeleteNamedTree;
-            editor.LibraryShareRequested += OpenSavedShareCard;
+            editor.LibraryShareRequested += ShareLibraryEntryAsync;
             editor.MarketAccountRequested += OpenMarketAccount;
             editor.ProfileRequested += editor.OpenProfilePage;
             marketNetwork = new MarketNetworkClient(marketAccount);
             InitializeNetworkThumbnails();
-            editor.LoadLibraryLikeCount = ReadLibraryLikeCount;
-            editor.NetworkRefreshRequested += RefreshNetworkMarket;
-            editor.NetworkPublishRequested += PublishNetworkTree;
-            editor.NetworkInspectRequested += InspectNetworkTree;
-            editor.NetworkHeartRequested += HeartNetworkTree;
-            editor.NetworkBlockRequested += BlockNetworkTree;
+            editor.LoadLibraryLikeCount = RefreshRemoteLikes;
+            editor.NetworkRefreshRequested += LoadNetworkCatalogAsync;
+            editor.NetworkPublishRequested += PublishOnMarket;
+            editor.NetworkInspectRequested += InspectMarketTreeAsync;
+            editor.NetworkHeartRequested += ToggleNetworkHeart;
+            editor.NetworkBlockRequested += BlacklistAuthor;
             editor.LoadFavoriteTreeRequested += LoadFavoriteTree;
-            editor.RemoveFavoriteTreeRequested += RemoveFavoriteTree;
+            editor.RemoveFavoriteTreeRequested += RemoveNetworkHeart;
             // Queued on the window's dispatcher instead of running inline in the event.
             marketAccount.SessionChanged += () => Dispatcher.BeginInvoke(new Action(UpdateMarketSession));
             UpdateMarketSession();
@@ -461,7 +461,7 @@ namespace DesktopFir
             editor.SetMarketSession(marketAccount.LoggedIn, marketAccount.Nickname, marketAccount.AccountId);
             editor.ClearInbox(); editor.SetAccountNavigation(marketAccount.LoggedIn, marketAccount.Nickname);
             if (marketAccount.LoggedIn) LoadInbox("");
-            LinkMarketLicense();
+            LinkCurrentMarketLicenseAsync();
             if (marketAccount.IsConfigured) editor.RefreshMarketCatalog();
             else editor.NetworkMessage(AppLanguage.IsEnglish ? "The online market is not connected in this review build." : "Онлайн-рынок ещё не подключён в этой проверочной сборке.");
             if (marketAccount.LoggedIn) RefreshFavoritesAfterSession();
@@ -477,7 +477,7 @@ namespace DesktopFir
                 networkFavorites.Clear();
                 editor.SetFavoriteTrees(networkFavorites.Values);
                 if (quitting || !NetworkLabError(e)) return;
-                editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not update the ornaments automatically: " : "Не удалось автоматически обновить ёлочки: ") + MarketFailure.Message(e));
+                editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not update the ornaments automatically: " : "Не удалось автоматически обновить ёлочки: ") + MarketConnectionPolicy.Message(e));
             }
         }
 
@@ -506,7 +506,7 @@ namespace DesktopFir
         {
             NetworkMarketFilter filter = pendingNetworkFilter;
             pendingNetworkFilter = null;
-            if (filter != null && !quitting) RefreshNetworkMarket(filter);
+            if (filter != null && !quitting) LoadNetworkCatalogAsync(filter);
         }
 
 

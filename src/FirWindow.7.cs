@@ -97,7 +97,7 @@ namespace DesktopFir
             editor.LicenseRequested += OpenLicense;
             // The market account gets the license client only when licensing is required.
             if (marketAccount != null) marketAccount.LicenseService = value.Required ? value.Client : null;
-            LinkMarketLicense();
+            LinkCurrentMarketLicenseAsync();
             editor.ReadSavedLicenseKey = delegate
             {
                 if (!licensing.Required || licensing.Client == null) return null;
@@ -140,7 +140,7 @@ namespace DesktopFir
                 return;
             }
             if (marketAccount != null) marketAccount.LicenseService = licensing.Client;
-            LinkMarketLicense();
+            LinkCurrentMarketLicenseAsync();
             SuspendForLicense(!licensing.HasAccess);
             // The open-dialog flag keeps timer ticks from stacking a second modal dialog.
             if (!licensing.HasAccess && !licenseDialogOpen)

@@ -266,7 +266,7 @@ AppLanguage.T("Приложение СНЕЖНО"), MessageBoxButton.OK, Message
 }
 }
 void InitializeShareCards() {
-editor.ShareCardRequested += OpenShareCard;
+editor.ShareCardRequested += ShareCurrentTreeAsync;
 Closed += delegate { if (shareCard != null) shareCard.Close(); };
 }
 ShareCardWindow CreateShareCard(Window owner, BitmapSource image, ShareCardStatistics statistics,
@@ -331,7 +331,7 @@ networkThumbnailLoader = new MarketThumbnailLoader(marketNetwork.Thumbnail);
 networkThumbnailCancel = new CancellationTokenSource();
 editor.NetworkThumbnailRetryRequested += delegate (string id) {
 if (!quitting && networkThumbnailCancel != null)
-LoadNetworkThumbnail(id, editor.NetworkThumbnailGeneration,
+BeginNetworkThumbnailLoad(id, editor.NetworkThumbnailGeneration,
 networkThumbnailCancel.Token);
 };
 Closing += delegate { CancelNetworkThumbnails(); };
@@ -356,7 +356,7 @@ if (!item.HasThumbnail) {
 editor.SetNetworkThumbnail(item.Id, generation, null, false);
 continue;
 }
-LoadNetworkThumbnail(item.Id, generation, cancel);
+BeginNetworkThumbnailLoad(item.Id, generation, cancel);
 }
 }
 void AddTrayToggles(Forms.ContextMenuStrip menu) {
