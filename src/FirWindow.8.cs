@@ -295,7 +295,7 @@ void OpenShareProfile(Window owner) {
 if (quitting || marketAccount == null) return;
 MarketProfileStatistics statistics = MarketProfileStatistics.FromEntries(
 library == null ? new TreeLibrary.Entry[0] : library.Entries);
-MarketAccountWindow window = new MarketAccountWindow(owner, marketAccount, statistics) {
+MarketAccountWindow window = new MarketAccountWindow(owner, marketAccount, statistics, null) {
 ErrorNotification = NotifyMarketAccountError,
 CompletionActionText = AppLanguage.IsEnglish ? "Back to the postcard" :
 "Вернуться к открытке"
