@@ -266,11 +266,8 @@ AppLanguage.T("Приложение СНЕЖНО"), MessageBoxButton.OK, Message
 }
 }
 void InitializeShareCards() {
-editor.ShareCardRequested += OpenShareCard;
+editor.ShareCardRequested += ShareCurrentTreeAsync;
 Closed += delegate { if (shareCard != null) shareCard.Close(); };
-}
-async void OpenShareCard() {
-await OpenShareCardAsync();
 }
 ShareCardWindow CreateShareCard(Window owner, BitmapSource image, ShareCardStatistics statistics,
 ShareAuthorPolicy attribution) {
@@ -298,7 +295,7 @@ void OpenShareProfile(Window owner) {
 if (quitting || marketAccount == null) return;
 MarketProfileStatistics statistics = MarketProfileStatistics.FromEntries(
 library == null ? new TreeLibrary.Entry[0] : library.Entries);
-MarketAccountWindow window = new MarketAccountWindow(owner, marketAccount, statistics) {
+MarketAccountWindow window = new MarketAccountWindow(owner, marketAccount, statistics, null) {
 ErrorNotification = NotifyMarketAccountError,
 CompletionActionText = AppLanguage.IsEnglish ? "Back to the postcard" :
 "Вернуться к открытке"
@@ -309,35 +306,6 @@ void OpenRemoteShareCard(Window owner, MarketNetworkTree remote, BitmapSource pi
 if (quitting || remote == null || picture == null) return;
 CreateShareCard(owner, picture, ShareCardStatistics.FromScene(remote.Design.Scene),
 ShareAuthorPolicy.Imported(remote.Author)).ShowDialog();
-}
-async void OpenSavedShareCard(string id) {
-var window = Window.GetWindow(editor); if (window == null) return;
-var entry = library == null ? null : library.Find(id);
-BitmapSource picture = entry == null ? null : await CaptureSavedTreeAsync(entry);
-// The window may have started quitting during the capture await.
-if (quitting) return;
-if (entry == null || picture == null) {
-editor.ShowShareCardError(AppLanguage.T("Сначала откройте и сохраните эту ёлку."));
-return;
-}
-CreateShareCard(window, picture, ShareCardStatistics.FromScene(entry.Scene),
-ShareAuthorPolicy.Saved(entry)).ShowDialog();
-}
-/// <summary>
-/// Builds a separate, unshown FirWindow for the entry. The finally block releases it whether
-/// capture succeeds, is cancelled (returns null) or throws.
-/// </summary>
-internal static async Task<BitmapSource> CaptureSavedTreeAsync(TreeLibrary.Entry entry) {
-var window = new FirWindow(entry);
-try {
-window.Owner = null; window.editor.Owner = null;
-BitmapSource[] frames = await window.ShareCardFramesAsync();
-return frames.Length == 0 ? null : frames[0];
-} catch (OperationCanceledException) {
-return null;
-} finally {
-ReleaseSavedPreview(window);
-}
 }
 static void ReleaseSavedPreview(FirWindow window) {
 // With quitting set and dirty cleared, late ticks and handlers on this throwaway window neither
@@ -363,7 +331,7 @@ networkThumbnailLoader = new MarketThumbnailLoader(marketNetwork.Thumbnail);
 networkThumbnailCancel = new CancellationTokenSource();
 editor.NetworkThumbnailRetryRequested += delegate (string id) {
 if (!quitting && networkThumbnailCancel != null)
-LoadNetworkThumbnail(id, editor.NetworkThumbnailGeneration,
+BeginNetworkThumbnailLoad(id, editor.NetworkThumbnailGeneration,
 networkThumbnailCancel.Token);
 };
 Closing += delegate { CancelNetworkThumbnails(); };
@@ -388,22 +356,7 @@ if (!item.HasThumbnail) {
 editor.SetNetworkThumbnail(item.Id, generation, null, false);
 continue;
 }
-LoadNetworkThumbnail(item.Id, generation, cancel);
-}
-}
-/// <summary>
-/// This is async void, so an escaping exception would crash the process. Cancellation is silent;
-/// any other failure marks the thumbnail failed so it can be retried. The generation lets the
-/// editor ignore results for an older page.
-/// </summary>
-async void LoadNetworkThumbnail(string id, int generation, CancellationToken cancel) {
-try {
-string path = await networkThumbnailLoader.GetAsync(id, cancel);
-if (!quitting) editor.SetNetworkThumbnail(id, generation, path, false);
-} catch (OperationCanceledException) {
-} catch (Exception ex) when (!(ex is OutOfMemoryException) &&
-!(ex is StackOverflowException)) {
-if (!quitting) editor.SetNetworkThumbnail(id, generation, null, true);
+BeginNetworkThumbnailLoad(item.Id, generation, cancel);
 }
 }
 void AddTrayToggles(Forms.ContextMenuStrip menu) {
