@@ -14,6 +14,7 @@ namespace DesktopFir {
  internal sealed class GarlandLighting : FrameworkElement {
   // A lamp lights foliage up to 1.3 of its glow radius.
   const double LampReach=1.3,Gain=.55;
+  const int FirstLight=6;
   // Reach[receiver plane,lamp plane]: needles behind a lamp take more of its light than those in
   // front of it, which it lights only through the branch.
   static readonly double[,] Reach={{1,.6,.35},{.3,1,.6},{.12,.3,1}};
@@ -52,8 +53,9 @@ namespace DesktopFir {
   internal GarlandLighting(BitmapSource tree,BranchMotion branches,Canvas[] ornamentsAndToppers){
    this.tree=tree;this.branches=branches;layers=ornamentsAndToppers;
    for(int i=0;i<3;i++){
-    // Made right after the three foliage planes, light plane i is texture 3+i: it shares foliage
-    // plane i's raster and warp, takes its alpha and feeds its light-compositing shader.
+    // Made after the three foliage planes and BranchTips' three openings, light plane i is
+    // texture 6+i: it shares foliage plane i's raster and warp, takes its alpha and feeds its
+    // light-compositing shader.
     var host=receivers[i]=branches.CreatePlane(null);
     host.Visibility=Visibility.Collapsed;
     branches.ConfigureAlphaMask(host,i);
@@ -231,7 +233,7 @@ namespace DesktopFir {
    int h=Math.Min(tree.PixelHeight,economy?128:hardware?256:192),w=Math.Max(2,(int)Math.Round(h*(double)tree.PixelWidth/tree.PixelHeight));
    if(w!=width||h!=height||light[0]==null){
     width=w;height=h;
-    for(int i=0;i<3;i++){light[i]=new WriteableBitmap(w,h,96,96,PixelFormats.Pbgra32,null);branches.SetTexture(3+i,light[i]);}
+    for(int i=0;i<3;i++){light[i]=new WriteableBitmap(w,h,96,96,PixelFormats.Pbgra32,null);branches.SetTexture(FirstLight+i,light[i]);}
     energy=new[]{new float[3*w*h],new float[3*w*h],new float[3*w*h]};
     pixels=new int[w*h];
     planesDirty=exposureDirty=snowDirty=true;
@@ -281,7 +283,7 @@ namespace DesktopFir {
   }
   void ReleaseFoliage(){
    ShowFoliage(false);
-   for(int i=0;i<3;i++)if(light[i]!=null){branches.SetTexture(3+i,null);light[i]=null;}
+   for(int i=0;i<3;i++)if(light[i]!=null){branches.SetTexture(FirstLight+i,null);light[i]=null;}
    albedo=null;exposure=energy=null;snowy=null;pixels=null;width=height=0;
   }
 
