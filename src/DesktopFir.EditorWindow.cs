@@ -351,7 +351,7 @@ namespace DesktopFir {
                     if (cards.ContainsKey(Catalog.FamilyOf(tutorialReturnShape))) SelectItem(tutorialReturnShape);
                     else SelectedShape = tutorialReturnShape;
                 }
-                if (tutorialReturnTarget != null && qc != null) qc(tutorialReturnTarget);
+                if (tutorialReturnTarget != null && TargetChanged != null) TargetChanged(tutorialReturnTarget);
                 // Layout must match the restored pages before the saved offsets are applied, or
                 // the offsets would be measured against the tour's content.
                 tutorialRoot.UpdateLayout();
@@ -401,7 +401,7 @@ namespace DesktopFir {
             if (!SamePerformanceControls(performanceSettingsState, next)) RememberGraphicsChange();
             SetDesktopSnow(next);
             // Handlers get their own Copy of the settings.
-            if (ro != null) ro(next.Copy());
+            if (DesktopSnowChanged != null) DesktopSnowChanged(next.Copy());
         }
         private void UpdatePerformanceSettings(DesktopSnowSettings settings) {
             // A copy is stored so later changes to the caller's object do not leak into this

@@ -45,7 +45,7 @@ namespace DesktopFir {
                 AppLanguage.T("Активация и состояние лицензии"));
             openLicense.HorizontalAlignment = HorizontalAlignment.Left;
             openLicense.Click += (sender, eventArgs) => {
-                if (OpenLicense != null) OpenLicense();
+                if (LicenseRequested != null) LicenseRequested();
             };
             panel.Children.Add(openLicense);
             return SettingCard(panel);
@@ -408,8 +408,8 @@ namespace DesktopFir {
             }
             // Runs on every switch and passes true only for the profile page. It is skipped while
             // the tutorial is active.
-            if (tutorial == null && RequestOnlineProfile != null)
-                RequestOnlineProfile(section == 6);
+            if (tutorial == null && ProfileSectionChanged != null)
+                ProfileSectionChanged(section == 6);
             if (tutorial == null && section == 7) RequestInbox("");
             // This must agree with the IsVisibleChanged handler so the status is only polled while
             // the snow page is on screen.

@@ -104,7 +104,7 @@ namespace DesktopFir
                 baseMaterial.Brightness = baseBrightness.Value / 100.0;
                 baseMaterial.Contrast = baseContrast.Value / 100.0;
                 baseMaterial.Saturation = baseSaturation.Value / 100.0;
-                if (BaseColorPreview != null) BaseColorPreview(baseMaterial);
+                if (BaseMaterialChanged != null) BaseMaterialChanged(baseMaterial);
             };
             // Several of these events can fire for one gesture, such as a mouse release followed
             // by lost capture. BaseColorCommitted handlers must tolerate repeated commits.

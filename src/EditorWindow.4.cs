@@ -17,7 +17,7 @@ namespace DesktopFir {
 public sealed partial class EditorWindow : Window {
 	public EditorWindow() {
 		aboutPage = new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};
-		OpenAboutLink=url=>OpenLink(url);
+		OpenAboutLink=url=>OpenAddress(url);
 		accountSection=new DockPanel();accountTabs=new Button[2];profileNavigationLabel=AppLanguage.T("Профиль");profilePage=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};
 		inboxPage=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};inboxRows=new StackPanel();inboxStatus=new TextBlock{Foreground=Muted,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,8,0,16)};inboxMore=MakeButton(AppLanguage.IsEnglish?"Load more":"Ещё письма",AppLanguage.IsEnglish?"Load older messages":"Загрузить более ранние письма");inboxMessages=new Dictionary<string,AccountLetter>();inboxSubjects=new Dictionary<string,TextBlock>();inboxExpanders=new Dictionary<string,Expander>();inboxNext="";
 		baseTiles=new Dictionary<string,Button>();baseColorColumns=new UniformGrid{Columns=1};baseColors=new StackPanel();baseRibbonColors=new StackPanel();baseColorPicker=new ColorTonePicker(AppLanguage.T("Основание"));baseRibbonPicker=new ColorTonePicker(AppLanguage.T("Ленты и банты"));baseColorTitle=new TextBlock{Margin=new Thickness(0,0,0,5),FontWeight=FontWeights.SemiBold};baseLevels=new StackPanel{Margin=new Thickness(0,8,0,0)};baseBrightness=BaseLevelSlider();baseContrast=BaseLevelSlider();baseSaturation=BaseLevelSlider();
@@ -93,10 +93,10 @@ public sealed partial class EditorWindow : Window {
 		headerActions.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
 		headerActions.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
 		headerActions.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
-		// Clear, Undo and Done are null-checked, so with no subscriber these buttons do nothing.
-		var clear=MakeButton(AppLanguage.IsEnglish?"Clear tree":"Очистить ёлку",AppLanguage.T("Снять все украшения и сбросить оформление"));clear.HorizontalAlignment=HorizontalAlignment.Left;clear.ToolTip=AppLanguage.T("Снять украшения, подложку и снег. Сброс можно отменить.");clear.Click+=(s,e)=>{if(Clear!=null)Clear();};headerActions.Children.Add(clear);
-		var undo=MakeButton(AppLanguage.T("Отменить"),AppLanguage.T("Отменить последнее действие"));undo.Margin=new Thickness(8,0,8,0);undo.Click+=(s,e)=>{if(Undo!=null)Undo();};Grid.SetColumn(undo,1);headerActions.Children.Add(undo);
-		var done=MakeButton(AppLanguage.T("Готово"),AppLanguage.T("Завершить украшение"));done.Background=Pine;done.Foreground=Brushes.White;done.BorderBrush=Pine;done.MinWidth=90;done.Click+=(s,e)=>{if(Done!=null)Done();};Grid.SetColumn(done,2);headerActions.Children.Add(done);
+		// ResetRequested, UndoRequested and DoneRequested are null-checked, so with no subscriber these buttons do nothing.
+		var clear=MakeButton(AppLanguage.IsEnglish?"Clear tree":"Очистить ёлку",AppLanguage.T("Снять все украшения и сбросить оформление"));clear.HorizontalAlignment=HorizontalAlignment.Left;clear.ToolTip=AppLanguage.T("Снять украшения, подложку и снег. Сброс можно отменить.");clear.Click+=(s,e)=>{if(ResetRequested!=null)ResetRequested();};headerActions.Children.Add(WithRandomizer(clear));
+		var undo=MakeButton(AppLanguage.T("Отменить"),AppLanguage.T("Отменить последнее действие"));undo.Margin=new Thickness(8,0,8,0);undo.Click+=(s,e)=>{if(UndoRequested!=null)UndoRequested();};Grid.SetColumn(undo,1);headerActions.Children.Add(undo);
+		var done=MakeButton(AppLanguage.T("Готово"),AppLanguage.T("Завершить украшение"));done.Background=Pine;done.Foreground=Brushes.White;done.BorderBrush=Pine;done.MinWidth=90;done.Click+=(s,e)=>{if(DoneRequested!=null)DoneRequested();};Grid.SetColumn(done,2);headerActions.Children.Add(done);
 		// Category Tabs
 		var catRow0=new UniformGrid{Columns=5,Margin=new Thickness(0,2,0,0)};var cols=new[]{AppLanguage.T("Игрушки"),AppLanguage.T("Гирлянды"),AppLanguage.T("Верхушки"),AppLanguage.T("Основание"),AppLanguage.T("Хвоя")};for(var i=0;i<tabs.Length;i++){var index=i;var tab=MakeButton(cols[i],cols[i]);tab.Margin=new Thickness(2,0,2,0);tab.Click+=(s,e)=>ShowGroup(index);tabs[i]=tab;catRow0.Children.Add(tab);}
 		collections.ItemsSource=new[]{AppLanguage.T("Классические"),AppLanguage.T("Советские"),AppLanguage.T("Европейские")};collections.SelectedIndex=0;collections.Margin=new Thickness(2,10,2,3);
@@ -104,13 +104,13 @@ public sealed partial class EditorWindow : Window {
 		// only while group 0 is active.
 		AutomationProperties.SetName(collections,AppLanguage.T("Коллекция подвесных украшений"));collections.SelectionChanged+=(s,e)=>{if(activeGroup==0)PopulateGallery();};
 		gallery.Margin=new Thickness(0,5,0,3);galleryScroll.Content=gallery;hint.TextWrapping=TextWrapping.Wrap;hint.Foreground=Muted;hint.FontSize=11.5;hint.LineHeight=16;hint.Margin=new Thickness(3,5,3,3);
-		pick.Margin=new Thickness(6,0,0,0);pick.Click+=(s,e)=>{if(PickTarget!=null)PickTarget();};
+		pick.Margin=new Thickness(6,0,0,0);pick.Click+=(s,e)=>{if(PickRequested!=null)PickRequested();};
 		// syncingTargets keeps code that refills or reselects the list from raising TargetChanged.
 		// Only ComboBoxItem entries pass their Tag on.
 		AutomationProperties.SetName(targets,AppLanguage.T("Для какого объекта изменить стиль"));targets.SelectionChanged+=(s,e)=>{var item=targets.SelectedItem as ComboBoxItem;if(!syncingTargets&&item!=null&&TargetChanged!=null)TargetChanged(item.Tag);};
 		// With no object on the tree targeted, edits go into the template of the selected gallery
 		// shape and refresh its card. Style is raised either way.
-		controls.Changed+=()=>{if(target==null&&SelectedShape!=null){templates[SelectedShape]=controls.Value;RefreshCard(SelectedShape);}if(Style!=null)Style();};controls.Committed+=()=>{if(StyleCommitted!=null)StyleCommitted();};
+		controls.Changed+=()=>{if(target==null&&SelectedShape!=null){templates[SelectedShape]=controls.Value;RefreshCard(SelectedShape);}if(StyleChanged!=null)StyleChanged();};controls.Committed+=()=>{if(StyleCommitted!=null)StyleCommitted();};
 
 		var lights=BuildLightControls();
 		var nightPercent=new TextBlock{Text="0%",Width=43,TextAlignment=TextAlignment.Right,VerticalAlignment=VerticalAlignment.Center,Foreground=Muted,Margin=new Thickness(0,8,0,0)};
@@ -123,13 +123,13 @@ public sealed partial class EditorWindow : Window {
 		// grid.
 		night.ToolTip=AppLanguage.T("От дневной ёлки до ночной. Лампочки сохраняют собственный свет.");night.Margin=shadows.Margin;
 		Grid.SetRow(night,2);Grid.SetColumn(night,1);lights.Children.Add(night);
-		// restoringLight only silences NightChanged while code sets the value, and the percent
+		// restoringLight only silences DarknessChanged while code sets the value, and the percent
 		// label still updates. The event carries a fraction, so a value of 40 is sent as 0.4.
-		AutomationProperties.SetName(night,AppLanguage.T("Общее затемнение ёлки"));night.ValueChanged+=(s,e)=>{nightPercent.Text=Math.Round(night.Value)+"%";if(!restoringLight&&NightChanged!=null)NightChanged(night.Value/100);};
-		// Every way a slider interaction can end raises NightCommitted. A mouse drag can fire both
+		AutomationProperties.SetName(night,AppLanguage.T("Общее затемнение ёлки"));night.ValueChanged+=(s,e)=>{nightPercent.Text=Math.Round(night.Value)+"%";if(!restoringLight&&DarknessChanged!=null)DarknessChanged(night.Value/100);};
+		// Every way a slider interaction can end raises DarknessCommitted. A mouse drag can fire both
 		// PreviewMouseLeftButtonUp and LostMouseCapture, so subscribers must tolerate repeated
 		// commits.
-		night.LostMouseCapture+=(s,e)=>{if(NightCommitted!=null)NightCommitted();};night.PreviewMouseLeftButtonUp+=(s,e)=>{if(NightCommitted!=null)NightCommitted();};night.KeyUp+=(s,e)=>{if(NightCommitted!=null)NightCommitted();};night.LostKeyboardFocus+=(s,e)=>{if(NightCommitted!=null)NightCommitted();};
+		night.LostMouseCapture+=(s,e)=>{if(DarknessCommitted!=null)DarknessCommitted();};night.PreviewMouseLeftButtonUp+=(s,e)=>{if(DarknessCommitted!=null)DarknessCommitted();};night.KeyUp+=(s,e)=>{if(DarknessCommitted!=null)DarknessCommitted();};night.LostKeyboardFocus+=(s,e)=>{if(DarknessCommitted!=null)DarknessCommitted();};
 		treeSettingsPage.Children.Add(OpenSettingSection(AppLanguage.T("Освещение ёлки"),lights));
 
 		// The initial selection is set before SelectionChanged is hooked, so building the window
@@ -146,10 +146,10 @@ public sealed partial class EditorWindow : Window {
 		// Click is used rather than Checked/Unchecked because it fires on user interaction only.
 		// Code that sets IsChecked therefore requests no tree snow change.
 		var snowControls=new StackPanel();snowControls.Children.Add(snow);snow.Margin=new Thickness(0,0,0,10);snow.Click+=(s,e)=>RequestTreeSnowChange(snow.IsChecked==true);
-		// The same syncingTargets flag silences FoliageSnowChanged while code moves the slider.
+		// The same syncingTargets flag silences SnowAmountChanged while code moves the slider.
 		// The fraction sent is Value/100, so 100 gives 1.0 and 35 gives 0.35. Commits come only on
 		// LostMouseCapture and KeyUp.
-		var snowAmountRow=new DockPanel();var snowPercent=new TextBlock{Text="100%",Width=43,TextAlignment=TextAlignment.Right};DockPanel.SetDock(snowPercent,Dock.Right);snowAmountRow.Children.Add(snowPercent);snowAmountRow.Children.Add(amount);amount.ToolTip=AppLanguage.T("Количество снега на ветвях");AutomationProperties.SetName(amount,AppLanguage.T("Количество снега на ветвях"));amount.ValueChanged+=(s,e)=>{snowPercent.Text=Math.Round(amount.Value)+"%";if(!syncingTargets&&FoliageSnowChanged!=null)FoliageSnowChanged(amount.Value/100);};amount.LostMouseCapture+=(s,e)=>{if(FoliageSnowCommitted!=null)FoliageSnowCommitted();};amount.KeyUp+=(s,e)=>{if(FoliageSnowCommitted!=null)FoliageSnowCommitted();};snowControls.Children.Add(snowAmountRow);snowControls.Children.Add(snowShedding);snowShedding.Click+=(s,e)=>RequestTreeSnowSheddingChange(snowShedding.IsChecked==true);
+		var snowAmountRow=new DockPanel();var snowPercent=new TextBlock{Text="100%",Width=43,TextAlignment=TextAlignment.Right};DockPanel.SetDock(snowPercent,Dock.Right);snowAmountRow.Children.Add(snowPercent);snowAmountRow.Children.Add(amount);amount.ToolTip=AppLanguage.T("Количество снега на ветвях");AutomationProperties.SetName(amount,AppLanguage.T("Количество снега на ветвях"));amount.ValueChanged+=(s,e)=>{snowPercent.Text=Math.Round(amount.Value)+"%";if(!syncingTargets&&SnowAmountChanged!=null)SnowAmountChanged(amount.Value/100);};amount.LostMouseCapture+=(s,e)=>{if(SnowAmountCommitted!=null)SnowAmountCommitted();};amount.KeyUp+=(s,e)=>{if(SnowAmountCommitted!=null)SnowAmountCommitted();};snowControls.Children.Add(snowAmountRow);snowControls.Children.Add(snowShedding);snowShedding.Click+=(s,e)=>RequestTreeSnowSheddingChange(snowShedding.IsChecked==true);
 		treeSettingsPage.Children.Add(OpenSettingSection(AppLanguage.T("Снег на ёлке"),snowControls));
 		treeSettingsPage.Children.Add(SettingCard(scale));
 		var basePanel=new StackPanel();basePanel.Children.Add(new TextBlock{Text=AppLanguage.T("Основание"),FontSize=19,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,0,0,8)});
@@ -161,9 +161,9 @@ public sealed partial class EditorWindow : Window {
 		// The combo stays hidden and the tiles serve as the visible chooser. Its SelectionChanged
 		// still raises BaseChanged.
 		bases.Visibility=Visibility.Collapsed;baseSource.Children.Add(bases);basePanel.Children.Add(baseSource);basePanel.Children.Add(BuildBaseTiles(baseNames));
-		// Each button sends a step of ±0.05 to BaseScaleChanged. SetBaseScale(1) fills the size
+		// Each button sends a step of ±0.05 to BaseScaleRequested. SetBaseScale(1) fills the size
 		// label before anything is shown.
-		var baseSizeRow=new DockPanel{Margin=new Thickness(0,12,0,0)};var baseButtons=new StackPanel{Orientation=Orientation.Horizontal};var small=MakeButton("−",AppLanguage.T("Уменьшить подложку"));var large=MakeButton("+",AppLanguage.T("Увеличить подложку"));small.Click+=(s,e)=>{if(BaseScaleChanged!=null)BaseScaleChanged(-0.05);};large.Click+=(s,e)=>{if(BaseScaleChanged!=null)BaseScaleChanged(0.05);};baseButtons.Children.Add(small);baseButtons.Children.Add(baseSize);baseButtons.Children.Add(large);DockPanel.SetDock(baseButtons,Dock.Right);baseSizeRow.Children.Add(baseButtons);baseSizeRow.Children.Add(new TextBlock{Text=AppLanguage.T("Размер"),VerticalAlignment=VerticalAlignment.Center});basePanel.Children.Add(baseSizeRow);SetBaseScale(1);basePage.Content=new Border{Child=basePanel,Margin=new Thickness(20)};
+		var baseSizeRow=new DockPanel{Margin=new Thickness(0,12,0,0)};var baseButtons=new StackPanel{Orientation=Orientation.Horizontal};var small=MakeButton("−",AppLanguage.T("Уменьшить подложку"));var large=MakeButton("+",AppLanguage.T("Увеличить подложку"));small.Click+=(s,e)=>{if(BaseScaleRequested!=null)BaseScaleRequested(-0.05);};large.Click+=(s,e)=>{if(BaseScaleRequested!=null)BaseScaleRequested(0.05);};baseButtons.Children.Add(small);baseButtons.Children.Add(baseSize);baseButtons.Children.Add(large);var center=MakeButton(AppLanguage.T("По центру"),AppLanguage.T("Вернуть оформление под ёлку"));center.Margin=new Thickness(8,0,0,0);center.Click+=(s,e)=>{if(CenterBaseRequested!=null)CenterBaseRequested();};baseButtons.Children.Add(center);DockPanel.SetDock(baseButtons,Dock.Right);baseSizeRow.Children.Add(baseButtons);baseSizeRow.Children.Add(new TextBlock{Text=AppLanguage.T("Размер"),VerticalAlignment=VerticalAlignment.Center});basePanel.Children.Add(baseSizeRow);SetBaseScale(1);basePage.Content=new Border{Child=basePanel,Margin=new Thickness(20)};
 		// This runs last, after every control and handler above exists. ShowPage and ShowGroup
 		// come after BuildShell, so the tabs they highlight are already in place.
 		BuildMarketPage();BuildLibraryPage();BuildShell(catRow0,pageCells,headerActions);ShowPage(0);ShowGroup(0);HookDesktopSnowGeometry();

@@ -101,8 +101,8 @@ public sealed partial class EditorWindow : Window {
   closeSettings.Margin = new Thickness(20, 8, 20, 20); closeSettings.MinWidth = 90;
   closeSettings.Background = Pine; closeSettings.Foreground = Brushes.White; closeSettings.BorderBrush = Pine;
   closeSettings.Click += delegate {
-   // If TryLeavePerformance returns false, CloseSettings is not raised and settings stay open.
-   if (TryLeavePerformance() && CloseSettings != null) CloseSettings();
+   // If TryLeavePerformance returns false, DoneRequested is not raised and settings stay open.
+   if (TryLeavePerformance() && DoneRequested != null) DoneRequested();
   };
   DockPanel.SetDock(closeSettings, Dock.Bottom);
   settingsSection.Children.Add(closeSettings);
@@ -184,11 +184,11 @@ public sealed partial class EditorWindow : Window {
  /// </summary>
  void RequestTreeSnowChange(bool enabled) {
   SetSnow(enabled);
-  if (TreeSnowChanged != null) TreeSnowChanged(enabled);
+  if (SnowChanged != null) SnowChanged(enabled);
  }
  void RequestTreeSnowSheddingChange(bool enabled) {
   SetSnowShedding(enabled);
-  if (TreeSnowSheddingChanged != null) TreeSnowSheddingChanged(enabled);
+  if (SnowSheddingChanged != null) SnowSheddingChanged(enabled);
  }
  internal void SetDarkness(double value) {
   // The flag marks this as a restore rather than a user edit. The finally clears it even if a

@@ -78,10 +78,10 @@ foreach (var pair in cards) {
 // are.
 if (placementChanged && !tutorialNavigating) {
 SetPlacementHint(false);
- if (pickerCloseRequested != null) pickerCloseRequested();
+ if (SelectionChanged != null) SelectionChanged();
 }
 }
-void AddScaleButton(Grid row, int column, string label, int direction, string name){ var b=MakeButton(label,name); b.FontSize=17; b.Width=36; b.Margin=new Thickness(4,0,0,0); b.Click += delegate{ if(scaleRequested!=null) scaleRequested(direction); }; Grid.SetColumn(b,column); row.Children.Add(b); }
+void AddScaleButton(Grid row, int column, string label, int direction, string name){ var b=MakeButton(label,name); b.FontSize=17; b.Width=36; b.Margin=new Thickness(4,0,0,0); b.Click += delegate{ if(ScaleRequested!=null) ScaleRequested(direction); }; Grid.SetColumn(b,column); row.Children.Add(b); }
 static Button MakeButton(object content,string name){ var b=new Button{Content=content,MinHeight=34,Cursor=Cursors.Hand,Template=Face,Foreground=Ink,Background=Card,BorderBrush=Edge,BorderThickness=new Thickness(1),HorizontalContentAlignment=HorizontalAlignment.Center,VerticalContentAlignment=VerticalAlignment.Center}; AutomationProperties.SetName(b,name); return b; }
 
 internal event Action NativeGeometryChanged;
@@ -292,7 +292,7 @@ if (preference == currentRendererPreference) return;
 // the baseline.
 RememberGraphicsChange();
 currentRendererPreference = preference;
-if (rendererRequested != null) rendererRequested(preference);
+if (RendererChanged != null) RendererChanged(preference);
 }
 
 void RefreshRestartButton() {
@@ -306,7 +306,7 @@ void RequestGraphicsRestart() {
 // Re-entrant requests are ignored. The finally block clears the flag even if a handler throws.
 if (requestingGraphicsRestart) return;
 requestingGraphicsRestart = true;
-try { if (graphicsRestartRequested != null) graphicsRestartRequested(); }
+try { if (RestartRequested != null) RestartRequested(); }
 finally { requestingGraphicsRestart = false; }
 }
 
@@ -333,7 +333,7 @@ if (!graphicsRestartPending || graphicsBaseline == null) return;
 restoringGraphics = true;
 try {
  var baseline = graphicsBaseline.Copy(); SetDesktopSnow(baseline);
- if (desktopSnowRequested != null) desktopSnowRequested(baseline.Copy());
+ if (DesktopSnowChanged != null) DesktopSnowChanged(baseline.Copy());
  if ((snow.IsChecked == true) != graphicsBaselineTreeSnow) RequestTreeSnowChange(graphicsBaselineTreeSnow);
  if ((snowShedding.IsChecked == true) != graphicsBaselineTreeShedding) RequestTreeSnowSheddingChange(graphicsBaselineTreeShedding);
  if (currentRendererPreference != graphicsBaselineRenderer) {
@@ -343,7 +343,7 @@ try {
   try { renderer.SelectedIndex = graphicsBaselineRenderer == "cpu" ? 2 : graphicsBaselineRenderer == "gpu" ? 1 : 0; }
   finally { syncingRenderer = false; }
   currentRendererPreference = graphicsBaselineRenderer;
-  if (rendererRequested != null) rendererRequested(graphicsBaselineRenderer);
+  if (RendererChanged != null) RendererChanged(graphicsBaselineRenderer);
  }
  // Clearing the pending flag and the baseline makes a later edit take a fresh snapshot.
  graphicsRestartPending = false; graphicsBaseline = null; RefreshRestartButton();

@@ -54,14 +54,14 @@ namespace DesktopFir
             var saveNew = MakeButton(AppLanguage.T("Сохранить как новую"), AppLanguage.T("Сохранить текущую ёлку в коллекцию"));
             saveNew.Margin = new Thickness(8, 0, 8, 0); Grid.SetColumn(saveNew, 1); save.Children.Add(saveNew);
             Grid.SetColumn(replaceTree, 2); save.Children.Add(replaceTree);
-            saveNew.Click += delegate { if (qz != null) qz(treeName.Text, null); };
+            saveNew.Click += delegate { if (SaveTreeRequested != null) SaveTreeRequested(treeName.Text, null); };
             replaceTree.Click += delegate
             {
                 var selected = savedTrees.SelectedItem as TreeLibrary.Entry;
                 // Only the user's own, non-imported trees can be replaced. SelectionChanged also
                 // keeps the button disabled unless the selection is the active tree.
-                if (!showFavoriteTrees && selected != null && !selected.IsImported && qz != null)
-                    qz(treeName.Text, selected.Id);
+                if (!showFavoriteTrees && selected != null && !selected.IsImported && SaveTreeRequested != null)
+                    SaveTreeRequested(treeName.Text, selected.Id);
             };
             header.Children.Add(save);
             header.Children.Add(libraryStatus);
@@ -98,7 +98,7 @@ namespace DesktopFir
                     if (re != null) re(
                         (string)selected.Data.Attribute("marketId"));
                 }
-                else if (rb != null) rb(selected.Id);
+                else if (DeleteTreeRequested != null) DeleteTreeRequested(selected.Id);
             };
             savedTrees.SelectionChanged += delegate
             {
@@ -138,7 +138,7 @@ namespace DesktopFir
             {
                 if (rd != null) rd(selected.Id);
             }
-            else if (ra != null) ra(selected.Id);
+            else if (LoadTreeRequested != null) LoadTreeRequested(selected.Id);
         }
         internal void SetSavedTrees(IEnumerable<TreeLibrary.Entry> entries, string current)
         {

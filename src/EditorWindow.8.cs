@@ -44,7 +44,7 @@ namespace DesktopFir
         {
             var header = new DockPanel { Margin = new Thickness(0, 0, 0, 16) };
             marketProfileButton = MakeButton(ML("Профиль", "Profile"), ML("Войти или открыть профиль", "Sign in or open profile"));
-            marketProfileButton.Click += (_, _) => { if (OpenAccountRequested != null) OpenAccountRequested(); };
+            marketProfileButton.Click += (_, _) => { if (rf != null) rf(); };
             DockPanel.SetDock(marketProfileButton, Dock.Right);
             header.Children.Add(marketProfileButton);
             header.Children.Add(new TextBlock
@@ -66,7 +66,7 @@ namespace DesktopFir
                 // hidden.
                 if (!marketLoggedIn)
                 {
-                    if (OpenAccountRequested != null) OpenAccountRequested();
+                    if (rf != null) rf();
                     return;
                 }
                 ShowMarketSection(true);
@@ -416,8 +416,8 @@ namespace DesktopFir
                     // Invalid form input is expected to arrive as InvalidOperationException. Its
                     // message is shown to the user, and no event is raised.
                     var request = BuildMarketPublishRequest();
-                    if (PublishMarketRequested != null)
-                        PublishMarketRequested(request);
+                    if (rh != null)
+                        rh(request);
                 }
                 catch (InvalidOperationException ex)
                 {

@@ -192,45 +192,9 @@ namespace DesktopFir
                 return;
             }
             // Only one capture runs at a time.
-            if (!preparingPublishPreview) CaptureMarketPreview(entry);
+            if (!preparingPublishPreview) RefreshPublishPicture(entry);
         }
 
-        async void CaptureMarketPreview(TreeLibrary.Entry entry)
-        {
-            preparingPublishPreview = true;
-            try
-            {
-                // File reading and parsing run off the UI thread; the scene is built on it and
-                // rendered off it again.
-                TreeState state = await Task.Run(() =>
-                    JsonExchange.FromJson(DecorationLocking.ReadAllText(entry.Path)));
-                state = MarketTreeAppearance.Copy(state, ChosenTreeColor);
-                FirSnow.Accumulation accumulation;
-                Scene scene = ImportLimits.DecorationReader.Read(state, out accumulation);
-                // The colour is taken before the render is awaited so it can be compared with the
-                // choice current afterwards.
-                string coloured = state.TreeColor ?? "";
-                byte[] bytes = await Task.Run(() =>
-                    MarketCardRenderer.Capture(scene, accumulation, -0.58, 0.42, true));
-                // Selection or colour may have changed during the awaits; a stale picture is
-                // dropped rather than shown for the wrong card.
-                if (entry != marketSelectedTree || coloured != ChosenTreeColor) return;
-                publishTreePicture = bytes;
-                publishTreePictureEntry = entry;
-                publishPictureColor = coloured;
-                selectedSavedImage.Source = MarketCardRenderer.Render(bytes,
-                    MarketCardRenderer.Backgrounds[Math.Max(0, marketBackground.SelectedIndex)]);
-                selectedSavedImage.Visibility = Visibility.Visible;
-                publishEmptyHint.Visibility = Visibility.Collapsed;
-            }
-            catch (Exception ex)
-            {
-                // Failures are reported only while that tree is still selected.
-                if (entry == marketSelectedTree)
-                    MarketMessage(ML("Не удалось подготовить карточку ёлки: ", "Could not prepare the tree card: ") + ex.Message);
-            }
-            finally { preparingPublishPreview = false; }
-        }
 
         void UpdateSelectedMarketTree()
         {
@@ -400,15 +364,15 @@ namespace DesktopFir
                 heart.IsEnabled = !IsOwnMarketTree(selected);
                 // Signed-out users are sent to sign in. The card changes only when SetNetworkHeart
                 // reports the new state.
-                heart.Click += (_, __) => { if (!marketLoggedIn) { RequireMarketSignIn?.Invoke(); return; }
-                    RequestNetworkHeart?.Invoke(selected.Id, !selected.Hearted); };
+                heart.Click += (_, __) => { if (!marketLoggedIn) { rf?.Invoke(); return; }
+                    NetworkHeartRequested?.Invoke(selected.Id, !selected.Hearted); };
                 networkHearts.Add(item.Id, heart);
                 var count = new TextBlock { Text = item.Likes.ToString(), Foreground = Muted,
                     VerticalAlignment = VerticalAlignment.Center };
                 networkHeartLabels.Add(item.Id, count);
                 var view = MakeButton(ML("Посмотреть", "View"), ML("Рассмотреть и применить ёлку", "Inspect and apply this tree"));
                 view.Padding = new Thickness(8, 5, 8, 5);
-                view.Click += (_, __) => RequestNetworkTreeView?.Invoke(selected.Id);
+                view.Click += (_, __) => NetworkInspectRequested?.Invoke(selected.Id);
                 var actions = new MarketCardActions(view, heart, count);
                 panel.Children.Add(actions);
                 var card = new MarketCardFrame(panel, imageArea, actions)
@@ -487,9 +451,9 @@ namespace DesktopFir
             retry.Click += (_, __) =>
             {
                 // After the list is rebuilt the old link does nothing.
-                if (generation != networkThumbnailGeneration || RetryNetworkThumbnail == null) return;
+                if (generation != networkThumbnailGeneration || NetworkThumbnailRetryRequested == null) return;
                 label.Text = ML("Загружаем ёлку…", "Loading tree…");
-                RetryNetworkThumbnail(id);
+                NetworkThumbnailRetryRequested(id);
             };
             label.Inlines.Add(new System.Windows.Documents.LineBreak());
             label.Inlines.Add(retry);

@@ -32,6 +32,18 @@ namespace DesktopFir {
             }
             return base.MeasureOverride(available);
         }
+        /// <summary>
+        /// The first item in the list's viewport, from the scrolled offset and the uniform row height;
+        /// -1 while the panel is not laid out.
+        /// </summary>
+        internal static int FirstVisibleIndex(System.Windows.Controls.ListBox list) {
+            var item = list.Items.Count == 0 ? null : list.ItemContainerGenerator.ContainerFromIndex(0) as System.Windows.Controls.ListBoxItem;
+            var panel = item == null ? null : System.Windows.Media.VisualTreeHelper.GetParent(item) as LibraryTilePanel;
+            if (panel == null || panel.ActualHeight <= 0) return -1;
+            int columns = Math.Max(1, panel.Columns), rows = (list.Items.Count + columns - 1) / columns;
+            double top = Math.Max(0, list.TranslatePoint(new Point(), panel).Y);
+            return Math.Min(list.Items.Count - 1, (int)(top / (panel.ActualHeight / rows)) * columns);
+        }
     }
     public sealed partial class EditorWindow : Window {
         /// <summary>

@@ -46,7 +46,7 @@ namespace DesktopFir
             var manualCheckLabel = AppLanguage.T("Проверить обновления");
             updateCheckButton = MakeButton(manualCheckLabel, manualCheckLabel);
             updateCheckButton.Margin = new Thickness(0, 0, 12, 4);
-            updateCheckButton.Click += delegate { if (CheckForUpdatesRequested != null) CheckForUpdatesRequested(); };
+            updateCheckButton.Click += delegate { if (UpdateCheckRequested != null) UpdateCheckRequested(); };
             buttons.Children.Add(updateCheckButton);
             // The stored preference is read once, when the card is built.
             AutomaticUpdateChecks = UpdatePreferences.Read(UpdatePreferences.PathOnDisk);

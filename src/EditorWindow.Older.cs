@@ -1,0 +1,83 @@
+// Older copies kept out of the build: the live ones are RefreshPublishPicture (EditorWindow.Market.cs)
+// and the constructor's lambdas (EditorWindow.4.cs), which these relays repeat.
+namespace DesktopFir {
+public sealed partial class EditorWindow {
+        async void CaptureMarketPreview(TreeLibrary.Entry entry)
+        {
+            preparingPublishPreview = true;
+            try
+            {
+                // File reading and parsing run off the UI thread; the scene is built on it and
+                // rendered off it again.
+                TreeState state = await Task.Run(() =>
+                    JsonExchange.FromJson(DecorationLocking.ReadAllText(entry.Path)));
+                state = MarketTreeAppearance.Copy(state, ChosenTreeColor);
+                FirSnow.Accumulation accumulation;
+                Scene scene = ImportLimits.DecorationReader.Read(state, out accumulation);
+                // The colour is taken before the render is awaited so it can be compared with the
+                // choice current afterwards.
+                string coloured = state.TreeColor ?? "";
+                byte[] bytes = await Task.Run(() =>
+                    MarketCardRenderer.Capture(scene, accumulation, -0.58, 0.42, true));
+                // Selection or colour may have changed during the awaits; a stale picture is
+                // dropped rather than shown for the wrong card.
+                if (entry != marketSelectedTree || coloured != ChosenTreeColor) return;
+                publishTreePicture = bytes;
+                publishTreePictureEntry = entry;
+                publishPictureColor = coloured;
+                selectedSavedImage.Source = MarketCardRenderer.Render(bytes,
+                    MarketCardRenderer.Backgrounds[Math.Max(0, marketBackground.SelectedIndex)]);
+                selectedSavedImage.Visibility = Visibility.Visible;
+                publishEmptyHint.Visibility = Visibility.Collapsed;
+            }
+            catch (Exception ex)
+            {
+                // Failures are reported only while that tree is still selected.
+                if (entry == marketSelectedTree)
+                    MarketMessage(ML("Не удалось подготовить карточку ёлки: ", "Could not prepare the tree card: ") + ex.Message);
+            }
+            finally { preparingPublishPreview = false; }
+        }
+	void RelayQgClick(object param0, RoutedEventArgs param1) { if (this.qg != null) this.qg(); }
+	void RelayQkClick(object param0, RoutedEventArgs param1) { if (this.qk != null) this.qk(); }
+	void RelayQjClick(object param0, RoutedEventArgs param1) { if (this.qj != null) this.qj(); }
+	void GroupSelectionChanged(object param0, SelectionChangedEventArgs param1) { if (this.activeGroup == 0) this
+.PopulateGallery(); }
+	void RelayQaClick(object param0, RoutedEventArgs param1) { if (this.qa != null) this.qa(); }
+	/// <summary>
+	/// Changes made while targets are being synced are not forwarded.
+	/// </summary>
+	void TargetSelectionChanged(object param0, SelectionChangedEventArgs param1) { var item = this.targets.SelectedItem
+ as ComboBoxItem; if (!this.syncingTargets && item != null && this.qc != null) this
+.qc(item.Tag); }
+	/// <summary>
+	/// With no target, the edited values are stored as the selected shape's template and its card
+	/// is redrawn.
+	/// </summary>
+	void StyleControlsEdited() { if (this.target == null && this.SelectedShape != null) { this.templates[this
+.SelectedShape] = this.controls.Value; this.RefreshCard(this.SelectedShape); } if (this
+.pw != null) this.pw(); }
+	void RelayPz() { if (this.pz != null) this.pz(); }
+	void RelayQfMouseMove(object param0, MouseEventArgs param1) { if (this.qf != null) this.qf(); }
+	void RelayQfMouseButton(object param0, MouseButtonEventArgs param1) { if (this.qf != null) this.qf(); }
+	void RelayQfKey(object param0, KeyEventArgs param1) { if (this.qf != null) this.qf(); }
+	void RelayQfFocus(object param0, KeyboardFocusChangedEventArgs param1) { if (this.qf != null) this.qf(); }
+	void RendererSelectionChanged(object param0, SelectionChangedEventArgs param1) { this.PerformanceRendererChanged(); }
+	/// <summary>
+	/// An indeterminate check state counts as off.
+	/// </summary>
+	void SnowClicked(object param0, RoutedEventArgs param1) { var v = this.snow.IsChecked; this
+.RequestTreeSnowChange(v.GetValueOrDefault() && v.HasValue); }
+	void RelayQbMouse(object param0, MouseEventArgs param1) { if (this.qb != null) this.qb(); }
+	void RelayQbKey(object param0, KeyEventArgs param1) { if (this.qb != null) this.qb(); }
+	void SnowSheddingClicked(object param0, RoutedEventArgs param1) { var v = this.snowShedding.IsChecked; this
+.RequestTreeSnowSheddingChange(v.GetValueOrDefault() && v.HasValue); }
+	/// <summary>
+	/// Combo order must match BaseIds. Index -1, meaning no selection, raises nothing.
+	/// </summary>
+	void BaseSelectionChanged(object param0, SelectionChangedEventArgs param1) { if (this.qm != null && this
+.bases.SelectedIndex >= 0) this.qm(EditorWindow.BaseIds[this.bases.SelectedIndex]); }
+	void StepDownClicked(object param0, RoutedEventArgs param1) { if (this.qq != null) this.qq(-0.05); }
+	void StepUpClicked(object param0, RoutedEventArgs param1) { if (this.qq != null) this.qq(0.05); }
+}
+}
