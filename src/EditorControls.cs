@@ -11,9 +11,9 @@ namespace DesktopFir {
     /// EditorLayoutPreferences, so each group reopens as the user left it.
     /// </summary>
     internal sealed class SettingsFoldout : StackPanel {
-        readonly string key; readonly ToggleButton header; readonly TextBlock chevron; readonly UIElement body;
+        readonly ToggleButton header; readonly TextBlock chevron; readonly UIElement body;
         internal SettingsFoldout(string key, string title, string subtitle, UIElement content, bool expanded) {
-            this.key = key; body = content; Margin = new Thickness(0, 6, 0, 6);
+            body = content; Margin = new Thickness(0, 6, 0, 6);
             chevron = new TextBlock { Text = "\u203A", FontSize = 16, Foreground = EditorTheme.Secondary, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0), RenderTransformOrigin = new Point(.5, .5) };
             var texts = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             texts.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, Foreground = EditorTheme.Foreground });
@@ -24,16 +24,16 @@ namespace DesktopFir {
             face.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
             header = new ToggleButton { Content = row, MinHeight = 34, Cursor = Cursors.Hand, HorizontalContentAlignment = HorizontalAlignment.Stretch, Template = new ControlTemplate(typeof(ToggleButton)) { VisualTree = face } };
             AutomationProperties.SetName(header, title);
-            header.Checked += (s, e) => Show(true); header.Unchecked += (s, e) => Show(false);
-            Children.Add(header);
-            Children.Add(content);
+            Children.Add(header); Children.Add(content);
             header.IsChecked = EditorLayoutPreferences.Get(key, expanded); Show(header.IsChecked == true);
+            // Hooked after the saved state is applied, so only the user's toggles are written back.
+            header.Checked += (s, e) => { Show(true); EditorLayoutPreferences.Set(key, true); };
+            header.Unchecked += (s, e) => { Show(false); EditorLayoutPreferences.Set(key, false); };
         }
         internal bool IsExpanded { get { return header.IsChecked == true; } set { header.IsChecked = value; } }
         void Show(bool open) {
             body.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
             chevron.RenderTransform = new RotateTransform(open ? 90 : 0);
-            if (IsLoaded) EditorLayoutPreferences.Set(key, open);
         }
     }
     /// <summary>
