@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web.Script.Serialization;
+using Rendano.Licensing;
 using Xunit;
+using D = System.Collections.Generic.Dictionary<string, object>;
 
 namespace DesktopFir.Tests {
 [Collection("AppLanguage")]
@@ -87,5 +90,42 @@ public class UpdateTests {
     [Theory]
     [InlineData("1.33.18.0", "1.33.18")] [InlineData("1.33.18.2", "1.33.18.2")] [InlineData("2.0", "2.0")]
     public void VersionShowsWithoutZeroRevision(string version, string shown) { Assert.Equal(shown, VersionText.Display(Version.Parse(version))); }
+}
+
+// The private channel through the real licence client, on a test server with an issuer key made at run time.
+public class PrivateUpdateChannelTests : IDisposable {
+    static readonly RSA Issuer = new RSACryptoServiceProvider(2048);
+    readonly string dir = Path.Combine(Path.GetTempPath(), "fir-private-" + Guid.NewGuid().ToString("N"));
+    readonly long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    string device, downloadUrl;
+    UpdateClient.Release release = UpdateClient.ReadManifest(Encoding.UTF8.GetBytes("{\"version\":\"1.34.0.0\",\"size\":6,\"sha256\":\"" + new string('a', 64) + "\"}"), false, true);
+    public void Dispose() { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+
+    sealed class Server : ILicenseTransport { internal Func<string, D, D> Reply; public D Post(string endpoint, D fields) { return Reply(endpoint, fields); } }
+    static string B64(string text) { return PrivateUpdateProof.Base64Url(Encoding.UTF8.GetBytes(text)); }
+    static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
+    D Reply(string endpoint, D fields) {
+        if (endpoint == "/v1/license/challenge") { using (SHA256 sha = SHA256.Create()) device = Hex(sha.ComputeHash(Encoding.UTF8.GetBytes((string)fields["publicKey"]))); return new D { { "id", "c1" }, { "challenge", PrivateUpdateProof.Base64Url(new byte[32]) } }; }
+        if (endpoint == "/v1/updates/challenge") return new D { { "protocol", 1 }, { "id", "u1" }, { "nonce", PrivateUpdateProof.Base64Url(new byte[32]) }, { "expiresAt", now + 60 } };
+        if (endpoint == "/v1/updates/resolve") return new D { { "protocol", 1 }, { "version", "1.34.0.0" }, { "manifestPayloadSha256", Hex(release.ManifestSha256) }, { "sha256", Hex(release.Sha256) }, { "size", 6 }, { "downloadUrl", downloadUrl }, { "expiresAt", now + 300 } };
+        var json = new JavaScriptSerializer();
+        string body = B64(json.Serialize(new D { { "alg", "RS256" }, { "typ", "JWT" }, { "kid", "prod-test" } })) + "." + B64(json.Serialize(new D { { "product", "TreeWidget" }, { "device", device },
+            { "license", "l-1" }, { "iat", now }, { "exp", now + 3600 }, { "environment", "production" }, { "hardware", new string('a', 64) } }));
+        var signer = new RSAPKCS1SignatureFormatter(Issuer); signer.SetHashAlgorithm("SHA256");
+        using (SHA256 sha = SHA256.Create()) return new D { { "lease", body + "." + PrivateUpdateProof.Base64Url(signer.CreateSignature(sha.ComputeHash(Encoding.ASCII.GetBytes(body)))) } };
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task GrantedAddressMustBeThePresignedStorageLink() {
+        Directory.CreateDirectory(dir);
+        UpdateClient client = UpdateClient.FromConfiguration(Encoding.UTF8.GetBytes("{\"manifest\":\"https://u.example/m.json\",\"bucket\":\"rendano-updates\"}"));
+        using (var service = new ClientService(Path.Combine(dir, "license.dat"), Issuer, "prod-test", new Server { Reply = Reply }, () => now, "production", () => new string('a', 64))) {
+            client.LicenseService = service;
+            Assert.Equal(ContactState.Rejected, Assert.Throws<TransportFailure>(() => client.Download(release, true, null)).State);
+            await service.ActivateAsync("KEY-1");
+            downloadUrl = "https://downloads.snowfall-app.example/releases/Rendano.exe?X-Amz-Signature=" + new string('0', 64);
+            Assert.Equal("Invalid private update download address.", Assert.Throws<InvalidDataException>(() => client.Download(release, true, null)).Message);
+        }
+    }
 }
 }
