@@ -126,7 +126,9 @@ namespace DesktopFir {
             lock (downloaded) if (!installed || installer == null || !downloaded.TryGetValue(installer, out release)) return false;
             try {
                 string folder = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                UpdateWorker.Launch(installer, release, folder, release.Rollback, CustomerSceneStorage.CurrentUserDirectory, Path.GetDirectoryName(AppLanguage.PreferencePath));
+                string settings = Path.GetDirectoryName(AppLanguage.PreferencePath);
+                // The profile is CustomerSceneStorage's UserData folder beside the settings.
+                UpdateWorker.Launch(installer, release, folder, release.Rollback, Path.Combine(settings, "UserData"), settings);
                 return true;
             } catch (Exception error) {
                 if (error is OutOfMemoryException || error is System.Threading.ThreadAbortException) throw;
