@@ -5,6 +5,15 @@ using System.Windows.Media;
 
 namespace DesktopFir {
     internal sealed partial class DesktopSnowWorld {
+        internal static class Layers { internal const int Far = 0, Mid = 1, Near = 2; }
+        // Caps of the active edges, then the material's contours (only closed-window snow in a
+        // closed-snow-only frame).
+        internal IEnumerable<SnowPath> SnowPaths() {
+            if (!ClosedSnowOnlyFrame) foreach (Edge edge in Edges) if (edge.Active(Settings)) foreach (SnowPath p in edge.Paths()) yield return p;
+            if (material == null) yield break;
+            material.EnsureContours(ClosedSnowOnlyFrame);
+            foreach (SnowPath p in material.Paths) yield return p;
+        }
         internal sealed partial class Edge {
             internal double Height = 300;
             internal double Corner = 8;

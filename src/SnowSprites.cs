@@ -512,6 +512,41 @@ namespace DesktopFir {
             // nearest.
             return Sample(raw + up * stride + left * 4 + channel, across, down, (256-horizontal) * (256-vertical), horizontal * (256-vertical), (256-horizontal) * vertical, horizontal * vertical);
         }
+        // An angle turns the sprite about its target centre, as NativeGpuSurface.Draw does.
+        internal static void Draw(IntPtr dib, int width, int height, byte[] atlas, int stride, Rect source, Rect target, float opacity, double angle, Rect? clip, SnowSpriteMask mask, double originX, double originY) {
+            var pose = System.Windows.Media.Matrix.Identity;
+            if (Math.Abs(angle) > .0001) pose.RotateAt(angle, target.X + target.Width * .5, target.Y + target.Height * .5);
+            DrawAffine(dib, width, height, atlas, stride, source, target, opacity, pose, clip, mask, originX, originY);
+        }
+        // The pose maps the target into DIB pixels; each covered pixel samples the source through
+        // the inverse pose and is blended with the same premultiplied "over" rule as DrawMasked.
+        internal static unsafe void DrawAffine(IntPtr dib, int width, int height, byte[] atlas, int stride, Rect source, Rect target, float opacity, System.Windows.Media.Matrix pose, Rect? clip, SnowSpriteMask mask, double originX, double originY) {
+            if (target.IsEmpty || target.Width <= 0 || target.Height <= 0 || opacity <= 0 || !pose.HasInverse) return;
+            if (mask != null) { DrawMasked(dib, width, height, atlas, stride, source, target, opacity, pose, clip, mask, originX, originY); return; }
+            var bounds = SnowSpriteTransform.Bounds(target, pose);
+            if (clip != null) bounds = Rect.Intersect(bounds, clip.Value);
+            if (bounds.IsEmpty) return;
+            var left = Math.Max(0, (int)Math.Ceiling(bounds.Left - .5)); var right = Math.Min(width, (int)Math.Ceiling(bounds.Right - .5));
+            var top = Math.Max(0, (int)Math.Ceiling(bounds.Top - .5)); var bottom = Math.Min(height, (int)Math.Ceiling(bounds.Bottom - .5));
+            var amount = Math.Min(256, (int)(opacity * 256));
+            if (amount <= 0) return;
+            pose.Invert();
+            int* pixels = (int*)dib.ToPointer();
+            fixed (byte* raw = atlas) {
+                for (var y = top; y < bottom; y++) for (var x = left; x < right; x++) {
+                    var point = pose.Transform(new System.Windows.Point(x + .5, y + .5));
+                    var u = (point.X - target.X) / target.Width; var v = (point.Y - target.Y) / target.Height;
+                    if (u < 0 || u > 1 || v < 0 || v > 1) continue;
+                    var scale = SampleAt(raw, stride, source, u, v, 3) * amount >> 8;
+                    if (scale == 0) continue;
+                    var position = y * width + x; var before = pixels[position]; var keep = 255 - scale;
+                    var blue = (SampleAt(raw, stride, source, u, v, 0) * amount >> 8) + ((before & 255) * keep + 127) / 255;
+                    var green = (SampleAt(raw, stride, source, u, v, 1) * amount >> 8) + ((before >> 8 & 255) * keep + 127) / 255;
+                    var red = (SampleAt(raw, stride, source, u, v, 2) * amount >> 8) + ((before >> 16 & 255) * keep + 127) / 255;
+                    pixels[position] = blue | (green << 8) | (red << 16) | ((scale + ((int)((uint)before >> 24) * keep + 127) / 255) << 24);
+                }
+            }
+        }
         static unsafe int Sample(byte* pixel, int across, int down, int a, int b, int c, int d) { return (*pixel * a + pixel[across] * b + pixel[down] * c + pixel[down + across] * d + 32768) >> 16; }
     }
 }
