@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 namespace DesktopFir {
     internal sealed partial class FirWindow : System.Windows.Window {
-        private static async System.Threading.Tasks.Task<System.Windows.Media.Imaging.BitmapSource> CaptureSavedTreeAsync(TreeLibrary.Entry entry) {
+        internal static async System.Threading.Tasks.Task<System.Windows.Media.Imaging.BitmapSource> CaptureSavedTreeAsync(TreeLibrary.Entry entry) {
             if (entry == null || entry.Data == null || entry.Data.Element("fir") == null) {
                 throw new System.ArgumentException("A saved tree is required.");
             }
