@@ -12,12 +12,6 @@ namespace DesktopFir {
         internal string[] Colors;
         internal MarketPublishRequest[] Batch;
     }
-    internal sealed class NetworkMarketFilter {
-        internal int Page, Serial;
-        internal string After, TreeColor, Query, Sort;
-        internal string[] Colors;
-        internal bool Exact;
-    }
     /// <summary>
     /// Column count follows the available width: 500 wide gives (int)(500 / 148) = 3 columns, and
     /// anything under 148 still gets 1. An infinite width keeps the last count.

@@ -93,7 +93,7 @@ namespace DesktopFir
             header.SetValue(ContentPresenter.RecognizesAccessKeyProperty, true);
             row.AppendChild(header);
             // The submenu opens to the right of its item, in the menu's own colours.
-            var popup = new FrameworkElementFactory(typeof(Popup));
+            var popup = new FrameworkElementFactory(typeof(Popup), "PART_Popup");
             popup.SetValue(Popup.PlacementProperty, PlacementMode.Right);
             popup.SetValue(Popup.AllowsTransparencyProperty, true);
             popup.SetBinding(Popup.IsOpenProperty, new Binding("IsSubmenuOpen") {
