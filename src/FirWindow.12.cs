@@ -47,7 +47,7 @@ namespace DesktopFir
                 window.SetManagement(
                     own ? null : (Action<string>)(reason => ReportMarketTreeAsync(id, reason)),
                     own ? (Action)(() => WithdrawMarketTreeAsync(id)) : null,
-                    own ? null : (Action)(() => BlacklistAuthor(id)));
+                    own ? null : (Action)(() => editor.RequestNetworkBlock(id)));
                 window.SetShare(() => OpenRemoteShareCard(window, remote, image));
             }
             catch (Exception failure) when (NetworkLabError(failure) || LibraryError(failure))
