@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
@@ -18,7 +17,6 @@ namespace DesktopFir {
         readonly Action wake;
         readonly EventProc callback;
         readonly List<IntPtr> hooks = new List<IntPtr>();
-        readonly int process = Process.GetCurrentProcess().Id;
         readonly Dictionary<long, Kind> kinds = new Dictionary<long, Kind>();
         volatile bool dirty = true;
         long movingWindow, lastHash;
@@ -202,13 +200,13 @@ namespace DesktopFir {
             string name = Desktop.ClassOf(window);
             int style = Desktop.GetExStyle(window, -16), ex = Desktop.GetExStyle(window, -20);
             uint owner;
-            GetWindowThreadProcessId(window, out owner);
+            Desktop.GetWindowThreadProcessId(window, out owner);
             bool caption = (style & 0x00C00000) == 0x00C00000, tool = (ex & 0x80) != 0;
             if (name == "Shell_TrayWnd" || name == "Shell_SecondaryTrayWnd") kind = Kind.Taskbar;
             // The desktop itself, click-through overlays (WS_EX_LAYERED | WS_EX_TRANSPARENT), and
             // this program's layered or tool windows: the snow surfaces, the tree, its menus.
             else if (name == "Progman" || name == "WorkerW" || (ex & 0x80020) == 0x80020
-                || owner == process && ((ex & 0x80080) != 0 || OwnMenuVisibility.IsMenuWindow(window))) kind = Kind.Skip;
+                || owner == Desktop.Own && ((ex & 0x80080) != 0 || OwnMenuVisibility.IsMenuWindow(window))) kind = Kind.Skip;
             // Menus, and captionless topmost popup or tool windows (Start, flyouts, tooltips).
             else if (name == "#32768" || (ex & 8) != 0 && !caption && (style < 0 || tool))
                 kind = name == "tooltips_class32" || (ex & 0x20) != 0 ? Kind.PassivePopup : Kind.Popup;
@@ -245,7 +243,6 @@ namespace DesktopFir {
         [DllImport("user32.dll", EntryPoint = "GetWindow")] static extern IntPtr GetWindow(IntPtr hwnd, uint command);
         [DllImport("user32.dll", EntryPoint = "IsWindow")] static extern bool IsWindow(IntPtr hwnd);
         [DllImport("user32.dll", EntryPoint = "IsZoomed")] static extern bool IsZoomed(IntPtr hwnd);
-        [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")] static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint process);
         [DllImport("user32.dll", EntryPoint = "GetDpiForWindow")] static extern uint GetDpiForWindow(IntPtr hwnd);
         [DllImport("user32.dll", EntryPoint = "FindWindowW", CharSet = CharSet.Unicode)] static extern IntPtr FindWindow(string name, string title);
         [DllImport("dwmapi.dll", EntryPoint = "DwmGetWindowAttribute")] static extern int FrameBounds(IntPtr hwnd, int attribute, out DesktopScreens.NativeRect value, int size);
