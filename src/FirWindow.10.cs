@@ -13,7 +13,7 @@ using System.Web.Script.Serialization;
 
 namespace DesktopFir {
     internal sealed partial class FirWindow : Window {
-        private sealed class UpdateDownloadProgress : Window {
+        private sealed partial class UpdateDownloadProgress : Window {
             internal UpdateDownloadProgress(bool rollback = false, bool manualRestart = false) {
                 Title = AppLanguage.T("Обновление СНЕЖНО");
                 Width = 390;

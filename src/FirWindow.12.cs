@@ -201,7 +201,7 @@ namespace DesktopFir
                 BitmapSource image = await CaptureSavedTreeAsync(entry);
                 // Skip the card if the app is quitting or the editor is hidden.
                 if (quitting || !editor.IsVisible) return;
-                Accumulation anchors;
+                FirSnow.Accumulation anchors;
                 var scene = TreeLibrary.ReadDesign(entry, out anchors);
                 var statistics = ShareCardStatistics.FromScene(scene);
                 var author = entry.IsImported

@@ -23,7 +23,6 @@ using System.Windows.Media.TextFormatting;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using DesktopFir;
-using Rendano.Commerce;
 using Rendano.Licensing;
 using Forms = System.Windows.Forms;
 using Point = System.Windows.Point;

@@ -260,6 +260,8 @@ namespace DesktopFir
             if (Interlocked.CompareExchange(ref updateBusy, 1, 0) != 0)
                 return;
             updateItem.Enabled = false;
+            // The private channel asks the licence client for the download address.
+            updater.LicenseService = licensing != null && licensing.Required ? licensing.Client : null;
             UpdateDownloadProgress progress = null;
             // If the progress window cannot be created, a tray balloon reports the download
             // instead. A failure there is ignored.
