@@ -11,7 +11,9 @@ internal static class MarketPublicationPolicy {
     internal static string Problem(Scene scene) {
         int borrowed = scene.Items.Count(d => !string.IsNullOrEmpty(d.MarketSource));
         if (borrowed == 0 || borrowed * 2 < scene.Items.Count) return null;
-        return AppLanguage.T("Эта ёлка в основном собрана из украшений чужой ёлки с рынка. Добавьте больше своих украшений, чтобы опубликовать её.");
+        return AppLanguage.IsEnglish
+            ? "This tree is mostly made of another market tree's decorations. Add more of your own to publish it."
+            : "Эта ёлка в основном собрана из украшений чужой ёлки с рынка. Добавьте больше своих украшений, чтобы опубликовать её.";
     }
     internal static string[] Sources(Scene scene) {
         return scene.Items.Where(d => !string.IsNullOrEmpty(d.MarketSource))
