@@ -17,8 +17,12 @@ namespace DesktopFir
         {
             SetDock(reveal, Dock.Right);
             Children.Add(reveal);
-            Children.Add(box);
-            Children.Add(shown);
+            // One cell for both boxes: the panel's last child fills even while collapsed, so the
+            // hidden-password box would otherwise shrink to its empty width.
+            var fill = new Grid();
+            fill.Children.Add(box);
+            fill.Children.Add(shown);
+            Children.Add(fill);
             reveal.Click += delegate {
                 if (shown.Visibility == Visibility.Visible) { Hide(); return; }
                 shown.Text = box.Password;
