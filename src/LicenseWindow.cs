@@ -132,7 +132,7 @@ namespace DesktopFir
         internal static string SeatSummary(ClientStatus status)
         {
             if (status == null || status.Lease != LeaseState.Valid || status.SeatsUsed == null || status.SeatsTotal == null) return null;
-            return Describe(status) + "\n" + AppLanguage.T("Свободно мест: ") + (status.SeatsTotal.Value - status.SeatsUsed.Value) + " / " + status.SeatsTotal.Value
+            return Describe(status) + "\n" + AppLanguage.T("Свободно мест: ") + (status.SeatsTotal.Value - status.SeatsUsed.Value) + AppLanguage.T(" из ") + status.SeatsTotal.Value
                 + "\n" + AppLanguage.T("Данные на момент проверки: ") + Date(status.SeatsCheckedAt);
         }
 
