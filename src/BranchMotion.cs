@@ -90,6 +90,7 @@ namespace DesktopFir {
     if(deformed[r])rasters[r].Present(displayedOffsets[r],0,0,Columns,Rows);else rasters[r].Rest();
    }
    RaiseFrameChanged();
+   StartClock();
   }
   // Free hover bends the boughs directly from the pointer position instead of
   // through pointer strokes.
