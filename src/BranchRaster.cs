@@ -215,8 +215,11 @@ namespace DesktopFir {
             // GPU views are shown while warping; a resting plane returns to its ordinary image element,
             // which then carries the clip mask.
             if (hardware && p.GpuView == null) {
-                p.GpuTexture = new ImageBrush(p.Source) { Stretch = Stretch.Fill };
-                ImageBrush portalMask = p.AlphaIndex < 0 ? null : planes[p.AlphaIndex].GpuTexture;
+                if (p.GpuTexture == null) p.GpuTexture = new ImageBrush(p.Source) { Stretch = Stretch.Fill };
+                Plane alpha = p.AlphaIndex < 0 ? null : planes[p.AlphaIndex];
+                if (alpha != null && alpha.GpuTexture == null)
+                    alpha.GpuTexture = new ImageBrush(alpha.Source) { Stretch = Stretch.Fill };
+                ImageBrush portalMask = alpha == null ? null : alpha.GpuTexture;
                 p.GpuView = gpu.Create(p.GpuTexture, portalMask);
                 p.Host.Children.Add(p.GpuView);
             }
@@ -368,6 +371,7 @@ namespace DesktopFir {
                 if (resting) { resting = false; ConfigurePlanes(); }
                 return gpu.Present(offsets);
             }
+            resting = false;
             try {
                 foreach (Plane p in planes) {
                     // Hidden or sourceless planes are not warped and show their unwarped texture.
