@@ -453,15 +453,17 @@ namespace DesktopFir
                 Match(profile, journal);
             }
             bool complete = expectedFiles.All(e => File.Exists(Path.Combine(stage, (string)e.Attribute("name"))));
-            if (!complete)
+            if (!complete || profile != null)
             {
                 if (profile == null)
                     throw new IOException("Не сохранились все проверенные данные переноса. Исходные файлы не изменены.");
                 foreach (Snapshot file in profile)
                 {
                     string output = Path.Combine(stage, file.Name);
-                    // Files written by an earlier attempt are kept. The Match call below verifies
+                    // Files written by an earlier attempt are kept when they equal the snapshot;
+                    // any other staged copy is written again. The Match call below verifies
                     // them together with the new ones.
+                    if (File.Exists(output) && Hash(File.ReadAllBytes(output)) != file.Hash) File.Delete(output);
                     if (!File.Exists(output)) WriteNew(output, file.Bytes);
                     if (checkpoint != null) checkpoint("copied:" + file.Name);
                 }
