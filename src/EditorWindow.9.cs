@@ -60,6 +60,8 @@ namespace DesktopFir
                            ?? marketSelectedTrees.FirstOrDefault();
             if (selected != marketSelectedTree)
             { publishTreePicture = null; publishTreePictureEntry = null; }
+            if (selected != null && selected.Id != previous)
+            { marketSelectedTree = null; SelectMarketSavedTree(selected.Id); return; }
             marketSelectedTree = selected;
             UpdateBatchPicker();
             UpdateSelectedMarketTree();
