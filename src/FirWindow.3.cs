@@ -85,10 +85,8 @@ internal sealed partial class FirWindow : Window {
 
     private void OpenSettings() {
         if (!LicenseAccess) { OpenLicense(); return; }
-        // This is read before the call below, because that call sets editorOpenedThisRun.
-        bool editorWasOpen = editorOpenedThisRun;
         OpenEditorCore(false);
-        if (quitting || !editorWasOpen) return;
+        if (quitting || !editorOpenedThisRun) return;
         editor.OpenSettingsPage();
     }
 
