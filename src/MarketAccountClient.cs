@@ -331,6 +331,7 @@ namespace DesktopFir {
       } catch (CryptographicException) {
       } catch (ArgumentException) {
       } catch (InvalidOperationException) {
+      } catch (InvalidDataException) {
       }
     }
     internal async Task RequestRegistrationCode(string email)

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Web.Script.Serialization;
 using Xunit;
 using D = System.Collections.Generic.Dictionary<string, object>;
@@ -109,6 +111,10 @@ public class MarketAccountRuleTests : IDisposable {
         Assert.True(again.LoggedIn);
         Assert.Equal(new[] { "0f8fad5b-d9cb-469f-a165-70867728950e", "Аня", "anna@example.org" }, new[] { again.AccountId, again.Nickname, again.Email });
         Assert.False(new MarketAccountClient(new Uri("https://other.example/"), path).LoggedIn);
+        // A session that decrypts but lacks its token starts signed out.
+        File.WriteAllBytes(path, ProtectedData.Protect(Encoding.UTF8.GetBytes("{\"origin\":\"https://market.example/\"}"),
+            Encoding.UTF8.GetBytes("Rendano market 1"), DataProtectionScope.CurrentUser));
+        Assert.False(new MarketAccountClient(new Uri("https://market.example/"), path).LoggedIn);
     }
 }
 
