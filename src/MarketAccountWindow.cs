@@ -373,6 +373,7 @@ namespace DesktopFir {
 			} else if (next == MarketProfileStep.Details) {
 				Heading(L("Осталось представиться", "Introduce yourself"),
 					L("Шаг 3 из 3 · Ник и пароль", "Step 3 of 3 · Nickname and password"));
+				nick.IsEnabled = true;
 				Field(L("Ник · от 3 до 24 символов", "Nickname · 3–24 characters"), nick);
 				Field(L("Пароль · от 12 символов", "Password · at least 12 characters"), password);
 				Field(L("Повторите пароль", "Repeat password"), repeatPassword);
