@@ -79,7 +79,9 @@ namespace DesktopFir {
                 // Fill maps the brush content onto the measurement rectangle. Its size was derived
                 // from the content's proportions.
                 VisualBrush measurement = new VisualBrush(tree) {
-                    Stretch = Stretch.Fill
+                    Stretch = Stretch.Fill,
+                    Viewbox = content,
+                    ViewboxUnits = BrushMappingMode.Absolute
                 };
                 DrawingVisual measured = new DrawingVisual();
                 using (DrawingContext dc = measured.RenderOpen())
