@@ -58,7 +58,7 @@ namespace DesktopFir {
         /// </summary>
         Point AtCrown(Point anchor, int plane=-1) {
             Vector offset = plane<0 ? branches.OffsetAt(anchor) : branches.OffsetAt(anchor, plane);
-            Point local = anchor + (Vector)offset;
+            Point local = anchor + offset;
             return new Point(local.X*crown.ActualWidth, local.Y*crown.ActualHeight);
         }
         void PositionToy(Decoration toy, bool sceneChanged=true) {
