@@ -581,8 +581,7 @@ namespace DesktopFir
         double TreeTargetRate()
         {
             // Without settings, 30 is the requested mode.
-            double rate = TreeRenderRate(desktopSnowSettings == null ? 30 : desktopSnowSettings.RenderFpsMode, TreeRefresh().Hz);
-            return rate;
+            return TreeRenderRate(desktopSnowSettings == null ? 30 : desktopSnowSettings.RenderFpsMode, TreeRefresh().Hz);
         }
         internal static double TreeRenderRate(int requested, double monitorHz) { return FrameRatePolicy.Resolve(requested, monitorHz); }
         string TreeRendererStatus()
