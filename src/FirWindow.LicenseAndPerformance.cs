@@ -554,8 +554,7 @@ namespace DesktopFir
 
         void PrepareAutomaticSettings(bool hardware)
         {
-            bool rendererChanged = automaticRenderer != scene.Renderer;
-            if (rendererChanged)
+            if (automaticRenderer != scene.Renderer)
             {
                 // A renderer change invalidates all calibration, including the fallback and the
                 // stage.
