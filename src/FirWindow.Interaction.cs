@@ -299,8 +299,7 @@ internal sealed partial class FirWindow : Window {
         if (enabled && snowWindow == null) {
             // The device transform passes the DPI scale to the snow window. This needs the window
             // to be presented already.
-            CompositionTarget target = PresentationSource.FromVisual(this).CompositionTarget;
-            Matrix px = target.TransformToDevice;
+            Matrix px = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice;
             snowWindow = new FallingSnowWindow(desktopSnow, handle, snow.Flight,
                 px.M11, px.M22);
             snowWindow.SetTreeVisible(!licenseSuspended
