@@ -174,8 +174,7 @@ namespace DesktopFir
                     : ShareAuthorPolicy.Own(marketAccount.LoggedIn, marketAccount.Nickname);
                 shareCard = CreateShareCard(editor, image, statistics, author);
                 // Clearing the field on close lets the next request create a new card.
-                EventHandler close = null; close = (value, eventArgs) => shareCard = null;
-                shareCard.Closed += close;
+                shareCard.Closed += (value, eventArgs) => shareCard = null;
                 shareCard.Show();
             }
             catch (InvalidOperationException failure)
