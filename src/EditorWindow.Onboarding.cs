@@ -188,7 +188,7 @@ namespace DesktopFir {
             // of its children.
             tutorialRoot = (Grid)Content;
             // Nine steps, 0 to 8. MoveTutorial finishes the tour on step 8.
-            tutorial = new TutorialOverlay(9,
+            tutorial = new TutorialOverlay(TutorialSteps,
                 delegate { MoveTutorial(1); }, delegate { MoveTutorial(-1); }, delegate { StopOnboarding(false); });
             // The overlay spans every row and sits above all siblings. It is hit-testable inside
             // the window chrome, so the title-bar area cannot be clicked around it.
