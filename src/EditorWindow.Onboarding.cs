@@ -240,7 +240,7 @@ namespace DesktopFir {
                     ShowSection(0); ShowPage(0); ShowGroup(0);
                     // If the gallery is empty, the tour points at the gallery scroller instead of
                     // the first item.
-                    target = gallery.Children.Count > 0 ? (FrameworkElement)gallery.Children[0] : (FrameworkElement)galleryScroll;
+                    target = gallery.Children.Count > 0 ? (FrameworkElement)gallery.Children[0] : galleryScroll;
                     title = TL("Нарядите ёлку", "Decorate your tree");
                     description = TL("Выберите украшение и щёлкните по ёлке. Гирлянду ведите от точки к точке. Правой кнопкой можно снять украшение.", "Choose a decoration and click the tree. Place a garland point by point. Right-click to remove an ornament.");
                     break;
@@ -411,7 +411,7 @@ namespace DesktopFir {
             // Cursor tracking is only disabled here, not unchecked, so the saved choice survives.
             // The tooltip on the disabled control explains why.
             snowmenFollowCursor.IsEnabled = settings.SnowmanAnimationEnabled;
-            snowmenFollowCursor.ToolTip = settings.SnowmanAnimationEnabled ? (object)null :
+            snowmenFollowCursor.ToolTip = settings.SnowmanAnimationEnabled ? null :
                 (AppLanguage.IsEnglish ? "Enable snowman animation in Performance to use cursor tracking. Your preference is saved."
                   : "Включите анимацию снеговиков в «Производительности», чтобы использовать слежение за курсором. Ваш выбор сохранён.");
             ToolTipService.SetShowOnDisabled(snowmenFollowCursor, true);
@@ -480,7 +480,7 @@ namespace DesktopFir {
             // callers can abort too.
             if (selected != currentSettingsTab && !TryLeavePerformance()) return false;
             currentSettingsTab = selected;
-            FrameworkElement page = selected == 0 ? (FrameworkElement)performanceSettings : applicationSettings;
+            FrameworkElement page = selected == 0 ? performanceSettings : applicationSettings;
             // The page is swapped and scrolled to the top only when it actually changes. The saved
             // licence key is hidden before the application page is left or entered.
             if (!ReferenceEquals(settingsHost.Content, page)) { HideSavedLicenseKey(); settingsHost.Content = page; settingsHost.ScrollToTop(); }
