@@ -1,8 +1,6 @@
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
-using System.Runtime;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -16,13 +14,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Shell;
 using System.Windows.Threading;
-using System.Web.Script.Serialization;
-using PointF = System.Windows.Point;
-using RectangleF = System.Windows.Rect;
-using SizeF = System.Windows.Size;
 using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using DrawingIcon = System.Drawing.Icon;
-using DrawingSystemIcons = System.Drawing.SystemIcons;
 namespace DesktopFir {
 public sealed partial class EditorWindow : Window {
 void BeginDrag(object sender, MouseButtonEventArgs e) {
