@@ -25,7 +25,7 @@ public sealed partial class EditorWindow : Window
         page.RowDefinitions.Add(new RowDefinition());
         page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         page.SetBinding(FrameworkElement.MinHeightProperty, new Binding("ActualHeight") { Source = aboutPage });
-        page.Children.Add(new TextBlock { Text = AppLanguage.IsEnglish ? "About us" : "О нас", FontSize = 23, FontWeight = FontWeights.SemiBold, Foreground = Ink, Margin = new Thickness(0, 20, 0, 16) });
+        page.Children.Add(new TextBlock { Text = AppLanguage.IsEnglish ? "About us" : "О нас", FontSize = UiMetrics.PageTitleSize, FontWeight = FontWeights.SemiBold, Foreground = Ink, Margin = new Thickness(0, 20, 0, 16) });
         StackPanel content = new StackPanel();
         Grid.SetRow(content, 1);
         page.Children.Add(content);
@@ -149,7 +149,7 @@ public sealed partial class EditorWindow : Window
         Button refresh = MakeButton(AppLanguage.IsEnglish ? "Refresh" : "Обновить", AppLanguage.IsEnglish ? "Refresh inbox" : "Обновить почту");
         DockPanel.SetDock(refresh, Dock.Right); header.Children.Add(refresh);
         refresh.Click += delegate { RequestInbox(""); };
-        header.Children.Add(new TextBlock { Text = AppLanguage.IsEnglish ? "Mail" : "Почта", FontSize = 23, FontWeight = FontWeights.SemiBold });
+        header.Children.Add(new TextBlock { Text = AppLanguage.IsEnglish ? "Mail" : "Почта", FontSize = UiMetrics.PageTitleSize, FontWeight = FontWeights.SemiBold });
         inbox.Children.Add(header);
         inbox.Children.Add(new TextBlock { Text = AppLanguage.IsEnglish ? "Messages from the RENDANO team." : "Сообщения команды СНЕЖНО.", TextWrapping = TextWrapping.Wrap, Foreground = Muted });
         inbox.Children.Add(inboxStatus); inbox.Children.Add(inboxRows);

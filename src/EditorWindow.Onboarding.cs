@@ -366,7 +366,7 @@ namespace DesktopFir {
 
         private FrameworkElement BuildPerformancePage() {
             StackPanel panel = new StackPanel();
-            panel.Children.Add(new TextBlock { Text = AppLanguage.T("Производительность"), FontSize = 23, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });
+            panel.Children.Add(new TextBlock { Text = AppLanguage.T("Производительность"), FontSize = UiMetrics.PageTitleSize, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });
             panel.Children.Add(new TextBlock { Text = AppLanguage.IsEnglish ? "Graphics presets for the tree, snow and garlands on every monitor." : "Общие предустановки для ёлки, снега и гирлянд на всех мониторах.", TextWrapping = TextWrapping.Wrap, Foreground = Muted, Margin = new Thickness(0, 0, 0, 16) });
             performancePane = new PerformancePane(snowDensity, treeWind);
             performancePane.SetSettings(performanceSettingsState);
