@@ -64,9 +64,9 @@ public sealed partial class EditorWindow : Window
         content.Children.Add(SettingCard(team));
 
         StackPanel resources = new StackPanel();
-        resources.Children.Add(new TextBlock { Text = AppLanguage.T("Сайт"), FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Ink, Margin = new Thickness(0, 0, 0, 12) });
+        resources.Children.Add(new TextBlock { Text = AppLanguage.T("Сайт"), FontSize = UiMetrics.SectionTitleSize, FontWeight = FontWeights.SemiBold, Foreground = Ink, Margin = new Thickness(0, 0, 0, 12) });
         resources.Children.Add(AboutLink("winter-app.example", "https://winter-app.example/"));
-        resources.Children.Add(new TextBlock { Text = AppLanguage.T("Социальные сети"), FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Ink, Margin = new Thickness(0, 10, 0, 12) });
+        resources.Children.Add(new TextBlock { Text = AppLanguage.T("Социальные сети"), FontSize = UiMetrics.SectionTitleSize, FontWeight = FontWeights.SemiBold, Foreground = Ink, Margin = new Thickness(0, 10, 0, 12) });
         WrapPanel socials = new WrapPanel();
         socials.Children.Add(AboutLink(AppLanguage.T("ВКонтакте"), "https://vk.ru/winterapp"));
         socials.Children.Add(AboutLink("Telegram", "https://t.me/winterapp"));
@@ -304,7 +304,7 @@ public sealed partial class EditorWindow : Window
     private FrameworkElement BuildAutostartSettings()
     {
         StackPanel card = new StackPanel();
-        card.Children.Add(new TextBlock { Text = AppLanguage.T("Автозапуск"), FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Ink });
+        card.Children.Add(new TextBlock { Text = AppLanguage.T("Автозапуск"), FontSize = UiMetrics.SectionTitleSize, FontWeight = FontWeights.SemiBold, Foreground = Ink });
         CheckBox choice = new CheckBox { Content = AppLanguage.T("Запускать Снежно при входе в Windows"), Margin = new Thickness(0, 12, 0, 0) };
         bool available = true;
         try { choice.IsChecked = AutostartSettings.IsEnabled(); }

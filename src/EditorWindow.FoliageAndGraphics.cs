@@ -344,7 +344,7 @@ try {
 
 FrameworkElement BuildLanguageSettings() {
     var content = new StackPanel();
-    content.Children.Add(new TextBlock { Text=AppLanguage.T("Язык / Language"), FontSize=16, FontWeight=FontWeights.SemiBold, Foreground=Ink });
+    content.Children.Add(new TextBlock { Text=AppLanguage.T("Язык / Language"), FontSize=UiMetrics.SectionTitleSize, FontWeight=FontWeights.SemiBold, Foreground=Ink });
     var language = new ComboBox {
         Margin=new Thickness(0,8,0,0), MinWidth=180, HorizontalAlignment=HorizontalAlignment.Left,
         ItemsSource=new[]{ "Как в Windows / System default", "Русский", "English" } };
@@ -371,7 +371,7 @@ FrameworkElement BuildLanguageSettings() {
 
 FrameworkElement BuildThemeSettings() {
     var content = new StackPanel();
-    content.Children.Add(new TextBlock { Text=AppLanguage.T("Тема оформления"), FontSize=16, FontWeight=FontWeights.SemiBold, Foreground=Ink });
+    content.Children.Add(new TextBlock { Text=AppLanguage.T("Тема оформления"), FontSize=UiMetrics.SectionTitleSize, FontWeight=FontWeights.SemiBold, Foreground=Ink });
     var theme = new ComboBox {
         Margin=new Thickness(0,8,0,0), MinWidth=180, HorizontalAlignment=HorizontalAlignment.Left,
         ItemsSource=new[]{ AppLanguage.T("Как в системе"), AppLanguage.T("Светлая"), AppLanguage.T("Тёмная") } };

@@ -140,7 +140,7 @@ namespace DesktopFir {
         }
         private FrameworkElement BuildProfileSettings() {
             StackPanel panel = new StackPanel();
-            panel.Children.Add(new TextBlock { Text = AppLanguage.T("Личный кабинет"), FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Ink });
+            panel.Children.Add(new TextBlock { Text = AppLanguage.T("Личный кабинет"), FontSize = UiMetrics.SectionTitleSize, FontWeight = FontWeights.SemiBold, Foreground = Ink });
             panel.Children.Add(new TextBlock { Text = AppLanguage.T("Профиль, ваши достижения и публикации на ёлочном рынке."), TextWrapping = TextWrapping.Wrap, Foreground = Muted, Margin = new Thickness(0, 6, 0, 10) });
             Button button = MakeButton(AppLanguage.T("Профиль"), AppLanguage.T("Открыть личный кабинет"));
             button.HorizontalAlignment = HorizontalAlignment.Left;

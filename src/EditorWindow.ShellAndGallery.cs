@@ -10,7 +10,7 @@ public sealed partial class EditorWindow : Window {
 
  static FrameworkElement OpenSettingSection(string title, UIElement content) {
   return SettingCard(new StackPanel { Children = {
-   new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Ink, Margin = new Thickness(0, 0, 0, 16) }, content } });
+   new TextBlock { Text = title, FontSize = UiMetrics.SectionTitleSize, FontWeight = FontWeights.SemiBold, Foreground = Ink, Margin = new Thickness(0, 0, 0, 16) }, content } });
  }
 
  static Border SettingCard(UIElement content) {
