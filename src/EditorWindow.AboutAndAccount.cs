@@ -280,7 +280,7 @@ public sealed partial class EditorWindow : Window
             {
                 Child = expander,
                 Padding = new Thickness(16),
-                CornerRadius = new CornerRadius(14),
+                CornerRadius = new CornerRadius(UiMetrics.CardRadius),
                 Background = Card,
                 BorderBrush = Edge,
                 BorderThickness = new Thickness(1),

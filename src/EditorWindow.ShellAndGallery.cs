@@ -15,7 +15,7 @@ public sealed partial class EditorWindow : Window {
 
  static Border SettingCard(UIElement content) {
   return new Border { Child = content, Padding = new Thickness(16), Margin = new Thickness(0, 8, 0, 16),
-   Background = Card, BorderBrush = Edge, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14) };
+   Background = Card, BorderBrush = Edge, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(UiMetrics.CardRadius) };
  }
 
  void BuildShell(UIElement groupsRow, UIElement pages, UIElement footer) {
@@ -92,7 +92,7 @@ public sealed partial class EditorWindow : Window {
   split.Children.Add(footer);
   // Footer is added before this border, so the border, as the last child, fills the middle.
   split.Children.Add(new Border { Child = tabbedWork, Background = Card, BorderBrush = Edge,
-   BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14), Margin = new Thickness(20, 0, 20, 0) });
+   BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(UiMetrics.CardRadius), Margin = new Thickness(20, 0, 20, 0) });
   treeSection.Children.Add(split);
   BuildDesktopSnowPage();
   windowGarlandPage.Content = BuildWindowGarlandSettings();
