@@ -74,7 +74,7 @@ SetPlacementHint(false);
 }
 }
 void AddScaleButton(Grid row, int column, string label, int direction, string name){ var b=MakeButton(label,name); b.FontSize=17; b.Width=36; b.Margin=new Thickness(4,0,0,0); b.Click += delegate{ if(ScaleRequested!=null) ScaleRequested(direction); }; Grid.SetColumn(b,column); row.Children.Add(b); }
-static Button MakeButton(object content,string name){ var b=new Button{Content=content,MinHeight=34,Cursor=Cursors.Hand,Template=Face,Foreground=Ink,Background=Card,BorderBrush=Edge,BorderThickness=new Thickness(1),HorizontalContentAlignment=HorizontalAlignment.Center,VerticalContentAlignment=VerticalAlignment.Center}; AutomationProperties.SetName(b,name); return b; }
+static Button MakeButton(object content,string name){ var b=new Button{Content=content,MinHeight=UiMetrics.ButtonHeight,Cursor=Cursors.Hand,Template=Face,Foreground=Ink,Background=Card,BorderBrush=Edge,BorderThickness=new Thickness(1),HorizontalContentAlignment=HorizontalAlignment.Center,VerticalContentAlignment=VerticalAlignment.Center}; AutomationProperties.SetName(b,name); return b; }
 
 internal event Action NativeGeometryChanged;
 
