@@ -257,8 +257,8 @@ namespace DesktopFir
             }
             var size = new Slider
             {
-                Minimum = 128,
-                Maximum = 340,
+                Minimum = MarketTileLayout.Minimum,
+                Maximum = MarketTileLayout.Maximum,
                 Value = preferredMarketCardWidth,
                 Width = 140,
                 VerticalAlignment = VerticalAlignment.Center,
