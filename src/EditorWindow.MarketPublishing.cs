@@ -403,7 +403,7 @@ namespace DesktopFir
                 card.SetSize(layout, layout.ColumnWidth(index++, pixelScale));
                 // index has already been advanced here, so the last card of each row gets no right
                 // margin. With 3 columns, cards 3 and 6 get 0 and the rest get 12.
-                card.Margin = new Thickness(0, 0, index % layout.Columns == 0 ? 0 : 12, 12);
+                card.Margin = new Thickness(0, 0, index % layout.Columns == 0 ? 0 : MarketTileLayout.Gap, 12);
             }
         }
         bool IsOwnMarketTree(MarketNetworkItem item)
