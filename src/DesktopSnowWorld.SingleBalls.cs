@@ -520,8 +520,8 @@ namespace DesktopFir
             bool any = false;
             // Y grows downward, so lower sits above the stroke and upper below it. Only column
             // tops inside this band can be exposed.
-            double dy = broad ? 24 : 6.8, lower = Math.Min(start.Y, end.Y) - dy * unit,
-                up = broad ? 30 : 10.8, upper = Math.Max(start.Y, end.Y) + up * unit;
+            double lower = Math.Min(start.Y, end.Y) - (broad ? 24 : 6.8) * unit,
+                upper = Math.Max(start.Y, end.Y) + (broad ? 30 : 10.8) * unit;
             for (int index = first; index <= last; index++)
             {
                 double localX = index * edge.Spacing, x = edge.X + localX, height = edge.HeightAt(index);

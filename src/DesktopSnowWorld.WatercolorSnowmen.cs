@@ -23,8 +23,7 @@ namespace DesktopFir
                 BrushColumn p0 = brushColumns[column - first];
                 if (!p0.Exposed) continue;
                 Point crest0 = new Point(edge.X + column * edge.Spacing, p0.Top);
-                Vector shortfall = crest0 - brush;
-                if (shortfall.LengthSquared <= radius * radius) return true;
+                if ((crest0 - brush).LengthSquared <= radius * radius) return true;
                 if (column == high || !brushColumns[column + 1 - first].Exposed) continue;
                 Vector span = new Vector(edge.Spacing,
                     brushColumns[column + 1 - first].Top - p0.Top);
