@@ -15,7 +15,7 @@ internal sealed partial class DesktopSnowWorld
         private readonly HashSet<long> minimizedCaps = new HashSet<long>();
         internal readonly List<Ball> Balls = new List<Ball>();
         private readonly Splat[] splats = new Splat[16];
-        private Grain[] grains = new Grain[4175];
+        private Grain[] grains = new Grain[InitialParticleCapacity];
         private readonly Random random = new Random();
         internal DesktopSnowSettings Settings = new DesktopSnowSettings();
         internal Rect[] Screens = new Rect[0];

@@ -378,7 +378,7 @@ namespace DesktopFir
             // Grows at least by doubling, capped at 19475, and never shrinks. PowderReserve leaves
             // room for powder grains, which WeatherCount excludes.
             if (want > grains.Length) Array.Resize(ref grains,
-                Math.Min(19475, Math.Max(want, grains.Length * 2)));
+                Math.Min(MaximumWeatherParticles + PowderReserve, Math.Max(want, grains.Length * 2)));
         }
         private int SelectWeatherLayer()
         {
