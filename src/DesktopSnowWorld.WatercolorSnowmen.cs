@@ -342,7 +342,7 @@ namespace DesktopFir
         {
             if (!Scene.IsFinite(settings.Density)) return 0;
             // NaN or infinite density counts as 0. Otherwise the range is 0..5.
-            return Math.Max(0, Math.Min(5, settings.Density));
+            return Math.Max(0, Math.Min(DesktopSnowSettings.MaximumSnowIntensity, settings.Density));
         }
         internal static int WeatherLayers(DesktopSnowSettings settings)
         {
