@@ -391,8 +391,8 @@ namespace DesktopFir
             int n = 0;
             // Sprites are appended in paint order: parallax layers 0 and 1, then balls and splats,
             // then layer 2, then powder.
-            DrawWeather(output, ref n, 0);
-            DrawWeather(output, ref n, 1);
+            DrawWeather(output, ref n, Layers.Far);
+            DrawWeather(output, ref n, Layers.Mid);
             if (WatercolorSnowmen)
             {
                 DrawWatercolorBalls(output, ref n, now);
@@ -444,7 +444,7 @@ namespace DesktopFir
                 if (e.AddHeap(s.Local, part, s.Radius)) s.Area = Math.Max(0, s.Area - part);
                 s.Frame++; splats[i] = s;
             }
-            DrawWeather(output, ref n, 2);
+            DrawWeather(output, ref n, Layers.Near);
             DrawWeather(output, ref n, -1);
             return n;
         }
