@@ -26,7 +26,7 @@ sealed partial class DesktopSnowWorld {
         // Powder may go past the weather limit by PowderReserve, but never past the grain array.
         for(int i=0;i<count&&Count<Math.Min(WeatherLimit()+PowderReserve,grains.Length);i++){
             grains[Count++]=new Grain{X=x+Rnd(-5,5),Y=y+Rnd(-4,3),Vx=vx+Rnd(-70,70),
-                Vy=Rnd(-65,15),Size=Rnd(1,3.5)*Unit(),Life=5,Opacity=.85f,Art=4+(i%5==0?5:0),
+                Vy=Rnd(-65,15),Size=Rnd(1,3.5)*Unit(),Life=5,Opacity=.85f,Art=SnowArt.Flake+(i%5==0?5:0),
                 Powder=true};
         }
     }

@@ -484,17 +484,17 @@ namespace DesktopFir
             double h = head.R, childX = parentCenter.X, baseY = parentCenter.Y, d = head.DecorationR;
             // For 0.1 s of every 6 s art 3 replaces art 2. The phase is offset by 0.79 s per id,
             // so snowmen do not switch in unison.
-            PutSnowmanAccessory(output, ref count, Settings.SnowmanAnimationEnabled && (now + head.Id * 0.79) % 6.0 < 0.1 ? 3 : 2,
+            PutSnowmanAccessory(output, ref count, Settings.SnowmanAnimationEnabled && (now + head.Id * 0.79) % 6.0 < 0.1 ? SnowArt.Blink : SnowArt.Face,
                 new Rect(center.X - h, center.Y - h, h * 2, h * 2), a, layer, head, now);
-            PutSnowmanAccessory(output, ref count, 46, new Rect(childX - d * 1.75,
+            PutSnowmanAccessory(output, ref count, SnowArt.Arms, new Rect(childX - d * 1.75,
                 baseY - d * 1.34, d * 3.5, d * 2.3), a, layer, head, now);
-            PutSnowmanAccessory(output, ref count, 1, new Rect(childX - d * 0.33,
+            PutSnowmanAccessory(output, ref count, SnowArt.Buttons, new Rect(childX - d * 0.33,
                 baseY - d * 0.63, d * 0.66, d * 1.4), a, layer, head, now);
             // The art index steps by six per hat, plus Colour. The scarf on the next line uses the
             // same layout.
-            PutSnowmanAccessory(output, ref count, 10 + head.Hat * 6 + head.Colour,
+            PutSnowmanAccessory(output, ref count, SnowArt.HatStart + head.Hat * 6 + head.Colour,
                 new Rect(center.X - h * 1.4, center.Y - h * 3.05, h * 2.8, h * 2.8), a, layer, head, now);
-            PutSnowmanAccessory(output, ref count, 34 + head.Scarf * 6 + head.Colour,
+            PutSnowmanAccessory(output, ref count, SnowArt.ScarfStart + head.Scarf * 6 + head.Colour,
                 new Rect(center.X - h * 1.45, center.Y + h * 0.35, h * 2.9, h * 2.9), a, layer, head, now);
         }
 

@@ -410,11 +410,11 @@ namespace DesktopFir
                     Matrix m = Matrix.Identity;
                     m.RotateAt(ball.Angle, center.X, center.Y);
                     m.Append(pose.Value);
-                    PutPose(output, ref n, ball.R < 22 * Unit() ? 47 : 0,
+                    PutPose(output, ref n, ball.R < 22 * Unit() ? SnowArt.RoundBall : SnowArt.Ball,
                         rect, 1, support, m);
                 }
                 else
-                    Put(output, ref n, ball.R < 22 * Unit() ? 47 : 0, rect, 1,
+                    Put(output, ref n, ball.R < 22 * Unit() ? SnowArt.RoundBall : SnowArt.Ball, rect, 1,
                         ball.Angle, support);
                 DrawSnowman(output, ref n, ball, now, support);
                 TagSupport(output, root, n, TransportSupport(ball));
@@ -432,7 +432,7 @@ namespace DesktopFir
                 double x = e.X + s.Local, sy = e.Y + s.StartY;
                 double y = sy + (surface + s.Radius - sy) * progress;
                 int root = n;
-                    Put(output, ref n, s.Radius < 22 * Unit() ? 47 : 0,
+                    Put(output, ref n, s.Radius < 22 * Unit() ? SnowArt.RoundBall : SnowArt.Ball,
                     new Rect(x - s.Radius, y - s.Radius, 2 * s.Radius, 2 * s.Radius),
                     1, 0, s.Layer, true, surface);
                 // Put drops sprites when the output is full, so the support is tagged only if a

@@ -201,7 +201,7 @@ namespace DesktopFir
                 SnowSpriteMask supportMask = receiver.ShadowMask;
                 Point receiverCenter = RenderCenter(receiver);
                 // Picks the same art as WatercolorBall, so the mask matches the ball as drawn.
-                supportMask.Art = receiver.WatercolorHead || receiver.R < 22 * Unit() ? 47 : 0;
+                supportMask.Art = receiver.WatercolorHead || receiver.R < 22 * Unit() ? SnowArt.RoundBall : SnowArt.Ball;
                 supportMask.Bounds = new Rect(receiverCenter.X - receiver.R, receiverCenter.Y - receiver.R, receiver.R * 2, receiver.R * 2);
                 supportMask.Angle = receiver.RenderHeadAngle ?? receiver.Angle;
                 // Smoothstep of the fade amount: 0.5 gives 0.5, 0.25 gives about 0.156.
@@ -233,7 +233,7 @@ namespace DesktopFir
         }
         private void WatercolorBall(Sprite[] output, ref int n, Ball b)
         {
-            Point center = RenderCenter(b); Put(output, ref n, b.WatercolorHead || b.R < 22 * Unit() ? 47 : 0,
+            Point center = RenderCenter(b); Put(output, ref n, b.WatercolorHead || b.R < 22 * Unit() ? SnowArt.RoundBall : SnowArt.Ball,
                 new Rect(center.X - b.R, center.Y - b.R, b.R * 2, b.R * 2), 1, b.RenderHeadAngle ?? b.Angle, b.Layer);
         }
         private void WatercolorPart(Sprite[] output, ref int n, Ball head, double now, int phase)
