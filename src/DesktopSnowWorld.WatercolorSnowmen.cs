@@ -211,7 +211,7 @@ namespace DesktopFir
                     double top = Math.Max(1, (int)Math.Round(128 * SnowArt.WatercolorAspect(head.KitId, 1))) + 124;
                     Rect scarf = new Rect(live.Head.X + head.R * 54 / 56 * watercolorKits[head.KitId].ScarfLeft - 62 * unit + head.R * 0.06,
                         live.Head.Y + head.R * 54 / 56 * watercolorKits[head.KitId].ScarfTop - 62 * unit + head.R * 1.2, 252 * unit, top * unit);
-                    if (n < output.Length) output[n++] = new Sprite { Art = 386 + head.KitId, Bounds = scarf, Alpha = sa, Layer = receiver.Layer, Mask = supportMask };
+                    if (n < output.Length) output[n++] = new Sprite { Art = SnowArt.ScarfShadowStart + head.KitId, Bounds = scarf, Alpha = sa, Layer = receiver.Layer, Mask = supportMask };
                 }
                 Ball lower = live.Chain[support - 1]; Point lowerCenter = RenderCenter(lower);
                 // Coincident centres would normalise a zero vector, so no contact shadow is drawn.
@@ -225,7 +225,7 @@ namespace DesktopFir
                 Point shadowCenter = lowerSurface + normal * (neck * 0.1);
                 // Pose maps local x onto lateral and local y onto normal. Sprites are dropped
                 // silently once output is full.
-                if (n < output.Length) output[n++] = new Sprite { Art = 385,
+                if (n < output.Length) output[n++] = new Sprite { Art = SnowArt.ContactShadow,
                     Bounds = new Rect(-length, -width, length * 2, width * 2), Alpha = sa,
                     Layer = receiver.Layer, Pose = new Matrix(lateral.X, lateral.Y, normal.X, normal.Y,
                         shadowCenter.X, shadowCenter.Y), Mask = supportMask };
@@ -242,14 +242,14 @@ namespace DesktopFir
             int kit = head.KitId; if (kit < 0 || kit >= watercolorKits.Length) return;
             // Each kit owns 12 consecutive art ids starting at 337. The part number is the offset
             // within that block.
-            WatercolorKit k = watercolorKits[kit]; int first = 337 + kit * 12;
+            WatercolorKit k = watercolorKits[kit]; int first = SnowArt.WatercolorStart + kit * SnowArt.WatercolorStride;
             float alpha = (float)(head.DecorationAmount * head.DecorationAmount * (3 - 2 * head.DecorationAmount));
             LiveSnowmanFrame frame = head.Live; if (frame == null) return;
             SnowmanGazeMotion motion = frame.Motion; double body = frame.BodyRadius, lowerX = frame.Lower.X,
                 lowerY = frame.Lower.Y, R = head.R, headX = frame.Head.X, headY = frame.Head.Y;
             if (phase == 0) {
                 for (int arm = 0; arm < 2; arm++) {
-                    int part = arm == 0 ? 4 : 5; double armW = body * k.ArmWidth, armH = armW * SnowArt.WatercolorAspect(kit, part);
+                    int part = arm == 0 ? SnowArt.WatercolorArmLeft : SnowArt.WatercolorArmRight; double armW = body * k.ArmWidth, armH = armW * SnowArt.WatercolorAspect(kit, part);
                     double attachX = body * 54 / 56, attachY = body * k.ArmY;
                     // Attaches the arm on the body circle at height ArmY, then pulls it in to 82%.
                     // With body 56 and ArmY 0 that gives x = ±54 × 0.82 = ±44.28.
@@ -267,13 +267,13 @@ namespace DesktopFir
             } else if (phase == 1) for (int i = 0; i < 3; i++) {
                 double word = body * 0.20, y = lowerY - body * 0.22 + i * body * 0.42 - word / 2;
                 Matrix trunk = Matrix.Identity; trunk.RotateAt(frame.BodyAngle, lowerX, lowerY);
-                PutPose(output, ref n, first + 9 + i,
+                PutPose(output, ref n, first + SnowArt.WatercolorButton1 + i,
                     new Rect(lowerX + body * 0.12 - word / 2 + motion.GazeX * motion.Reach * 0.8, y, word,
-                        word * SnowArt.WatercolorAspect(kit, 9 + i)), alpha, head.Layer, trunk);
+                        word * SnowArt.WatercolorAspect(kit, SnowArt.WatercolorButton1 + i)), alpha, head.Layer, trunk);
             } else {
                 double scarf = R * 54 / 56, scarfWidth = scarf * k.ScarfWidth;
                 if (phase == 3) {
-                    WatercolorSprite(output, ref n, kit, 1, headX + scarf * k.ScarfLeft,
+                    WatercolorSprite(output, ref n, kit, SnowArt.WatercolorScarf, headX + scarf * k.ScarfLeft,
                         headY + scarf * k.ScarfTop, scarfWidth, alpha, head.Layer, frame.LandingRockAngle);
                     return;
                 }
@@ -284,7 +284,7 @@ namespace DesktopFir
                 double blink = Settings.SnowmanAnimationEnabled && motion.Clock >= 0.14 &&
                     blinkCycle < 0.14 ? 0.1 + 0.9 * Math.Abs(blinkCycle / 0.07 - 1) : 1;
                 for (int eye = 0; eye < 2; eye++) {
-                    int part = eye == 0 ? 7 : 8;
+                    int part = eye == 0 ? SnowArt.WatercolorEyeLeft : SnowArt.WatercolorEyeRight;
                     // The eye on the gaze side narrows by up to 12%.
                     double eyeW = R * 0.18 * (1 - 0.12 * Math.Max(0, eye == 0 ? motion.GazeX : -motion.GazeX));
                     double eyeH = R * 0.18 * SnowArt.WatercolorAspect(kit, part),
@@ -298,7 +298,7 @@ namespace DesktopFir
                     PutPose(output, ref n, first + part, new Rect(eyeX, eyeY, eyeW, eyeH * scale),
                         alpha, head.Layer, frame.HeadTransform);
                 }
-                double carrotW = R * k.CarrotWidth, carrotH = carrotW * SnowArt.WatercolorAspect(kit, 6);
+                double carrotW = R * k.CarrotWidth, carrotH = carrotW * SnowArt.WatercolorAspect(kit, SnowArt.WatercolorCarrot);
                 Point nose = SnowArt.WatercolorNosePivot(kit);
                 Matrix carrot = Matrix.Identity;
                 // Rotation and stretch act around the pivot, because the rect below is offset by
@@ -306,7 +306,7 @@ namespace DesktopFir
                 carrot.Rotate(frame.NosePitch); carrot.Scale(frame.NoseScaleX, 1);
                 carrot.Translate(frame.NoseBase.X, frame.NoseBase.Y);
                 carrot.Append(frame.HeadTransform);
-                PutPose(output, ref n, first + 6, new Rect(-carrotW * nose.X, -carrotH * nose.Y,
+                PutPose(output, ref n, first + SnowArt.WatercolorCarrot, new Rect(-carrotW * nose.X, -carrotH * nose.Y,
                     carrotW, carrotH), alpha, head.Layer, carrot);
                 // Five dots on an arc, scaled by R/21. Horizontal offsets run −8.2..8.2 × scale,
                 // and the depth is 9 at the ends and 12.2 at the centre.
@@ -318,7 +318,7 @@ namespace DesktopFir
                         centerY - frame.FaceLift - radiusY * 0.5, radiusX * 2, radiusY * 2), alpha, head.Layer,
                         frame.HeadTransform);
                 }
-                double hatW = R * k.HatWidth, hatH = hatW * SnowArt.WatercolorAspect(kit, 0);
+                double hatW = R * k.HatWidth, hatH = hatW * SnowArt.WatercolorAspect(kit, SnowArt.WatercolorHat);
                 double hatY = headY + R * k.HatTarget - frame.FaceLift;
                 // Squash is about the hat anchor and happens before the head transform.
                 Matrix hat = Matrix.Identity; hat.ScaleAt(1, frame.HatScaleY, headX, hatY);
@@ -334,9 +334,9 @@ namespace DesktopFir
                 Matrix rotation = Matrix.Identity;
                 // Rocks about the top centre of the sprite.
                 rotation.RotateAt(rock, x + width * 0.5, y);
-                PutPose(output, ref n, 337 + kit * 12 + part, bounds, alpha, layer, rotation); return;
+                PutPose(output, ref n, SnowArt.WatercolorStart + kit * SnowArt.WatercolorStride + part, bounds, alpha, layer, rotation); return;
             }
-            Put(output, ref n, 337 + kit * 12 + part, bounds, alpha, 0, layer);
+            Put(output, ref n, SnowArt.WatercolorStart + kit * SnowArt.WatercolorStride + part, bounds, alpha, 0, layer);
         }
         internal static double WeatherIntensity(DesktopSnowSettings settings)
         {
