@@ -207,10 +207,10 @@ namespace DesktopFir
                 // Smoothstep of the fade amount: 0.5 gives 0.5, 0.25 gives about 0.156.
                 float sa = (float)(head.DecorationAmount * head.DecorationAmount * (3 - 2 * head.DecorationAmount));
                 if (support == live.Chain.Count - 1) {
-                    double scarfWidth = head.R * 54 / 56 * watercolorKits[head.KitId].ScarfWidth, unit = scarfWidth / 128;
-                    double top = Math.Max(1, (int)Math.Round(128 * SnowArt.WatercolorAspect(head.KitId, 1))) + 124;
-                    Rect scarf = new Rect(live.Head.X + head.R * 54 / 56 * watercolorKits[head.KitId].ScarfLeft - 62 * unit + head.R * 0.06,
-                        live.Head.Y + head.R * 54 / 56 * watercolorKits[head.KitId].ScarfTop - 62 * unit + head.R * 1.2, 252 * unit, top * unit);
+                    double scarfWidth = head.R * 54 / 56 * watercolorKits[head.KitId].ScarfWidth, unit = scarfWidth / SnowArt.ScarfShadowWidth;
+                    double top = Math.Max(1, (int)Math.Round(SnowArt.ScarfShadowWidth * SnowArt.WatercolorAspect(head.KitId, SnowArt.WatercolorScarf))) + SnowArt.ScarfShadowPadding * 2;
+                    Rect scarf = new Rect(live.Head.X + head.R * 54 / 56 * watercolorKits[head.KitId].ScarfLeft - SnowArt.ScarfShadowPadding * unit + head.R * 0.06,
+                        live.Head.Y + head.R * 54 / 56 * watercolorKits[head.KitId].ScarfTop - SnowArt.ScarfShadowPadding * unit + head.R * 1.2, (SnowArt.ScarfShadowWidth + SnowArt.ScarfShadowPadding * 2) * unit, top * unit);
                     if (n < output.Length) output[n++] = new Sprite { Art = SnowArt.ScarfShadowStart + head.KitId, Bounds = scarf, Alpha = sa, Layer = receiver.Layer, Mask = supportMask };
                 }
                 Ball lower = live.Chain[support - 1]; Point lowerCenter = RenderCenter(lower);
