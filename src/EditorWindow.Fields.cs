@@ -43,7 +43,7 @@ public sealed partial class EditorWindow : Window {
 	bool captionPressed, foliagePreviewsReady, graphicsDialogOpen, graphicsRestartPending, inboxLoggedIn, legacyRandom, libraryCountsLoading, loadingMarketDraft, marketLoggedIn, nativeMoveActive, nativeMoveDpiChanged, nativeMoveIntent;
 	bool preparingPublishPreview, requestingGraphicsRestart, resettingMarketFilters, restoringGraphics, restoringLight, showFavoriteTrees, syncingBaseLevels, syncingDesktopSnow, syncingRenderer, syncingTargets, treePreference, tutorialNavigating, tutorialReturnShare, graphicsBaselineTreeShedding, graphicsBaselineTreeSnow;
 
-	// Win32 for the editor's frame: style bits, moves and the caption drag (EditorWindow.11.cs).
+	// Win32 for the editor's frame: style bits, moves and the caption drag (EditorWindow.WindowMessages.cs).
 	[DllImport("user32.dll", EntryPoint = "GetWindowLongW")] static extern int GetWindowLong(IntPtr hwnd, int index);
 	[DllImport("user32.dll", EntryPoint = "SetWindowLongW")] static extern int SetWindowLong(IntPtr hwnd, int index, int value);
 	[DllImport("user32.dll", EntryPoint = "SetWindowPos")] static extern bool SetWindowPos(IntPtr hwnd, IntPtr after, int x, int y, int width, int height, uint flags);

@@ -1,5 +1,5 @@
 // Older copies kept out of the build: the live ones are RefreshPublishPicture (EditorWindow.Market.cs)
-// and the constructor's lambdas (EditorWindow.4.cs), which these relays repeat.
+// and the constructor's lambdas (EditorWindow.Constructor.cs), which these relays repeat.
 namespace DesktopFir {
 public sealed partial class EditorWindow {
         async void CaptureMarketPreview(TreeLibrary.Entry entry)

@@ -1,5 +1,5 @@
 // Stale copies, left out of the build (see README): FirWindow's fields that FirWindow.cs declared
-// again without the starting values that FirWindow.2.cs gives them.
+// again without the starting values that FirWindow.Construction.cs gives them.
 namespace DesktopFir {
     internal sealed partial class FirWindow {
         private readonly Grid surface, crown;
@@ -395,7 +395,7 @@ if (!quitting) editor.SetNetworkThumbnail(id, generation, path, false);
 if (!quitting) editor.SetNetworkThumbnail(id, generation, null, true);
 }
 }
-        // Named handlers that repeat the constructor's lambdas (FirWindow.2.cs) and an older,
+        // Named handlers that repeat the constructor's lambdas (FirWindow.Construction.cs) and an older,
         // single-threaded QueueTreeOcclusionRefresh; nothing subscribes them.
         void InitialRevealFallbackTick(object sender, EventArgs e)
         {
