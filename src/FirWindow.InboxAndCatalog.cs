@@ -80,7 +80,7 @@ namespace DesktopFir {
                 } catch (Exception ex) {
                     // Only network errors are shown in the inbox; anything else is rethrown and
                     // leaves this async void method unhandled.
-                    if (!NetworkLabError(ex)) throw;
+                    if (!ShowableNetworkError(ex)) throw;
                     if (!quitting && generation == marketSessionGeneration) {
                         MarketServiceException service = ex as MarketServiceException;
                         editor.InboxMessage(MarketAccountError.Describe(service != null ? service.Code : "transport", MarketProfileStep.Profile, service != null ? service.HttpStatus : 0));
@@ -110,7 +110,7 @@ namespace DesktopFir {
                     AccountInboxPage page = await marketAccount.ReadLetter(id);
                     if (!quitting && generation == marketSessionGeneration) editor.SetLetterRead(page);
                 } catch (Exception ex) {
-                    if (!NetworkLabError(ex)) throw;
+                    if (!ShowableNetworkError(ex)) throw;
                     if (!quitting && generation == marketSessionGeneration)
                         editor.InboxMessage(AppLanguage.IsEnglish ? "Could not mark the message as read. Try opening it again." : "Не удалось отметить письмо прочитанным. Откройте его ещё раз.");
                 }
@@ -153,7 +153,7 @@ namespace DesktopFir {
                 // entry.
                 foreach (string id in thumbnails) LoadFavoriteThumbnail(id, generation);
             } catch (Exception ex) {
-                if (!NetworkLabError(ex)) throw;
+                if (!ShowableNetworkError(ex)) throw;
                 if (!quitting && generation == marketSessionGeneration) editor.LibraryMessage(AppLanguage.T("Не удалось обновить понравившиеся ёлки. Проверьте сервер рынка и вход в профиль."));
             }
         }
@@ -172,7 +172,7 @@ namespace DesktopFir {
                     entry.SetPreview(image);
             } catch (OperationCanceledException) {
             } catch (Exception ex) {
-                if (!NetworkLabError(ex) && !LibraryError(ex)) throw;
+                if (!ShowableNetworkError(ex) && !LibraryError(ex)) throw;
             }
         }
 
@@ -211,7 +211,7 @@ namespace DesktopFir {
                     LoadNetworkThumbnails(page);
                 }
             } catch (Exception ex) {
-                if (!NetworkLabError(ex)) throw;
+                if (!ShowableNetworkError(ex)) throw;
                 if (!quitting && generation == marketSessionGeneration)
                     editor.NetworkMessage(MarketConnectionPolicy.Message(ex));
             } finally {

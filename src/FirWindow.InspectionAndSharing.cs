@@ -50,7 +50,7 @@ namespace DesktopFir
                     own ? null : (Action)(() => editor.RequestNetworkBlock(id)));
                 window.SetShare(() => OpenRemoteShareCard(window, remote, image));
             }
-            catch (Exception failure) when (NetworkLabError(failure) || LibraryError(failure))
+            catch (Exception failure) when (ShowableNetworkError(failure) || LibraryError(failure))
             {
                 if (!quitting && generation == marketSessionGeneration && marketInspection == window) window.Failed();
             }
@@ -82,7 +82,7 @@ namespace DesktopFir
                 }
             }
             catch (Exception failure) when (
-                NetworkLabError(failure) || failure is TransportFailure || failure is System.Security.Cryptography.CryptographicException)
+                ShowableNetworkError(failure) || failure is TransportFailure || failure is System.Security.Cryptography.CryptographicException)
             {
             }
             finally { marketLicenseLinkBusy = false; }
@@ -103,7 +103,7 @@ namespace DesktopFir
                 if (!quitting && generation == marketSessionGeneration && marketInspection == window && window != null)
                     window.Message(AppLanguage.IsEnglish ? "Thank you. The report has been sent for review." : "Спасибо. Жалоба отправлена на проверку.");
             }
-            catch (Exception failure) when (NetworkLabError(failure))
+            catch (Exception failure) when (ShowableNetworkError(failure))
             {
                 if (!quitting && generation == marketSessionGeneration && marketInspection == window && window != null)
                     window.Message(AppLanguage.IsEnglish ? "Could not send the report. Please try again." : "Не удалось отправить жалобу. Попробуйте ещё раз.");
@@ -131,7 +131,7 @@ namespace DesktopFir
                 if (marketInspection == window && window != null) CloseMarketInspection();
                 editor.NetworkMessage(AppLanguage.IsEnglish ? "The publication has been removed. Your saved tree is unchanged." : "Публикация снята с рынка. Сохранённая ёлка не изменена.");
             }
-            catch (Exception failure) when (NetworkLabError(failure))
+            catch (Exception failure) when (ShowableNetworkError(failure))
             {
                 if (!quitting && generation == marketSessionGeneration && marketInspection == window && window != null)
                     window.Message(AppLanguage.IsEnglish ? "Could not remove the publication. Please try again." : "Не удалось снять публикацию. Попробуйте ещё раз.");

@@ -112,7 +112,7 @@ namespace DesktopFir {
                         : "Could not submit the trees. Check your connection and profile.";
                     editor.MarketMessage(AppLanguage.IsEnglish ? english : russian);
                 }
-            } catch (Exception error) when (NetworkLabError(error)) {
+            } catch (Exception error) when (ShowableNetworkError(error)) {
                 if (!quitting && generation == marketSessionGeneration) {
                     // InvalidOperationException carries the policy problem from the loop, which is
                     // shown as written.
@@ -143,7 +143,7 @@ namespace DesktopFir {
                 }
                 bool ready = LoadLibraryTree(RemoteEntry(tree), true);
                 editor.NetworkMessage(AppLanguage.T(ready ? "Ёлка с рынка применена. Автор сохранён." : "Не удалось загрузить ёлку с рынка."));
-            } catch (Exception error) when (NetworkLabError(error)) {
+            } catch (Exception error) when (ShowableNetworkError(error)) {
                 if (!quitting && generation == marketSessionGeneration) {
                     editor.NetworkMessage(AppLanguage.T("Не удалось загрузить ёлку с рынка."));
                 }
@@ -176,7 +176,7 @@ namespace DesktopFir {
                         // The load is not cancellable, so staleness is checked again after it
                         // finishes.
                         thumbnail = await networkThumbnailLoader.LoadAsync(id, System.Threading.CancellationToken.None);
-                    } catch (Exception error) when (NetworkLabError(error)) {
+                    } catch (Exception error) when (ShowableNetworkError(error)) {
                         // A preview is optional.
                     }
                 }
@@ -197,7 +197,7 @@ namespace DesktopFir {
                 editor.RememberLibraryLikes(tree.Id, tree.Likes);
                 editor.NetworkMessage(AppLanguage.T("Сохранено в «Мои ёлки»: «") + saved.Name
                     + AppLanguage.T("». Автор указан, текущая ёлка не изменена."));
-            } catch (Exception error) when (NetworkLabError(error) || LibraryError(error)) {
+            } catch (Exception error) when (ShowableNetworkError(error) || LibraryError(error)) {
                 if (!quitting && generation == marketSessionGeneration) {
                     editor.NetworkMessage(AppLanguage.T("Не удалось сохранить сетевую ёлку. Проверьте сервер и библиотеку."));
                 }
@@ -229,7 +229,7 @@ namespace DesktopFir {
                 editor.SetNetworkHeart(id, result.Likes, result.Hearted);
                 // Favorites are refreshed only after the server confirms the new heart state.
                 await RefreshNetworkFavorites();
-            } catch (Exception error) when (NetworkLabError(error)) {
+            } catch (Exception error) when (ShowableNetworkError(error)) {
                 if (!quitting && generation == marketSessionGeneration) {
                     editor.NetworkMessage(AppLanguage.T("Не удалось изменить оценку. Собственную ёлку оценить нельзя."));
                 }
@@ -246,7 +246,7 @@ namespace DesktopFir {
                 MarketNetworkTree tree = await marketNetwork.Detail(id);
                 // A reply for a different id counts as unknown, not as a count.
                 return tree.Id == id ? (int?)tree.Likes : null;
-            } catch (Exception error) when (NetworkLabError(error)) {
+            } catch (Exception error) when (ShowableNetworkError(error)) {
                 return null;
             }
         }
@@ -272,7 +272,7 @@ namespace DesktopFir {
                         ? "This author's trees are hidden for you. Manage the blacklist in your profile."
                         : "Ёлки автора скрыты для вас. Управлять чёрным списком можно в профиле.");
                 }
-            } catch (Exception error) when (NetworkLabError(error)) {
+            } catch (Exception error) when (ShowableNetworkError(error)) {
                 if (!quitting && generation == marketSessionGeneration && ReferenceEquals(marketInspection, scene) && scene != null) {
                     scene.Message(AppLanguage.IsEnglish
                         ? "Could not add the author to your blacklist. Please try again."

@@ -96,7 +96,7 @@ namespace DesktopFir {
             } catch (System.Exception ex) {
                 // Only network and library errors are reported to the editor. Anything else is
                 // rethrown out of this async void method. Cancellation is dropped silently.
-                if (!NetworkLabError(ex) && !LibraryError(ex)) {
+                if (!ShowableNetworkError(ex) && !LibraryError(ex)) {
                     throw;
                 }
                 if (!quitting && !cancel.IsCancellationRequested) {

@@ -108,7 +108,7 @@ namespace DesktopFir {
                 if (task.IsFaulted)
                 {
                     Exception e = task.Exception == null ? null : task.Exception.GetBaseException();
-                    if (NetworkLabError(e)) editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not save the ornament: " : "Не удалось сохранить ёлочку: ") + MarketFailure.Message(e));
+                    if (ShowableNetworkError(e)) editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not save the ornament: " : "Не удалось сохранить ёлочку: ") + MarketFailure.Message(e));
                     return;
                 }
                 networkFavorites.Remove(id);
@@ -136,7 +136,7 @@ namespace DesktopFir {
             }
             catch (Exception e)
             {
-                if (quitting || generation != marketSessionGeneration || !NetworkLabError(e)) return;
+                if (quitting || generation != marketSessionGeneration || !ShowableNetworkError(e)) return;
                 editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not load the ornaments: " : "Не удалось загрузить ёлочки: ") + MarketFailure.Message(e));
             }
             finally { if (pendingNetworkFilter != null) Dispatcher.BeginInvoke(new Action(RunPendingMarketFilter)); }
@@ -171,7 +171,7 @@ namespace DesktopFir {
             }
             catch (Exception e)
             {
-                if (!quitting && NetworkLabError(e)) editor.NetworkPublishMessage((AppLanguage.IsEnglish ? "Could not publish the ornament: " : "Не удалось опубликовать ёлочку: ") + MarketFailure.Message(e));
+                if (!quitting && ShowableNetworkError(e)) editor.NetworkPublishMessage((AppLanguage.IsEnglish ? "Could not publish the ornament: " : "Не удалось опубликовать ёлочку: ") + MarketFailure.Message(e));
             }
             finally { request.PortableData = null; }
         }
@@ -185,7 +185,7 @@ namespace DesktopFir {
             }
             catch (Exception e)
             {
-                if (!quitting && NetworkLabError(e)) editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not load the ornament: " : "Не удалось загрузить ёлочку: ") + MarketFailure.Message(e));
+                if (!quitting && ShowableNetworkError(e)) editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not load the ornament: " : "Не удалось загрузить ёлочку: ") + MarketFailure.Message(e));
             }
         }
         private TreeLibrary.Entry SaveNetworkTreeDesign(MarketNetworkTree remote)
@@ -216,7 +216,7 @@ namespace DesktopFir {
             }
             catch (Exception e)
             {
-                if (!quitting && NetworkLabError(e)) editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not save the ornament: " : "Не удалось сохранить ёлочку: ") + MarketFailure.Message(e));
+                if (!quitting && ShowableNetworkError(e)) editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not save the ornament: " : "Не удалось сохранить ёлочку: ") + MarketFailure.Message(e));
             }
         }
         async void HeartNetworkTree(string id, bool on)

@@ -476,7 +476,7 @@ namespace DesktopFir
                 // On failure the list is left empty rather than partly filled.
                 networkFavorites.Clear();
                 editor.SetFavoriteTrees(networkFavorites.Values);
-                if (quitting || !NetworkLabError(e)) return;
+                if (quitting || !ShowableNetworkError(e)) return;
                 editor.NetworkMessage((AppLanguage.IsEnglish ? "Could not update the ornaments automatically: " : "Не удалось автоматически обновить ёлочки: ") + MarketConnectionPolicy.Message(e));
             }
         }
@@ -495,7 +495,7 @@ namespace DesktopFir
         /// <summary>
         /// Only these exception types are shown as messages; callers drop any other kind silently.
         /// </summary>
-        private static bool NetworkLabError(Exception e)
+        private static bool ShowableNetworkError(Exception e)
         {
             return e is System.IO.IOException || e is InvalidOperationException || e is ArgumentException
                 || e is System.Net.WebException || e is NotSupportedException;
