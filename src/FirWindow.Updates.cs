@@ -219,12 +219,13 @@ namespace DesktopFir
             bool silent = false;
             if (rollback)
             {
-                bool installed;
+                bool perUser;
                 // A rollback stops quietly when the installation state cannot be determined. When
-                // the app is not installed, the rollback is silent: there is no restart, the user
-                // starts it from the shortcut, and download errors are not shown.
-                if (!UpdatePaths.TryGetInstallation(AppDomain.CurrentDomain.BaseDirectory, out installed)) return;
-                silent = !installed;
+                // the app is installed for all users rather than per user, the rollback is silent:
+                // there is no restart, the user starts it from the shortcut, and download errors
+                // are not shown.
+                if (!UpdatePaths.TryGetInstallation(AppDomain.CurrentDomain.BaseDirectory, out perUser)) return;
+                silent = !perUser;
             }
             bool english = AppLanguage.IsEnglish;
             // This flag makes CheckUpdates skip while the dialog is open. The finally block clears
