@@ -444,8 +444,8 @@ return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolde
 }
 }
 internal static bool InstalledAt(string directory) {
-bool privateUpdates;
-return UpdatePaths.TryGetInstallation(directory, out privateUpdates);
+bool perUser;
+return UpdatePaths.TryGetInstallation(directory, out perUser);
 }
 static bool InstalledHere() {
 return InstalledAt(AppDomain.CurrentDomain.BaseDirectory);
