@@ -263,7 +263,7 @@ namespace DesktopFir {
             int generation = marketSessionGeneration;
             // The inspection window is captured up front. An error is shown only if that same
             // window is still open for the same session.
-            MarketTreeWindow scene = marketInspection;
+            MarketTreeWindow window = marketInspection;
             networkMarketBusy = true;
             try {
                 await marketAccount.SetBlacklist(id, true);
@@ -273,8 +273,8 @@ namespace DesktopFir {
                         : "Ёлки автора скрыты для вас. Управлять чёрным списком можно в профиле.");
                 }
             } catch (Exception error) when (ShowableNetworkError(error)) {
-                if (!quitting && generation == marketSessionGeneration && ReferenceEquals(marketInspection, scene) && scene != null) {
-                    scene.Message(AppLanguage.IsEnglish
+                if (!quitting && generation == marketSessionGeneration && ReferenceEquals(marketInspection, window) && window != null) {
+                    window.Message(AppLanguage.IsEnglish
                         ? "Could not add the author to your blacklist. Please try again."
                         : "Не удалось добавить автора в чёрный список. Попробуйте ещё раз.");
                 }
