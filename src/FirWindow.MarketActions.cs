@@ -46,10 +46,10 @@ namespace DesktopFir {
                         // prepared.
                         throw new InvalidOperationException();
                     }
-                    FirSnow.Accumulation snow;
+                    FirSnow.Accumulation accumulation;
                     // Copy is called separately for the design read and for the capture, so each
                     // use gets its own result with the chosen tree color.
-                    Scene design = TreeLibrary.ReadDesign(MarketTreeAppearance.Copy(entry, item.TreeColor), out snow);
+                    Scene design = TreeLibrary.ReadDesign(MarketTreeAppearance.Copy(entry, item.TreeColor), out accumulation);
                     string problem = MarketPublicationPolicy.Problem(design);
                     if (problem != null) {
                         throw new InvalidOperationException(problem);
@@ -68,7 +68,7 @@ namespace DesktopFir {
                         item.Colors,
                         item.Anonymous,
                         design,
-                        snow,
+                        accumulation,
                         MarketCardRenderer.Encode(image, item.Background),
                         item.Background));
                 }
