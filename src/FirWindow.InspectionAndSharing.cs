@@ -200,8 +200,8 @@ namespace DesktopFir
                 BitmapSource image = await CaptureSavedTreeAsync(entry);
                 // Skip the card if the app is quitting or the editor is hidden.
                 if (quitting || !editor.IsVisible) return;
-                FirSnow.Accumulation anchors;
-                var scene = TreeLibrary.ReadDesign(entry, out anchors);
+                FirSnow.Accumulation accumulation;
+                var scene = TreeLibrary.ReadDesign(entry, out accumulation);
                 var statistics = ShareCardStatistics.FromScene(scene);
                 var author = entry.IsImported
                     ? ShareAuthorPolicy.Imported(entry.Author)
