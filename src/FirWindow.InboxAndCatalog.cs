@@ -134,7 +134,7 @@ namespace DesktopFir {
                 string after = "";
                 // At most 20 pages are fetched. If the cursor is still non-empty after that, the
                 // remaining favorites are dropped. A repeated id keeps its last entry.
-                for (int attempts = 0; attempts < 20; attempts++) {
+                for (int pages = 0; pages < 20; pages++) {
                     MarketNetworkTreesPage treePage = await marketNetwork.Favorites(after);
                     if (quitting || generation != marketSessionGeneration) return;
                     foreach (MarketNetworkTree tree in treePage.Items) {
