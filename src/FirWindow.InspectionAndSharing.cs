@@ -27,7 +27,7 @@ namespace DesktopFir
             marketInspection = window;
             // Only clear the field if it still points at this window, so closing an older card
             // never clears a newer one.
-            window.Closed += (value, eventArgs) => { if (ReferenceEquals(marketInspection, window)) marketInspection = null; };
+            window.Closed += (sender, eventArgs) => { if (ReferenceEquals(marketInspection, window)) marketInspection = null; };
             window.Show();
             try
             {
@@ -174,7 +174,7 @@ namespace DesktopFir
                     : ShareAuthorPolicy.Own(marketAccount.LoggedIn, marketAccount.Nickname);
                 shareCard = CreateShareCard(editor, image, statistics, author);
                 // Clearing the field on close lets the next request create a new card.
-                shareCard.Closed += (value, eventArgs) => shareCard = null;
+                shareCard.Closed += (sender, eventArgs) => shareCard = null;
                 shareCard.Show();
             }
             catch (InvalidOperationException failure)
