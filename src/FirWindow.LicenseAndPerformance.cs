@@ -433,7 +433,7 @@ namespace DesktopFir
                 if (waitingTreeRestore) { surface.Opacity = 0.0; AwaitRestoredTreeAppearance(); }
                 if (occludedLightTimer || lightingPending) QueueLight();
                 if (occludedBaseTimer) baseLightTimer.Start();
-                if (!TreeComputationsPaused && (branches.IsMoving || decorationPointer.HasMotion || HasOccludedSwingMotion())) WakeAnimation();
+                if (!TreeComputationsPaused && (branches.IsMoving || decorationPointer.HasMotion || HasSwingMotion())) WakeAnimation();
             }
             // TreeComputationsPaused changed, so motion preparation is either abandoned or
             // resumed.
@@ -441,7 +441,7 @@ namespace DesktopFir
             if (desktopSnow != null) desktopSnow.NotifyWindowGeometryChanged();
         }
 
-        bool HasOccludedSwingMotion()
+        bool HasSwingMotion()
         {
             foreach (Swing swing in swings.Values) if (swing.Angle != 0.0 || swing.Speed != 0.0) return true;
             return false;
