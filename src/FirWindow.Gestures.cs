@@ -41,19 +41,19 @@ namespace DesktopFir {
             else if (held != null) {
                 // The shift is expressed as a fraction of the crown, the same units as the
                 // decorations' normalized anchors.
-                double winX = dip.X / crown.ActualWidth;
-                double winY = dip.Y / crown.ActualHeight;
+                double shiftX = dip.X / crown.ActualWidth;
+                double shiftY = dip.Y / crown.ActualHeight;
                 // This keeps a group spanning gestureBounds inside the unit square. For example,
-                // Left 0.2 and Right 0.7 allow winX from -0.2 to 0.3.
-                winX = Clamp(winX, -gestureBounds.Left, 1 - gestureBounds.Right);
-                winY = Clamp(winY, -gestureBounds.Top, 1 - gestureBounds.Bottom);
+                // Left 0.2 and Right 0.7 allow shiftX from -0.2 to 0.3.
+                shiftX = Clamp(shiftX, -gestureBounds.Left, 1 - gestureBounds.Right);
+                shiftY = Clamp(shiftY, -gestureBounds.Top, 1 - gestureBounds.Bottom);
                 double reach = PlacementReach;
                 // The first pass only validates. If any moved end finds no support, it returns
                 // before anything changes, and the group stays at its last accepted position.
                 foreach (var item in gestureItems) {
                     Point landed;
-                    if ((item.MoveA && !foliage.Support(Shift(item.A, winX, winY), reach, out landed))
-                        || (item.MoveB && !foliage.Support(Shift(item.B, winX, winY), reach, out landed)))
+                    if ((item.MoveA && !foliage.Support(Shift(item.A, shiftX, shiftY), reach, out landed))
+                        || (item.MoveB && !foliage.Support(Shift(item.B, shiftX, shiftY), reach, out landed)))
                         return;
                 }
                 // The second pass repeats the queries that just succeeded and commits. A and B are
@@ -61,11 +61,11 @@ namespace DesktopFir {
                 // to the previous one.
                 foreach (var item in gestureItems) {
                     if (item.MoveA) {
-                        foliage.Support(Shift(item.A, winX, winY), reach, out Point landed);
+                        foliage.Support(Shift(item.A, shiftX, shiftY), reach, out Point landed);
                         item.Item.Anchor = landed;
                     }
                     if (item.MoveB) {
-                        foliage.Support(Shift(item.B, winX, winY), reach, out Point landed);
+                        foliage.Support(Shift(item.B, shiftX, shiftY), reach, out Point landed);
                         item.Item.End = landed;
                     }
                     // A moved ornament may land on another depth plane. It is re-parented to that
