@@ -331,14 +331,14 @@ namespace DesktopFir {
             // Validation is re-run at the drop position, which also sets Effects and dropPlane.
             DragOverTree(sender, e);
             // The plane is read before ClearDropPreview resets it.
-            int habitatPlane = dropPlane;
+            int previewPlane = dropPlane;
             ClearDropPreview();
             if (e.Effects == DragDropEffects.None) return;
             string id = (string)e.Data.GetData(DropFormat, false);
             // Dropping a different shape abandons an open strand. The same shape continues its
             // chain.
             if (previewId != id) CancelStrand();
-            Place(id, Normalized(e.GetPosition(crown)), habitatPlane);
+            Place(id, Normalized(e.GetPosition(crown)), previewPlane);
         }
 
         private void RemoveAt(Point screen) {
