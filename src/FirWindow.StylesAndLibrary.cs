@@ -428,7 +428,7 @@ namespace DesktopFir
                 Scene before = Scene.ReadElement(scene.ToElement()); FirSnow.Accumulation previousMass = snow.CaptureAccumulation();
                 // Snow is re-read against the copy so the undo restores it with that scene; null
                 // when there was no snow.
-                FirSnow.Accumulation popped = previousMass == null ? null : TreeLibrary.ReadSnow(TreeLibrary.WriteSnow(scene, previousMass), before);
+                FirSnow.Accumulation previousSnow = previousMass == null ? null : TreeLibrary.ReadSnow(TreeLibrary.WriteSnow(scene, previousMass), before);
                 string previousId = currentSavedTree; TreeLibrary.Entry previousOrigin = currentImportedTree;
                 RestoreDesign(design, mass); currentSavedTree = fromMarket ? null : entry.Id;
                 currentImportedTree = fromMarket ? entry : null; WriteCurrentOrigin();
@@ -436,7 +436,7 @@ namespace DesktopFir
                 // together.
                 history.Push(() =>
                 {
-                    RestoreDesign(before, popped); currentSavedTree = previousId;
+                    RestoreDesign(before, previousSnow); currentSavedTree = previousId;
                     currentImportedTree = previousOrigin; WriteCurrentOrigin(); editor.SetSavedTrees(library.Entries, currentSavedTree);
                 });
                 editor.SetSavedTrees(library.Entries, currentSavedTree);
