@@ -163,12 +163,12 @@ internal sealed partial class FirWindow : Window {
             }
         }
         bool freeHover = CursorBranchMotionEnabled && FreeBranchHover;
-        Point? always = freeHover && branches.MotionEnabled ? hover : null;
-        if (always.HasValue && !previousHoverPoint.Equals(always)) lastHoverMovement = now;
-        previousHoverPoint = always;
+        Point? motionHover = freeHover && branches.MotionEnabled ? hover : null;
+        if (motionHover.HasValue && !previousHoverPoint.Equals(motionHover)) lastHoverMovement = now;
+        previousHoverPoint = motionHover;
         // The faster interval is kept for 0.16 s after the last hover movement, then the timer
         // falls back to idle.
-        TimeSpan interval = always.HasValue && now - lastHoverMovement < 0.16
+        TimeSpan interval = motionHover.HasValue && now - lastHoverMovement < 0.16
             ? MovingPointerInterval : IdlePointerInterval;
         if (pointerTimer.Interval != interval) pointerTimer.Interval = interval;
         branches.SetFreeHover(freeHover);
