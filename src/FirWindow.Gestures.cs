@@ -111,14 +111,14 @@ namespace DesktopFir {
             AdvanceGesture(screen, finalMove: true);
             // These are copied because ReleaseGesture resets every one of them.
             var toy = held;
-            bool movedPresentation = dragged;
+            bool wasDragged = dragged;
             bool movedBase = baseDrag;
             var movedItems = gestureItems;
             var tapped = clicked;
             bool styling = editing && styleTarget == null && !treeDragOnly
                 && allowClick;
             ReleaseGesture();
-            if (movedPresentation) {
+            if (wasDragged) {
                 // Any drag ends a sequence of repeated depth taps.
                 lastDepthChoice = null;
                 if (movedBase) {
