@@ -15,7 +15,7 @@ public sealed partial class EditorWindow : Window {
 	// Set by FirWindow: status texts, the saved key, like counts; OpenAboutLink by the constructor.
 	internal Func<string> DesktopSnowStatus, PerformanceStatus, ReadSavedLicenseKey; internal Func<string, Task<int?>> LoadLibraryLikeCount; internal Action<string> OpenAboutLink;
 	// Backing fields of the events with their own add and remove.
-	Action rm, rn, rr, rf; Action<string> rc, rd, re; Action<NetworkMarketFilter> rg; Action<MarketPublishRequest> rh;
+	Action profileRequested, randomizeRequested, shareCardRequested, marketAccountRequested; Action<string> libraryShareRequested, loadFavoriteTreeRequested, removeFavoriteTreeRequested; Action<NetworkMarketFilter> networkRefreshRequested; Action<MarketPublishRequest> networkPublishRequested;
 
 	ScrollViewer aboutPage, basePage, desktopSnowPage, foliagePage, galleryScroll, inboxPage, marketScroll, profilePage, settingsHost, treeSettingsHost, windowGarlandPage;
 	DockPanel accountSection, decorationPage, settingsSection; Grid itemsPage, libraryCollection, libraryPage, marketPage, treeSection, tutorialRoot, librarySaveRow;

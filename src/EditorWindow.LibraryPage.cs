@@ -77,8 +77,8 @@ namespace DesktopFir
             libraryShare.Click += delegate
             {
                 var selected = savedTrees.SelectedItem as TreeLibrary.Entry;
-                if (!showFavoriteTrees && selected != null && rc != null)
-                    rc(selected.Id);
+                if (!showFavoriteTrees && selected != null && libraryShareRequested != null)
+                    libraryShareRequested(selected.Id);
             };
             loadTree.Click += delegate { LoadSelectedTree(); };
             savedTrees.MouseDoubleClick += (sender, e) =>
@@ -95,7 +95,7 @@ namespace DesktopFir
                 {
                     // Favorites are removed by their marketId attribute rather than by Id. A
                     // missing attribute passes null.
-                    if (re != null) re(
+                    if (removeFavoriteTreeRequested != null) removeFavoriteTreeRequested(
                         (string)selected.Data.Attribute("marketId"));
                 }
                 else if (DeleteTreeRequested != null) DeleteTreeRequested(selected.Id);
@@ -136,7 +136,7 @@ namespace DesktopFir
             if (selected == null) return;
             if (showFavoriteTrees)
             {
-                if (rd != null) rd(selected.Id);
+                if (loadFavoriteTreeRequested != null) loadFavoriteTreeRequested(selected.Id);
             }
             else if (LoadTreeRequested != null) LoadTreeRequested(selected.Id);
         }
@@ -300,18 +300,18 @@ namespace DesktopFir
 
         internal event Action<string> LibraryShareRequested
         {
-            add { rc += value; }
-            remove { rc -= value; }
+            add { libraryShareRequested += value; }
+            remove { libraryShareRequested -= value; }
         }
         internal event Action<string> LoadFavoriteTreeRequested
         {
-            add { rd += value; }
-            remove { rd -= value; }
+            add { loadFavoriteTreeRequested += value; }
+            remove { loadFavoriteTreeRequested -= value; }
         }
         internal event Action<string> RemoveFavoriteTreeRequested
         {
-            add { re += value; }
-            remove { re -= value; }
+            add { removeFavoriteTreeRequested += value; }
+            remove { removeFavoriteTreeRequested -= value; }
         }
 
         void InitializeLibraryLikeView()
@@ -461,18 +461,18 @@ namespace DesktopFir
         internal int NetworkThumbnailGeneration { get { return networkThumbnailGeneration; } }
         internal event Action MarketAccountRequested
         {
-            add { rf += value; }
-            remove { rf -= value; }
+            add { marketAccountRequested += value; }
+            remove { marketAccountRequested -= value; }
         }
         internal event Action<NetworkMarketFilter> NetworkRefreshRequested
         {
-            add { rg += value; }
-            remove { rg -= value; }
+            add { networkRefreshRequested += value; }
+            remove { networkRefreshRequested -= value; }
         }
         internal event Action<MarketPublishRequest> NetworkPublishRequested
         {
-            add { rh += value; }
-            remove { rh -= value; }
+            add { networkPublishRequested += value; }
+            remove { networkPublishRequested -= value; }
         }
     }
 }

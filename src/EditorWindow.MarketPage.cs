@@ -44,7 +44,7 @@ namespace DesktopFir
         {
             var header = new DockPanel { Margin = new Thickness(0, 0, 0, 16) };
             marketProfileButton = MakeButton(ML("Профиль", "Profile"), ML("Войти или открыть профиль", "Sign in or open profile"));
-            marketProfileButton.Click += (_, _) => { if (rf != null) rf(); };
+            marketProfileButton.Click += (_, _) => { if (marketAccountRequested != null) marketAccountRequested(); };
             DockPanel.SetDock(marketProfileButton, Dock.Right);
             header.Children.Add(marketProfileButton);
             header.Children.Add(new TextBlock
@@ -66,7 +66,7 @@ namespace DesktopFir
                 // hidden.
                 if (!marketLoggedIn)
                 {
-                    if (rf != null) rf();
+                    if (marketAccountRequested != null) marketAccountRequested();
                     return;
                 }
                 ShowMarketSection(true);
@@ -416,8 +416,8 @@ namespace DesktopFir
                     // Invalid form input is expected to arrive as InvalidOperationException. Its
                     // message is shown to the user, and no event is raised.
                     var request = BuildMarketPublishRequest();
-                    if (rh != null)
-                        rh(request);
+                    if (networkPublishRequested != null)
+                        networkPublishRequested(request);
                 }
                 catch (InvalidOperationException ex)
                 {

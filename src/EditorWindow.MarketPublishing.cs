@@ -366,7 +366,7 @@ namespace DesktopFir
                 heart.IsEnabled = !IsOwnMarketTree(selected);
                 // Signed-out users are sent to sign in. The card changes only when SetNetworkHeart
                 // reports the new state.
-                heart.Click += (_, __) => { if (!marketLoggedIn) { rf?.Invoke(); return; }
+                heart.Click += (_, __) => { if (!marketLoggedIn) { marketAccountRequested?.Invoke(); return; }
                     NetworkHeartRequested?.Invoke(selected.Id, !selected.Hearted); };
                 networkHearts.Add(item.Id, heart);
                 var count = new TextBlock { Text = item.Likes.ToString(), Foreground = Muted,

@@ -52,7 +52,7 @@ namespace DesktopFir {
         }
         internal void RefreshMarketCatalog() { RequestNetworkPage(""); }
         private void RequestMarketPage(string after, int index, bool reset) {
-            if (rg == null) return;
+            if (networkRefreshRequested == null) return;
             string[] colors = CheckedColors(marketColors);
             NetworkMarketFilter filter = new NetworkMarketFilter {
                 After = after ?? "", Query = (marketSearch.Text ?? "").Trim(),
@@ -72,7 +72,7 @@ namespace DesktopFir {
             // The serial is taken after any reset, so it is the newest value and ApplyNetworkPage
             // will accept only this reply.
             filter.Page = index; filter.Serial = ++marketRequestSerial;
-            rg(filter);
+            networkRefreshRequested(filter);
         }
         internal bool ApplyNetworkPage(MarketNetworkPage page, NetworkMarketFilter filter) {
             if (filter == null) return false;
@@ -144,7 +144,7 @@ namespace DesktopFir {
             panel.Children.Add(new TextBlock { Text = AppLanguage.T("Профиль, ваши достижения и публикации на ёлочном рынке."), TextWrapping = TextWrapping.Wrap, Foreground = Muted, Margin = new Thickness(0, 6, 0, 10) });
             Button button = MakeButton(AppLanguage.T("Профиль"), AppLanguage.T("Открыть личный кабинет"));
             button.HorizontalAlignment = HorizontalAlignment.Left;
-            button.Click += delegate { if (rm != null) rm(); };
+            button.Click += delegate { if (profileRequested != null) profileRequested(); };
             panel.Children.Add(button);
             return SettingCard(panel);
         }
@@ -153,14 +153,14 @@ namespace DesktopFir {
             // only if both succeed, and the tab is not touched if the section switch fails.
             if (!ShowSection(3) || !SelectSettingsTab(1)) return;
             settingsHost.ScrollToTop();
-            if (rm != null) rm();
+            if (profileRequested != null) profileRequested();
         }
         internal void OpenMarketPage() { ShowSection(4); }
         /// <summary>
         /// Add and remove swap the delegate with CompareExchange and retry if another thread
-        /// changed rm between the read and the swap, so no handler is lost.
+        /// changed profileRequested between the read and the swap, so no handler is lost.
         /// </summary>
-        internal event Action ProfileRequested { add { Action combined = rm; Action previous; do { previous = combined; Action updated = (Action)Delegate.Combine(previous, value); combined = System.Threading.Interlocked.CompareExchange(ref rm, updated, previous); } while (combined != previous); } remove { Action combined = rm; Action previous; do { previous = combined; Action updated = (Action)Delegate.Remove(previous, value); combined = System.Threading.Interlocked.CompareExchange(ref rm, updated, previous); } while (combined != previous); } }
+        internal event Action ProfileRequested { add { Action combined = profileRequested; Action previous; do { previous = combined; Action updated = (Action)Delegate.Combine(previous, value); combined = System.Threading.Interlocked.CompareExchange(ref profileRequested, updated, previous); } while (combined != previous); } remove { Action combined = profileRequested; Action previous; do { previous = combined; Action updated = (Action)Delegate.Remove(previous, value); combined = System.Threading.Interlocked.CompareExchange(ref profileRequested, updated, previous); } while (combined != previous); } }
 
         internal void OpenDecorationPage() { if (ShowSection(0)) ShowPage(0); }
         internal void OpenSettingsPage() { ShowSection(3); }
@@ -419,16 +419,16 @@ namespace DesktopFir {
         private void UpdatePerformanceStatus() { if (performancePane != null) performancePane.UpdateStatus(PerformanceStatus == null ? null : PerformanceStatus.Invoke()); }
 
         /// <summary>
-        /// Same retrying CompareExchange pattern as ProfileRequested, here on rn.
+        /// Same retrying CompareExchange pattern as ProfileRequested, here on randomizeRequested.
         /// </summary>
-        internal event Action RandomizeRequested { add { Action combined = rn; Action previous; do { previous = combined; Action updated = (Action)Delegate.Combine(previous, value); combined = System.Threading.Interlocked.CompareExchange(ref rn, updated, previous); } while (combined != previous); } remove { Action combined = rn; Action previous; do { previous = combined; Action updated = (Action)Delegate.Remove(previous, value); combined = System.Threading.Interlocked.CompareExchange(ref rn, updated, previous); } while (combined != previous); } }
+        internal event Action RandomizeRequested { add { Action combined = randomizeRequested; Action previous; do { previous = combined; Action updated = (Action)Delegate.Combine(previous, value); combined = System.Threading.Interlocked.CompareExchange(ref randomizeRequested, updated, previous); } while (combined != previous); } remove { Action combined = randomizeRequested; Action previous; do { previous = combined; Action updated = (Action)Delegate.Remove(previous, value); combined = System.Threading.Interlocked.CompareExchange(ref randomizeRequested, updated, previous); } while (combined != previous); } }
         private FrameworkElement WithRandomizer(Button reset) {
             StackPanel panel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left };
             panel.Children.Add(reset);
             Button random = MakeButton(AppLanguage.T("Случайное оформление"), AppLanguage.T("Случайное оформление ёлки"));
             random.Margin = new Thickness(8, 0, 0, 0);
             random.ToolTip = AppLanguage.T("Новый согласованный набор украшений. Результат можно отменить.");
-            random.Click += delegate { if (rn != null) rn(); };
+            random.Click += delegate { if (randomizeRequested != null) randomizeRequested(); };
             panel.Children.Add(random);
             AddShareCardButton(panel);
             return panel;

@@ -267,8 +267,8 @@ public sealed partial class EditorWindow : Window {
 	void EndEditorMoveTrace() { }
 
 	internal event Action ShareCardRequested {
-		add { rr += value; }
-		remove { rr -= value; }
+		add { shareCardRequested += value; }
+		remove { shareCardRequested -= value; }
 	}
 	void AddShareCardButton(Panel actions) {
 		var button = MakeButton(
@@ -277,7 +277,7 @@ public sealed partial class EditorWindow : Window {
 				: "Создать JPEG-карточку с вашей ёлкой");
 		button.Margin = new Thickness(8, 0, 0, 0);
 		button.Click += delegate {
-			if (rr != null) rr();
+			if (shareCardRequested != null) shareCardRequested();
 		};
 		actions.Children.Add(button);
 	}
