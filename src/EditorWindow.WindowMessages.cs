@@ -98,8 +98,8 @@ public sealed partial class EditorWindow : Window {
 			var hwnd = new System.Windows.Interop.WindowInteropHelper(this)
 				.Handle;
 			// Index -16 is the window style, and clearing 0x00010000 removes the maximize box.
-			var exStyle = GetWindowLong(hwnd, -16);
-			SetWindowLong(hwnd, -16, exStyle & ~0x00010000);
+			var style = GetWindowLong(hwnd, -16);
+			SetWindowLong(hwnd, -16, style & ~0x00010000);
 			// The no-zorder, no-size and no-move flags plus frame-changed make the new style take
 			// effect without moving the window.
 			SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, 0x0004 | 0x0001 | 0x0002
