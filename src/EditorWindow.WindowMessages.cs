@@ -200,9 +200,9 @@ public sealed partial class EditorWindow : Window {
 	internal static bool IsPositionOnlyEditorMove(uint flags) {
 		// A move counts as position-only when none of the no-move, no-redraw, frame-changed, show
 		// or hide bits is set.
-		const uint sizeAndSource = 0x0002u | 0x0008u | 0x0020u | 0x0040u
+		const uint nonPositionFlags = 0x0002u | 0x0008u | 0x0020u | 0x0040u
 			| 0x0080u;
-		return (flags & sizeAndSource) == 0;
+		return (flags & nonPositionFlags) == 0;
 	}
 	bool EditorSizeIsUnchanged(IntPtr hwnd, EditorWindowPosition position) {
 		// With the no-size flag set, the Width and Height fields are ignored, so the size counts
