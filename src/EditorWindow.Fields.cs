@@ -23,7 +23,7 @@ public sealed partial class EditorWindow : Window {
 	WrapPanel colorOptions, marketPager, networkCards, libraryFilters; UniformGrid baseColorColumns, gallery;
 	Button customWindButton, deleteTree, inboxMore, libraryShare, loadTree, marketFindTab, marketProfileButton, marketShareTab, modesButton, networkMore, pick, publishButton, replaceTree, savedKeyToggle, settingsRestartButton, dragSource, closeCaption, minimizeCaption;
 	Button[] accountTabs, foliagePresets, libraryViews, pageTabs, sectionButtons, settingsTabs, tabs;
-	TextBlock baseColorTitle, baseSize, hint, inboxStatus, libraryStatus, licenseSummary, lightLevel, marketSession, marketStatus, networkStatus, publishEmptyHint, rendererStatus, selectedSavedColor, selectedSavedName, snowFallIntensityValue, snowStatus, windDirectionName, windSummary;
+	TextBlock baseColorTitle, baseSize, hint, inboxStatus, libraryStatus, licenseSummary, lightLevel, marketSession, marketStatus, networkStatus, publishEmptyHint, rendererStatus, selectedSavedCounts, selectedSavedName, snowFallIntensityValue, snowStatus, windDirectionName, windSummary;
 	TextBox marketName, marketSearch, savedKeyText, treeName; ListBox savedTrees; Image selectedSavedImage; Image[] foliagePhotos;
 	ComboBox bases, collections, lightDirection, marketBackground, marketBatchPicker, marketSort, marketTreeColor, publishTreeColor, renderer, snowMode, targets, windowGarlandColor, windowGarlandMode, windowGarlandStyle;
 	CheckBox desktopSnowEnabled, importedTrees, marketAnonymous, marketExact, ownTrees, snow, snowBuild, snowCover, snowFalling, snowOnPanel, snowOnWindows, snowShedding, snowmenFollowCursor, treeWind, windowGarlands, windowGarlandsInFullscreen;

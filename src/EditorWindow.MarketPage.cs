@@ -352,7 +352,7 @@ namespace DesktopFir
                 if (!loadingMarketDraft && marketBatchPicker.SelectedItem != null)
                     SelectMarketSavedTree(((TreeLibrary.Entry)marketBatchPicker.SelectedItem).Id);
             };
-            preview.Children.Add(selectedSavedColor);
+            preview.Children.Add(selectedSavedCounts);
             var chooseTree = MakeButton(ML("Выбрать ёлку", "Choose a tree"), ML("Выбрать свою сохранённую ёлку", "Choose your own saved tree"));
             chooseTree.MinHeight = 34;
             chooseTree.Margin = new Thickness(0, 8, 0, 0);

@@ -207,8 +207,8 @@ namespace DesktopFir
             selectedSavedImage.Source = marketSelectedTree == null ? null : marketSelectedTree.Preview;
             selectedSavedImage.Visibility = selectedSavedImage.Source == null ? Visibility.Collapsed : Visibility.Visible;
             publishEmptyHint.Visibility = selectedSavedImage.Source == null ? Visibility.Visible : Visibility.Collapsed;
-            selectedSavedColor.Text = "";
-            selectedSavedColor.Visibility = marketSelectedTree == null ? Visibility.Collapsed : Visibility.Visible;
+            selectedSavedCounts.Text = "";
+            selectedSavedCounts.Visibility = marketSelectedTree == null ? Visibility.Collapsed : Visibility.Visible;
             if (marketSelectedTree != null) try
             {
                 FirSnow.Accumulation accumulation;
@@ -216,8 +216,8 @@ namespace DesktopFir
                     MarketTreeAppearance.Copy(marketSelectedTree, ChosenTreeColor), out accumulation);
                 MarketColorPalette.SetNight(publishColors, MarketColorPolicy.IsNight(decorated));
                 ShareCardStatistics counts = ShareCardStatistics.FromScene(decorated);
-                selectedSavedColor.Text = ML("Игрушек: ", "Ornaments: ") + (counts.Ornaments + counts.Toppers) +
-                                          ML(" · гирлянд: ", " · garlands: ") + counts.Garlands;
+                selectedSavedCounts.Text = ML("Игрушек: ", "Ornaments: ") + (counts.Ornaments + counts.Toppers) +
+                                           ML(" · гирлянд: ", " · garlands: ") + counts.Garlands;
             }
             catch (Exception ex)
             {
