@@ -133,9 +133,9 @@ namespace DesktopFir {
             snowCover.Margin = new Thickness(0, 0, 0, 8);
             cover.Children.Add(snowCover);
             snowOnWindows.Margin = new Thickness(18, 3, 0, 6);
-            snowOnPanel.Margin = new Thickness(18, 3, 0, 8);
+            snowOnTaskbar.Margin = new Thickness(18, 3, 0, 8);
             cover.Children.Add(snowOnWindows);
-            cover.Children.Add(snowOnPanel);
+            cover.Children.Add(snowOnTaskbar);
             cover.Children.Add(SnowRow(AppLanguage.T("Толщина покрова"), snowDepth));
             content.Children.Add(new SettingsFoldout("snow-cover", AppLanguage.T("Накопление снега"), AppLanguage.T("Окна, панель и толщина покрова"), cover, false));
 
@@ -148,7 +148,7 @@ namespace DesktopFir {
             desktopSnowPage.Content = content;
             // Click is raised only by user or automation clicks, never by setting IsChecked in
             // code, so loading values in SetDesktopSnow does not echo back as an edit.
-            foreach (CheckBox control in new[] { desktopSnowEnabled, snowFalling, snowCover, snowOnWindows, snowOnPanel, snowBuild, snowmenFollowCursor }) control.Click += (sender, eventArgs) => SnowSettingsEdited();
+            foreach (CheckBox control in new[] { desktopSnowEnabled, snowFalling, snowCover, snowOnWindows, snowOnTaskbar, snowBuild, snowmenFollowCursor }) control.Click += (sender, eventArgs) => SnowSettingsEdited();
             snowMode.SelectionChanged += (sender, eventArgs) => SnowSettingsEdited();
             snowDirection.SelectionChanged += (sender, eventArgs) => { UpdateWindLook(); SnowSettingsEdited(); };
             foreach (Slider control in new[] { snowWind, snowDepth }) control.ValueChanged += (sender, eventArgs) => SnowSettingsEdited();
@@ -299,7 +299,7 @@ namespace DesktopFir {
             snowCover.IsChecked = s.CoverEnabled;
             snowBuild.IsChecked = s.Build;
             snowOnWindows.IsChecked = s.OnWindows;
-            snowOnPanel.IsChecked = s.OnTaskbar;
+            snowOnTaskbar.IsChecked = s.OnTaskbar;
             // These values have no control on this page. They are held only so SnowSettingsEdited
             // can write them back unchanged.
             legacyRandom = s.RandomAccessories;
@@ -345,7 +345,7 @@ namespace DesktopFir {
             s.Build = snowBuild.IsChecked == true;
             s.SnowmenFollowCursor = snowmenFollowCursor.IsChecked == true;
             s.OnWindows = snowOnWindows.IsChecked == true;
-            s.OnTaskbar = snowOnPanel.IsChecked == true;
+            s.OnTaskbar = snowOnTaskbar.IsChecked == true;
             s.RandomAccessories = legacyRandom;
             s.WindowGarlandStyle = WindowGarlandStyles[Math.Max(0, windowGarlandStyle.SelectedIndex)];
             s.Mode = Math.Max(0, snowMode.SelectedIndex);

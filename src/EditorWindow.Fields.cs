@@ -26,7 +26,7 @@ public sealed partial class EditorWindow : Window {
 	TextBlock baseColorTitle, baseSize, hint, inboxStatus, libraryStatus, licenseSummary, lightLevel, marketSession, marketStatus, networkStatus, publishEmptyHint, rendererStatus, selectedSavedCounts, selectedSavedName, snowFallIntensityValue, snowStatus, windDirectionName, windSummary;
 	TextBox marketName, marketSearch, savedKeyText, treeName; ListBox savedTrees; Image selectedSavedImage; Image[] foliagePhotos;
 	ComboBox bases, collections, lightDirection, marketBackground, marketBatchPicker, marketSort, marketTreeColor, publishTreeColor, renderer, snowMode, targets, windowGarlandColor, windowGarlandMode, windowGarlandStyle;
-	CheckBox desktopSnowEnabled, importedTrees, marketAnonymous, marketExact, ownTrees, snow, snowBuild, snowCover, snowFalling, snowOnPanel, snowOnWindows, snowShedding, snowmenFollowCursor, treeWind, windowGarlands, windowGarlandsInFullscreen;
+	CheckBox desktopSnowEnabled, importedTrees, marketAnonymous, marketExact, ownTrees, snow, snowBuild, snowCover, snowFalling, snowOnTaskbar, snowOnWindows, snowShedding, snowmenFollowCursor, treeWind, windowGarlands, windowGarlandsInFullscreen;
 	Slider amount, baseBrightness, baseContrast, baseSaturation, night, shadows, snowDensity, snowDepth, snowFallIntensity, snowWind, windowGarlandBrightness, windowGarlandSpacing;
 	DispatcherTimer libraryLikesDelay, marketCardSizeSave, marketSearchDelay, performanceStatusTimer, snowStatusTimer;
 	ColorTonePicker baseColorPicker, baseRibbonPicker; StylePanel controls, foliageControls; PerformancePane performancePane; TutorialOverlay tutorial; SettingsFoldout windCustom; WindDirectionDial snowDirection;
