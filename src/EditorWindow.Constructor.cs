@@ -63,7 +63,7 @@ public sealed partial class EditorWindow : Window {
 		snowMode=new ComboBox{ItemsSource=new[]{AppLanguage.T("Мягкие хлопья"),AppLanguage.T("Мелкий снег"),AppLanguage.T("Метель")}};snowDirection=new WindDirectionDial();windPresetButtons=new Dictionary<double,Button>();
 		windSummary=new TextBlock{Foreground=Muted,FontSize=12,Margin=new Thickness(0,8,0,4)};windDirectionName=new TextBlock{Foreground=Ink,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,0,0,8)};
 		snowDensity=SnowSlider();snowWind=SnowSlider();snowDepth=SnowSlider();snowFallIntensity=SnowSlider();snowFallIntensityValue=new TextBlock{Foreground=Muted,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(10,0,0,0)};
-		snowStatus=new TextBlock{Foreground=Muted,FontSize=11,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,10,0,0)};snowStatusTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(750)};treePreference=true;
+		snowStatus=new TextBlock{Foreground=Muted,FontSize=11,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,10,0,0)};snowStatusTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(750)};treeVisible=true;
 		windowGarlands=new CheckBox{Content=AppLanguage.T("Гирлянды на окнах")};windowGarlandsInFullscreen=new CheckBox{Content=AppLanguage.T("Показывать в полноэкранном режиме")};
 		windowGarlandStyle=new ComboBox{ItemsSource=new[]{AppLanguage.T("Шарики"),AppLanguage.T("Тёплая нить"),AppLanguage.T("Ретролампы")}};windowGarlandMode=new ComboBox{ItemsSource=GarlandModes.Names};
 		windowGarlandColor=new ComboBox{ItemsSource=new[]{AppLanguage.T("Разноцветные"),AppLanguage.T("Тёплый белый"),AppLanguage.T("Красный"),AppLanguage.T("Зелёный"),AppLanguage.T("Синий"),AppLanguage.T("Жёлтый"),AppLanguage.T("Фиолетовый")}};

@@ -289,7 +289,7 @@ namespace DesktopFir {
         /// </summary>
         internal void SetDesktopSnow(DesktopSnowSettings s) {
             syncingDesktopSnow = true;
-            treePreference = s.TreeVisible;
+            treeVisible = s.TreeVisible;
             treeWind.IsChecked = s.TreeWindEnabled;
             snowmenFollowCursor.IsChecked = s.SnowmenFollowCursor;
             // An unknown style gives IndexOf -1, which falls back to the first entry.
@@ -332,7 +332,7 @@ namespace DesktopFir {
             s.Enabled = desktopSnowEnabled.IsChecked == true;
             s.FallingEnabled = snowFalling.IsChecked == true;
             s.CoverEnabled = snowCover.IsChecked == true;
-            s.TreeVisible = treePreference;
+            s.TreeVisible = treeVisible;
             s.TreeWindEnabled = treeWind.IsChecked == true;
             s.WindowGarlands = windowGarlands.IsChecked == true;
             s.WindowGarlandsInFullscreen = windowGarlandsInFullscreen.IsChecked == true;
