@@ -86,14 +86,14 @@ public sealed partial class EditorWindow : Window {
 		foreach(var page in new[]{0,2,1}) if(pages[page]!=null){var index=page;var pageTab=MakeButton(pages[page],pages[page]);pageTab.Margin=new Thickness(2,0,2,0);pageTab.Height=35;pageTab.FontWeight=FontWeights.SemiBold;pageTab.Click+=(s,e)=>ShowPage(index);pageTabs[page]=pageTab;pageCells.Children.Add(pageTab);}
 
 		// The three Auto columns hold clear, undo and done from left to right.
-		var headerActions=new Grid{Margin=new Thickness(18,10,18,14),HorizontalAlignment=HorizontalAlignment.Left};
-		headerActions.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
-		headerActions.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
-		headerActions.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+		var footerActions=new Grid{Margin=new Thickness(18,10,18,14),HorizontalAlignment=HorizontalAlignment.Left};
+		footerActions.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+		footerActions.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+		footerActions.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
 		// ResetRequested, UndoRequested and DoneRequested are null-checked, so with no subscriber these buttons do nothing.
-		var clear=MakeButton(AppLanguage.IsEnglish?"Clear tree":"Очистить ёлку",AppLanguage.T("Снять все украшения и сбросить оформление"));clear.HorizontalAlignment=HorizontalAlignment.Left;clear.ToolTip=AppLanguage.T("Снять украшения, подложку и снег. Сброс можно отменить.");clear.Click+=(s,e)=>{if(ResetRequested!=null)ResetRequested();};headerActions.Children.Add(WithRandomizer(clear));
-		var undo=MakeButton(AppLanguage.T("Отменить"),AppLanguage.T("Отменить последнее действие"));undo.Margin=new Thickness(8,0,8,0);undo.Click+=(s,e)=>{if(UndoRequested!=null)UndoRequested();};Grid.SetColumn(undo,1);headerActions.Children.Add(undo);
-		var done=MakeButton(AppLanguage.T("Готово"),AppLanguage.T("Завершить украшение"));done.Background=Pine;done.Foreground=Brushes.White;done.BorderBrush=Pine;done.MinWidth=90;done.Click+=(s,e)=>{if(DoneRequested!=null)DoneRequested();};Grid.SetColumn(done,2);headerActions.Children.Add(done);
+		var clear=MakeButton(AppLanguage.IsEnglish?"Clear tree":"Очистить ёлку",AppLanguage.T("Снять все украшения и сбросить оформление"));clear.HorizontalAlignment=HorizontalAlignment.Left;clear.ToolTip=AppLanguage.T("Снять украшения, подложку и снег. Сброс можно отменить.");clear.Click+=(s,e)=>{if(ResetRequested!=null)ResetRequested();};footerActions.Children.Add(WithRandomizer(clear));
+		var undo=MakeButton(AppLanguage.T("Отменить"),AppLanguage.T("Отменить последнее действие"));undo.Margin=new Thickness(8,0,8,0);undo.Click+=(s,e)=>{if(UndoRequested!=null)UndoRequested();};Grid.SetColumn(undo,1);footerActions.Children.Add(undo);
+		var done=MakeButton(AppLanguage.T("Готово"),AppLanguage.T("Завершить украшение"));done.Background=Pine;done.Foreground=Brushes.White;done.BorderBrush=Pine;done.MinWidth=90;done.Click+=(s,e)=>{if(DoneRequested!=null)DoneRequested();};Grid.SetColumn(done,2);footerActions.Children.Add(done);
 		// Category Tabs
 		var catRow0=new UniformGrid{Columns=5,Margin=new Thickness(0,2,0,0)};var cols=new[]{AppLanguage.T("Игрушки"),AppLanguage.T("Гирлянды"),AppLanguage.T("Верхушки"),AppLanguage.T("Основание"),AppLanguage.T("Хвоя")};for(var i=0;i<tabs.Length;i++){var index=i;var tab=MakeButton(cols[i],cols[i]);tab.Margin=new Thickness(2,0,2,0);tab.Click+=(s,e)=>ShowGroup(index);tabs[i]=tab;catRow0.Children.Add(tab);}
 		collections.ItemsSource=new[]{AppLanguage.T("Классические"),AppLanguage.T("Советские"),AppLanguage.T("Европейские")};collections.SelectedIndex=0;collections.Margin=new Thickness(2,10,2,3);
@@ -163,7 +163,7 @@ public sealed partial class EditorWindow : Window {
 		var baseSizeRow=new DockPanel{Margin=new Thickness(0,12,0,0)};var baseButtons=new StackPanel{Orientation=Orientation.Horizontal};var small=MakeButton("−",AppLanguage.T("Уменьшить подложку"));var large=MakeButton("+",AppLanguage.T("Увеличить подложку"));small.Click+=(s,e)=>{if(BaseScaleRequested!=null)BaseScaleRequested(-0.05);};large.Click+=(s,e)=>{if(BaseScaleRequested!=null)BaseScaleRequested(0.05);};baseButtons.Children.Add(small);baseButtons.Children.Add(baseSize);baseButtons.Children.Add(large);var center=MakeButton(AppLanguage.T("По центру"),AppLanguage.T("Вернуть оформление под ёлку"));center.Margin=new Thickness(8,0,0,0);center.Click+=(s,e)=>{if(CenterBaseRequested!=null)CenterBaseRequested();};baseButtons.Children.Add(center);DockPanel.SetDock(baseButtons,Dock.Right);baseSizeRow.Children.Add(baseButtons);baseSizeRow.Children.Add(new TextBlock{Text=AppLanguage.T("Размер"),VerticalAlignment=VerticalAlignment.Center});basePanel.Children.Add(baseSizeRow);SetBaseScale(1);basePage.Content=new Border{Child=basePanel,Margin=new Thickness(20)};
 		// This runs last, after every control and handler above exists. ShowPage and ShowGroup
 		// come after BuildShell, so the tabs they highlight are already in place.
-		BuildMarketPage();BuildLibraryPage();BuildShell(catRow0,pageCells,headerActions);ShowPage(0);ShowGroup(0);HookDesktopSnowGeometry();
+		BuildMarketPage();BuildLibraryPage();BuildShell(catRow0,pageCells,footerActions);ShowPage(0);ShowGroup(0);HookDesktopSnowGeometry();
 	}
 }
 }
