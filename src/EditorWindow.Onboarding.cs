@@ -226,7 +226,7 @@ namespace DesktopFir {
         }
         private void PresentTutorial() {
             if (tutorial == null) return;
-            FrameworkElement target = null;
+            FrameworkElement highlighted = null;
             string title, description;
             switch (tutorialStep) {
                 case -1:
@@ -239,48 +239,48 @@ namespace DesktopFir {
                     ShowSection(0); ShowPage(0); ShowGroup(0);
                     // If the gallery is empty, the tour points at the gallery scroller instead of
                     // the first item.
-                    target = gallery.Children.Count > 0 ? (FrameworkElement)gallery.Children[0] : galleryScroll;
+                    highlighted = gallery.Children.Count > 0 ? (FrameworkElement)gallery.Children[0] : galleryScroll;
                     title = TL("Нарядите ёлку", "Decorate your tree");
                     description = TL("Выберите украшение и щёлкните по ёлке. Гирлянду ведите от точки к точке. Правой кнопкой можно снять украшение.", "Choose a decoration and click the tree. Place a garland point by point. Right-click to remove an ornament.");
                     break;
                 case 1:
-                    ShowSection(0); ShowPage(0); ShowGroup(0); target = controls;
+                    ShowSection(0); ShowPage(0); ShowGroup(0); highlighted = controls;
                     title = TL("Сделайте по-своему", "Make it yours");
                     description = TL("Цвет, размер, свечение и режим огоньков — здесь. Для изменения украшения на ёлке сначала выберите его через список объектов или «Указать на ёлке».", "Change colour, size, glow and light effects here. To edit a placed ornament, select it in the object list or use “Pick on tree”.");
                     break;
                 case 2:
-                    ShowSection(0); ShowPage(2); ShowLibraryView(0); target = librarySaveRow;
+                    ShowSection(0); ShowPage(2); ShowLibraryView(0); highlighted = librarySaveRow;
                     title = TL("Сохраните любимую ёлку", "Keep your favourite tree");
                     description = TL("Дайте ёлке имя и сохраните в «Мои ёлки». Здесь можно вернуть своё оформление или сделать открытку.", "Name your tree and save it to My trees. Restore your designs or turn them into a postcard here.");
                     break;
                 case 3:
-                    ShowSection(1); desktopSnowPage.ScrollToTop(); target = desktopSnowEnabled;
+                    ShowSection(1); desktopSnowPage.ScrollToTop(); highlighted = desktopSnowEnabled;
                     title = TL("Пусть идёт снег", "Let it snow");
                     description = TL("Включите снегопад и снежные шапки на окнах. Курсор смахивает снег. Если зажать Ctrl, увеличится область сметания снега. Резко поднимите окно — снег подлетит.", "Enable snowfall and snowy window caps. Sweep with the pointer; hold Ctrl to increase the area of snow you sweep away. Move a window up quickly to toss its snow.");
                     break;
                 case 4:
-                    ShowSection(1); desktopSnowPage.ScrollToTop(); target = snowBuild;
+                    ShowSection(1); desktopSnowPage.ScrollToTop(); highlighted = snowBuild;
                     title = TL("Снежки и снеговики", "Snowballs and snowmen");
                     description = TL("В режиме лепки тяните снег левой кнопкой мышки, катайте шар и ставьте шары друг на друга. Два устойчивых шара уже станут снеговиком. Shift временно освобождает мышь.", "In Build mode, drag snow with the left button, roll a ball and stack the balls. Two stable balls make a snowman. Hold Shift to use the desktop.");
                     break;
                 case 5:
-                    ShowSection(2); windowGarlandPage.ScrollToTop(); target = windowGarlandStyle;
+                    ShowSection(2); windowGarlandPage.ScrollToTop(); highlighted = windowGarlandStyle;
                     title = TL("Огоньки на окнах", "Lights around your windows");
                     description = TL("Включите гирлянды на окнах. Здесь можно выбрать вид, яркость, режим, цвет и расстояние между лампами.", "Turn on window garlands. Choose their style, brightness, effect, colour and bulb spacing here.");
                     break;
                 case 6:
-                    ShowSection(3); SelectSettingsTab(0); settingsHost.ScrollToTop(); target = performancePane.PresetsBlock;
+                    ShowSection(3); SelectSettingsTab(0); settingsHost.ScrollToTop(); highlighted = performancePane.PresetsBlock;
                     title = TL("Подберите нагрузку", "Choose your performance level");
                     description = TL("Выберите «Авто», чтобы программа подобрала нагрузку. Предустановки одновременно управляют ёлкой, снегом и гирляндами.", "Choose Auto to let the app adjust its workload. Graphics presets control the tree, snow and garlands together.");
                     break;
                 case 7:
-                    ShowSection(3); SelectSettingsTab(0); target = performancePane.EffectsBlock;
+                    ShowSection(3); SelectSettingsTab(0); highlighted = performancePane.EffectsBlock;
                     title = TL("Физика и живые детали", "Physics and lively details");
                     description = TL("Включайте физику снежков, анимацию снеговиков, реакцию ветвей на ветер и курсор, покачивание украшений и свет по своему вкусу.", "Choose snowball physics, animated snowmen, branches reacting to wind and the cursor, swaying decorations and lighting to suit your taste.");
                     break;
                 // This also covers step 8, the last step.
                 default:
-                    ShowSection(4); ShowMarketSection(false); marketScroll.ScrollToTop(); target = marketShareTab;
+                    ShowSection(4); ShowMarketSection(false); marketScroll.ScrollToTop(); highlighted = marketShareTab;
                     title = TL("Ёлочный рынок", "The tree market");
                     description = TL("Берите готовые ёлки из каталога и сохраняйте понравившиеся. Чтобы поделиться своей, сохраните её в «Мои ёлки» и войдите в профиль. Обзор можно повторить в настройках.", "Find ready-made trees and save your favourites. To share your own, save it to My trees and sign in. Repeat this tour from Settings anytime.");
                     break;
@@ -318,11 +318,11 @@ namespace DesktopFir {
                 // The welcome card has no location trail.
                 default: messageParents = new FrameworkElement[0]; messageLocation = ""; break;
             }
-            tutorial.SetStep(tutorialStep, title, description, target, messageLocation, messageParents);
+            tutorial.SetStep(tutorialStep, title, description, highlighted, messageLocation, messageParents);
             // Layout runs before BringIntoView so a target on a just-switched page has a position,
             // and runs again so the overlay measures the scrolled result.
             tutorialRoot.UpdateLayout();
-            if (target != null) target.BringIntoView();
+            if (highlighted != null) highlighted.BringIntoView();
             tutorialRoot.UpdateLayout();
             tutorial.RefreshPosition();
             // A second refresh at Loaded priority catches layout that settles later. The tour may
