@@ -286,7 +286,7 @@ public sealed partial class EditorWindow : Window {
 		get { return publishTreeColor.SelectedIndex <= 0 ? ""
 			: SceneTreeColor.Ids[publishTreeColor.SelectedIndex - 1]; }
 	}
-	static FrameworkElement TreeColorChoices(ComboBox value) {
+	static FrameworkElement TreeColorChoices(ComboBox combo) {
 		var panel = new WrapPanel();
 		var buttons = new ToggleButton[6];
 		Color[] colors = {
@@ -298,14 +298,14 @@ public sealed partial class EditorWindow : Window {
 		// selected index checked.
 		Action sync = delegate {
 			for (int choice = 0; choice < buttons.Length; choice++)
-				buttons[choice].IsChecked = value.SelectedIndex == choice;
+				buttons[choice].IsChecked = combo.SelectedIndex == choice;
 		};
 		for (int i = 0; i < buttons.Length; i++) {
 			// The loop variable is shared by all closures, so each button captures its own copy.
 			var index = i;
 			// Button 0 mirrors the combo's first item and has no swatch. Button i maps to
 			// SceneTreeColor.Ids[i - 1] and colors[i], so all three must stay in the same order.
-			var text = i == 0 ? Convert.ToString(value.Items[0])
+			var text = i == 0 ? Convert.ToString(combo.Items[0])
 				: SceneTreeColor.Label(SceneTreeColor.Ids[i - 1]);
 			var content = new StackPanel { Orientation = Orientation.Horizontal };
 			if (i > 0) content.Children.Add(new Border {
@@ -324,9 +324,9 @@ public sealed partial class EditorWindow : Window {
 			AutomationProperties.SetName(button, text);
 			buttons[i] = button;
 			panel.Children.Add(button);
-			button.Click += delegate { value.SelectedIndex = index; sync(); };
+			button.Click += delegate { combo.SelectedIndex = index; sync(); };
 		}
-		value.SelectionChanged += delegate { sync(); };
+		combo.SelectionChanged += delegate { sync(); };
 		sync();
 		return panel;
 	}
