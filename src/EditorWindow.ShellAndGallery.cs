@@ -393,7 +393,7 @@ public sealed partial class EditorWindow : Window {
   if (Object.Equals(selected, SceneSurface.Tree)) ShowGroup(4);
   // The id is the decoration's shape. With nothing selected it is the current card's shape; for
   // other targets it is the target's ToString().
-  var saved = selected as Decoration; var id = saved != null ? saved.Shape : selected == null ? SelectedShape : selected.ToString();
+  var decoration = selected as Decoration; var id = decoration != null ? decoration.Shape : selected == null ? SelectedShape : selected.ToString();
   if (id == null) return;
   controls.Load(id, natural, choice, Catalog.IsLightStrand(id) || Catalog.IsTopper(id));
   // target is set before this call, so the glass swatches stay hidden while a placed object is
