@@ -302,7 +302,7 @@ namespace DesktopFir {
             snowOnTaskbar.IsChecked = s.OnTaskbar;
             // These values have no control on this page. They are held only so SnowSettingsEdited
             // can write them back unchanged.
-            legacyRandom = s.RandomAccessories;
+            legacyRandomAccessories = s.RandomAccessories;
             legacyHat = s.Hat;
             legacyScarf = s.Scarf;
             legacyScarfStyle = s.ScarfStyle;
@@ -346,7 +346,7 @@ namespace DesktopFir {
             s.SnowmenFollowCursor = snowmenFollowCursor.IsChecked == true;
             s.OnWindows = snowOnWindows.IsChecked == true;
             s.OnTaskbar = snowOnTaskbar.IsChecked == true;
-            s.RandomAccessories = legacyRandom;
+            s.RandomAccessories = legacyRandomAccessories;
             s.WindowGarlandStyle = WindowGarlandStyles[Math.Max(0, windowGarlandStyle.SelectedIndex)];
             s.Mode = Math.Max(0, snowMode.SelectedIndex);
             s.Direction = Math.Max(0, snowDirection.SelectedIndex);

@@ -40,7 +40,7 @@ public sealed partial class EditorWindow : Window {
 	string currentRendererPreference, graphicsBaselineRenderer, inboxNext, marketAccountId, networkFilterKey, networkNext, profileNavigationLabel, publishPictureColor, activeTree, tutorialReturnShape;
 	int activeGroup, currentSection, currentSettingsTab, currentTreePage, inboxUnread, legacyHat, legacyScarf, legacyScarfStyle, libraryCountSession, libraryView, libraryViewportRevision, marketPageIndex, marketRequestSerial, networkThumbnailGeneration;
 	int tutorialReturnGroup, tutorialReturnLibrary, tutorialReturnPage, tutorialReturnSection, tutorialReturnSettings, tutorialStep; double preferredMarketCardWidth;
-	bool captionPressed, foliagePreviewsReady, graphicsDialogOpen, graphicsRestartPending, inboxLoggedIn, legacyRandom, libraryCountsLoading, loadingMarketDraft, marketLoggedIn, nativeMoveActive, nativeMoveDpiChanged, nativeMoveIntent;
+	bool captionPressed, foliagePreviewsReady, graphicsDialogOpen, graphicsRestartPending, inboxLoggedIn, legacyRandomAccessories, libraryCountsLoading, loadingMarketDraft, marketLoggedIn, nativeMoveActive, nativeMoveDpiChanged, nativeMoveIntent;
 	bool preparingPublishPreview, requestingGraphicsRestart, resettingMarketFilters, restoringGraphics, restoringLight, showFavoriteTrees, syncingBaseLevels, syncingDesktopSnow, syncingRenderer, syncingTargets, treeVisible, tutorialNavigating, tutorialReturnShare, graphicsBaselineTreeShedding, graphicsBaselineTreeSnow;
 
 	// Win32 for the editor's frame: style bits, moves and the caption drag (EditorWindow.WindowMessages.cs).
