@@ -38,46 +38,46 @@ public sealed partial class EditorWindow {
             }
             finally { preparingPublishPreview = false; }
         }
-	void RelayQgClick(object param0, RoutedEventArgs param1) { if (this.qg != null) this.qg(); }
-	void RelayQkClick(object param0, RoutedEventArgs param1) { if (this.qk != null) this.qk(); }
-	void RelayQjClick(object param0, RoutedEventArgs param1) { if (this.qj != null) this.qj(); }
+	void RelayResetRequestedClick(object param0, RoutedEventArgs param1) { if (this.ResetRequested != null) this.ResetRequested(); }
+	void RelayUndoRequestedClick(object param0, RoutedEventArgs param1) { if (this.UndoRequested != null) this.UndoRequested(); }
+	void RelayDoneRequestedClick(object param0, RoutedEventArgs param1) { if (this.DoneRequested != null) this.DoneRequested(); }
 	void GroupSelectionChanged(object param0, SelectionChangedEventArgs param1) { if (this.activeGroup == 0) this
 .PopulateGallery(); }
-	void RelayQaClick(object param0, RoutedEventArgs param1) { if (this.qa != null) this.qa(); }
+	void RelayPickRequestedClick(object param0, RoutedEventArgs param1) { if (this.PickRequested != null) this.PickRequested(); }
 	/// <summary>
 	/// Changes made while targets are being synced are not forwarded.
 	/// </summary>
 	void TargetSelectionChanged(object param0, SelectionChangedEventArgs param1) { var item = this.targets.SelectedItem
- as ComboBoxItem; if (!this.syncingTargets && item != null && this.qc != null) this
-.qc(item.Tag); }
+ as ComboBoxItem; if (!this.syncingTargets && item != null && this.TargetChanged != null) this
+.TargetChanged(item.Tag); }
 	/// <summary>
 	/// With no target, the edited values are stored as the selected shape's template and its card
 	/// is redrawn.
 	/// </summary>
 	void StyleControlsEdited() { if (this.target == null && this.SelectedShape != null) { this.templates[this
 .SelectedShape] = this.controls.Value; this.RefreshCard(this.SelectedShape); } if (this
-.pw != null) this.pw(); }
-	void RelayPz() { if (this.pz != null) this.pz(); }
-	void RelayQfMouseMove(object param0, MouseEventArgs param1) { if (this.qf != null) this.qf(); }
-	void RelayQfMouseButton(object param0, MouseButtonEventArgs param1) { if (this.qf != null) this.qf(); }
-	void RelayQfKey(object param0, KeyEventArgs param1) { if (this.qf != null) this.qf(); }
-	void RelayQfFocus(object param0, KeyboardFocusChangedEventArgs param1) { if (this.qf != null) this.qf(); }
+.StyleChanged != null) this.StyleChanged(); }
+	void RelayStyleCommitted() { if (this.StyleCommitted != null) this.StyleCommitted(); }
+	void RelayDarknessCommittedMouse(object param0, MouseEventArgs param1) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
+	void RelayDarknessCommittedMouseButton(object param0, MouseButtonEventArgs param1) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
+	void RelayDarknessCommittedKey(object param0, KeyEventArgs param1) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
+	void RelayDarknessCommittedFocus(object param0, KeyboardFocusChangedEventArgs param1) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
 	void RendererSelectionChanged(object param0, SelectionChangedEventArgs param1) { this.PerformanceRendererChanged(); }
 	/// <summary>
 	/// An indeterminate check state counts as off.
 	/// </summary>
 	void SnowClicked(object param0, RoutedEventArgs param1) { var v = this.snow.IsChecked; this
 .RequestTreeSnowChange(v.GetValueOrDefault() && v.HasValue); }
-	void RelayQbMouse(object param0, MouseEventArgs param1) { if (this.qb != null) this.qb(); }
-	void RelayQbKey(object param0, KeyEventArgs param1) { if (this.qb != null) this.qb(); }
+	void RelaySnowAmountCommittedMouse(object param0, MouseEventArgs param1) { if (this.SnowAmountCommitted != null) this.SnowAmountCommitted(); }
+	void RelaySnowAmountCommittedKey(object param0, KeyEventArgs param1) { if (this.SnowAmountCommitted != null) this.SnowAmountCommitted(); }
 	void SnowSheddingClicked(object param0, RoutedEventArgs param1) { var v = this.snowShedding.IsChecked; this
 .RequestTreeSnowSheddingChange(v.GetValueOrDefault() && v.HasValue); }
 	/// <summary>
 	/// Combo order must match BaseIds. Index -1, meaning no selection, raises nothing.
 	/// </summary>
-	void BaseSelectionChanged(object param0, SelectionChangedEventArgs param1) { if (this.qm != null && this
-.bases.SelectedIndex >= 0) this.qm(EditorWindow.BaseIds[this.bases.SelectedIndex]); }
-	void StepDownClicked(object param0, RoutedEventArgs param1) { if (this.qq != null) this.qq(-0.05); }
-	void StepUpClicked(object param0, RoutedEventArgs param1) { if (this.qq != null) this.qq(0.05); }
+	void BaseSelectionChanged(object param0, SelectionChangedEventArgs param1) { if (this.BaseChanged != null && this
+.bases.SelectedIndex >= 0) this.BaseChanged(EditorWindow.BaseIds[this.bases.SelectedIndex]); }
+	void StepDownClicked(object param0, RoutedEventArgs param1) { if (this.BaseScaleRequested != null) this.BaseScaleRequested(-0.05); }
+	void StepUpClicked(object param0, RoutedEventArgs param1) { if (this.BaseScaleRequested != null) this.BaseScaleRequested(0.05); }
 }
 }
