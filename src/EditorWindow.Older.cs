@@ -38,16 +38,16 @@ public sealed partial class EditorWindow {
             }
             finally { preparingPublishPreview = false; }
         }
-	void RelayResetRequestedClick(object param0, RoutedEventArgs param1) { if (this.ResetRequested != null) this.ResetRequested(); }
-	void RelayUndoRequestedClick(object param0, RoutedEventArgs param1) { if (this.UndoRequested != null) this.UndoRequested(); }
-	void RelayDoneRequestedClick(object param0, RoutedEventArgs param1) { if (this.DoneRequested != null) this.DoneRequested(); }
-	void GroupSelectionChanged(object param0, SelectionChangedEventArgs param1) { if (this.activeGroup == 0) this
+	void RelayResetRequestedClick(object sender, RoutedEventArgs e) { if (this.ResetRequested != null) this.ResetRequested(); }
+	void RelayUndoRequestedClick(object sender, RoutedEventArgs e) { if (this.UndoRequested != null) this.UndoRequested(); }
+	void RelayDoneRequestedClick(object sender, RoutedEventArgs e) { if (this.DoneRequested != null) this.DoneRequested(); }
+	void GroupSelectionChanged(object sender, SelectionChangedEventArgs e) { if (this.activeGroup == 0) this
 .PopulateGallery(); }
-	void RelayPickRequestedClick(object param0, RoutedEventArgs param1) { if (this.PickRequested != null) this.PickRequested(); }
+	void RelayPickRequestedClick(object sender, RoutedEventArgs e) { if (this.PickRequested != null) this.PickRequested(); }
 	/// <summary>
 	/// Changes made while targets are being synced are not forwarded.
 	/// </summary>
-	void TargetSelectionChanged(object param0, SelectionChangedEventArgs param1) { var item = this.targets.SelectedItem
+	void TargetSelectionChanged(object sender, SelectionChangedEventArgs e) { var item = this.targets.SelectedItem
  as ComboBoxItem; if (!this.syncingTargets && item != null && this.TargetChanged != null) this
 .TargetChanged(item.Tag); }
 	/// <summary>
@@ -58,26 +58,26 @@ public sealed partial class EditorWindow {
 .SelectedShape] = this.controls.Value; this.RefreshCard(this.SelectedShape); } if (this
 .StyleChanged != null) this.StyleChanged(); }
 	void RelayStyleCommitted() { if (this.StyleCommitted != null) this.StyleCommitted(); }
-	void RelayDarknessCommittedMouse(object param0, MouseEventArgs param1) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
-	void RelayDarknessCommittedMouseButton(object param0, MouseButtonEventArgs param1) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
-	void RelayDarknessCommittedKey(object param0, KeyEventArgs param1) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
-	void RelayDarknessCommittedFocus(object param0, KeyboardFocusChangedEventArgs param1) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
-	void RendererSelectionChanged(object param0, SelectionChangedEventArgs param1) { this.PerformanceRendererChanged(); }
+	void RelayDarknessCommittedMouse(object sender, MouseEventArgs e) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
+	void RelayDarknessCommittedMouseButton(object sender, MouseButtonEventArgs e) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
+	void RelayDarknessCommittedKey(object sender, KeyEventArgs e) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
+	void RelayDarknessCommittedFocus(object sender, KeyboardFocusChangedEventArgs e) { if (this.DarknessCommitted != null) this.DarknessCommitted(); }
+	void RendererSelectionChanged(object sender, SelectionChangedEventArgs e) { this.PerformanceRendererChanged(); }
 	/// <summary>
 	/// An indeterminate check state counts as off.
 	/// </summary>
-	void SnowClicked(object param0, RoutedEventArgs param1) { var v = this.snow.IsChecked; this
+	void SnowClicked(object sender, RoutedEventArgs e) { var v = this.snow.IsChecked; this
 .RequestTreeSnowChange(v.GetValueOrDefault() && v.HasValue); }
-	void RelaySnowAmountCommittedMouse(object param0, MouseEventArgs param1) { if (this.SnowAmountCommitted != null) this.SnowAmountCommitted(); }
-	void RelaySnowAmountCommittedKey(object param0, KeyEventArgs param1) { if (this.SnowAmountCommitted != null) this.SnowAmountCommitted(); }
-	void SnowSheddingClicked(object param0, RoutedEventArgs param1) { var v = this.snowShedding.IsChecked; this
+	void RelaySnowAmountCommittedMouse(object sender, MouseEventArgs e) { if (this.SnowAmountCommitted != null) this.SnowAmountCommitted(); }
+	void RelaySnowAmountCommittedKey(object sender, KeyEventArgs e) { if (this.SnowAmountCommitted != null) this.SnowAmountCommitted(); }
+	void SnowSheddingClicked(object sender, RoutedEventArgs e) { var v = this.snowShedding.IsChecked; this
 .RequestTreeSnowSheddingChange(v.GetValueOrDefault() && v.HasValue); }
 	/// <summary>
 	/// Combo order must match BaseIds. Index -1, meaning no selection, raises nothing.
 	/// </summary>
-	void BaseSelectionChanged(object param0, SelectionChangedEventArgs param1) { if (this.BaseChanged != null && this
+	void BaseSelectionChanged(object sender, SelectionChangedEventArgs e) { if (this.BaseChanged != null && this
 .bases.SelectedIndex >= 0) this.BaseChanged(EditorWindow.BaseIds[this.bases.SelectedIndex]); }
-	void StepDownClicked(object param0, RoutedEventArgs param1) { if (this.BaseScaleRequested != null) this.BaseScaleRequested(-0.05); }
-	void StepUpClicked(object param0, RoutedEventArgs param1) { if (this.BaseScaleRequested != null) this.BaseScaleRequested(0.05); }
+	void StepDownClicked(object sender, RoutedEventArgs e) { if (this.BaseScaleRequested != null) this.BaseScaleRequested(-0.05); }
+	void StepUpClicked(object sender, RoutedEventArgs e) { if (this.BaseScaleRequested != null) this.BaseScaleRequested(0.05); }
 }
 }
