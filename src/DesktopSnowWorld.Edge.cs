@@ -169,12 +169,12 @@ internal sealed partial class DesktopSnowWorld
                 // The phase comes only from the segment and the low 8 bits of Id, so a given
                 // window always scatters in the same pattern without using random.
                 double phase = segment * .71 + (((int)edge.Id) & 255) * .07;
-                // Horizontal speed lies in 35..185.
-                double vx = 35 + 150 * (.5 + .5 * Math.Sin(phase * 1.37));
-                double vy = BallCompaction * Math.Sin(phase * .83);
+                // Fall speed lies in 35..185.
+                double fallSpeed = 35 + 150 * (.5 + .5 * Math.Sin(phase * 1.37));
+                double drift = BallCompaction * Math.Sin(phase * .83);
                 // Vertical jitter is at most ±min(5, 30% of the tallest column).
                 double y = lift / area + Math.Sin(phase) * Math.Min(5, highest * .3);
-                material.Collapse(area, new Point(edge.X + arm / area, y), vy, vx, retiredGeneration,
+                material.Collapse(area, new Point(edge.X + arm / area, y), drift, fallSpeed, retiredGeneration,
                     Math.Max(2, (last - first) * edge.Spacing), Math.Max(2, highest), parcelArea);
             }
         }
