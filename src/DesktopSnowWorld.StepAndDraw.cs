@@ -42,7 +42,7 @@ namespace DesktopFir
                         double x, y;
                         MagnetPoint(ball, target, ball.MagnetFromSide, progress,
                             out x, out y);
-                        bool clear = false;
+                        bool blocked = false;
                         foreach (Ball other in Balls)
                         {
                             if (other == ball || other == target || other.Broken ||
@@ -52,14 +52,14 @@ namespace DesktopFir
                             var minimum = (ball.R + other.R) * .9;
                             if (dx * dx + dy * dy < minimum * minimum)
                             {
-                                clear = true;
+                                blocked = true;
                                 break;
                             }
                         }
                         // Any other ball within 90% of the radii sum at the next glide point
                         // cancels the magnet. The ball skips physics for this frame and moves
                         // freely from the next one.
-                        if (clear)
+                        if (blocked)
                         {
                             ball.MagnetTarget = 0;
                             continue;
