@@ -489,7 +489,7 @@ namespace DesktopFir
             double columns = Math.Min(72, width / (14 * Unit()));
             return Math.Max(8, Math.Min(96, columns * Math.Max(0, Math.Min(1.5, amount))));
         }
-        private void TrackWindowToss(Edge old, Edge edge, double now, bool userMovingWindow)
+        private void TrackWindowMotion(Edge old, Edge edge, double now, bool userMovingWindow)
         {
             if (double.IsNaN(now) || double.IsInfinity(now) || edge.Taskbar) return;
             WindowMotion motion;

@@ -455,7 +455,7 @@ namespace DesktopFir
                     if (material != null) material.DiscardLayer(edge.Id);
                 }
                 edge.Adopt(old, this, edge.Reset);
-                TrackWindowToss(old, edge, now, movingWindow == edge.Id);
+                TrackWindowMotion(old, edge, now, movingWindow == edge.Id);
                 if (old != null)
                 {
                     foreach (Ball ball in Balls)
