@@ -158,7 +158,7 @@ namespace DesktopFir {
 
         internal struct Grain {
             public double X,Y,Vx,Vy,Size,DrawSize,Phase,Age,Life;
-            public int Art,Parallax;public bool Powder,DoubleWeather;
+            public int Art,Parallax;public bool Powder,Giant;
             public float Opacity;public long Layer;
         }
         private struct Splat {

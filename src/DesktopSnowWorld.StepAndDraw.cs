@@ -471,7 +471,7 @@ namespace DesktopFir
                     : (float)(g.Opacity * visibility);
                 double size = g.Powder
                     ? g.Size
-                    : g.DrawSize * (g.DoubleWeather ? 1 + weatherGiantWeight : 1);
+                    : g.DrawSize * (g.Giant ? 1 + weatherGiantWeight : 1);
                 double x = g.X + (g.Powder ? 0 : g.Vx * prediction);
                 double y = g.Y + (g.Powder ? 0 : g.Vy * prediction);
                 int art = !g.Powder && g.Art == 6 ? 4 : g.Art;

@@ -862,7 +862,7 @@ namespace DesktopFir
                         (area.Height + 200) / Math.Max(10, Math.Abs(fall)) * 1.4)),
                     Parallax = parallax,
                     Opacity = ParallaxOpacity(parallax),
-                    DoubleWeather = giant,
+                    Giant = giant,
                     Art = Settings.Mode == 1 ? 4
                         : 4 + (random.NextDouble() < 0.18 ? 2 : random.NextDouble() < 0.5 ? 1 : 5)
             };
