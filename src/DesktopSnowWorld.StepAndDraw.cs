@@ -601,7 +601,7 @@ namespace DesktopFir
         internal bool HasAnimatedBallMotion(DesktopSnowSettings value)
         {
             // The motion threshold is 5% of one unit.
-            double unit = .05 * Unit();
+            double motionThreshold = .05 * Unit();
             foreach (Ball ball in Balls)
             {
                 if (ball.Broken) continue;
@@ -617,7 +617,7 @@ namespace DesktopFir
                 if (single && SingleContactSeparated(ball, support, Unit()))
                     return true;
                 if (single && !value.BallPhysicsEnabled) continue;
-                if (Math.Abs(ball.Vx) + Math.Abs(ball.Vy) > unit) return true;
+                if (Math.Abs(ball.Vx) + Math.Abs(ball.Vy) > motionThreshold) return true;
             }
             return false;
         }
