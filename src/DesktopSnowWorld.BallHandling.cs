@@ -258,12 +258,12 @@ sealed partial class DesktopSnowWorld {
         foreach(var carried in Balls)if(carried.Held){count++;maxBottom=Math.Max(maxBottom,carried.Y+carried.R-root.Y);}
         // A single held ball is not clamped to the taskbar.
         if(count<2)return y;
-        Rect screen=Rect.Empty;double horizontal=double.MaxValue;
+        Rect screen=Rect.Empty;double nearestDistance=double.MaxValue;
         foreach(var candidate in Screens){
             if(x<candidate.Left||x>=candidate.Right)continue;
             // Among screens that contain x, picks the one vertically nearest to y.
             double distance=y<candidate.Top?candidate.Top-y:y>candidate.Bottom?y-candidate.Bottom:0;
-            if(distance<horizontal){horizontal=distance;screen=candidate;}
+            if(distance<nearestDistance){nearestDistance=distance;screen=candidate;}
         }
         if(screen.IsEmpty)return y;
         foreach(var taskbar in Edges){
