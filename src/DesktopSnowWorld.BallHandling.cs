@@ -42,7 +42,7 @@ sealed partial class DesktopSnowWorld {
         }
         // Samples every 4u or less. For example, a 10u stroke gives 3 steps of about 3.3u.
         int steps=Math.Max(1,(int)Math.Ceiling(distance/(4*u)));
-        foreach(var snow in Edges) BrushSurfaceEdge(snow,previous,delta,steps,distance/steps,u,broad);
+        foreach(var edge in Edges) BrushSurfaceEdge(edge,previous,delta,steps,distance/steps,u,broad);
     }
     internal Ball AddBall(double x,double y,double radius){
         if(Balls.Count>=BallLimit)return null;
