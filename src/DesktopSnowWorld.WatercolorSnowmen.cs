@@ -131,14 +131,14 @@ namespace DesktopFir
                 double elapsed = head.DecorationStamp > 0 ? Math.Max(0, Math.Min(0.12, now - head.DecorationStamp)) : 0;
                 double advance = Math.Min(0.05, elapsed);
                 head.DecorationStamp = now;
-                bool release = desired && (head.Held || Math.Abs(head.Vx) + Math.Abs(head.Vy) < 30 * Unit());
+                bool settled = desired && (head.Held || Math.Abs(head.Vx) + Math.Abs(head.Vy) < 30 * Unit());
                 if (desired) ChooseWatercolorKit(head, lower);
                 head.DecorationAmount = Math.Max(0, Math.Min(1, head.DecorationAmount + advance * (desired ? 1.3 : -3.5)));
                 // The lower ball's id, position and radius are snapshotted here, so the fade-out
                 // can still draw after the stack breaks apart.
                 if (desired) { head.DecorationParent = lower.Id; head.DecorationX = lower.X; head.DecorationY = lower.Y; head.DecorationR = lower.R; }
                 head.WatercolorHead = desired || (head.DecorationAmount > 0.001 && head.DecorationR > 0);
-                if (head.WatercolorHead) PrepareLiveSnowman(head, desired, release, elapsed);
+                if (head.WatercolorHead) PrepareLiveSnowman(head, desired, settled, elapsed);
             }
             watercolorBallOrder.Clear();
             foreach (Ball b in Balls) OrderWatercolorBall(b, 0);
