@@ -481,15 +481,15 @@ namespace DesktopFir
                 * (3 - 2 * head.DecorationAmount));
             Point center = PredictedBallCenter(head), parentCenter = parent == null
                 ? new Point(head.DecorationX, head.DecorationY) : PredictedBallCenter(parent);
-            double h = head.R, childX = parentCenter.X, baseY = parentCenter.Y, d = head.DecorationR;
+            double h = head.R, parentX = parentCenter.X, parentY = parentCenter.Y, parentRadius = head.DecorationR;
             // For 0.1 s of every 6 s art 3 replaces art 2. The phase is offset by 0.79 s per id,
             // so snowmen do not switch in unison.
             PutSnowmanAccessory(output, ref count, Settings.SnowmanAnimationEnabled && (now + head.Id * 0.79) % 6.0 < 0.1 ? SnowArt.Blink : SnowArt.Face,
                 new Rect(center.X - h, center.Y - h, h * 2, h * 2), a, layer, head, now);
-            PutSnowmanAccessory(output, ref count, SnowArt.Arms, new Rect(childX - d * 1.75,
-                baseY - d * 1.34, d * 3.5, d * 2.3), a, layer, head, now);
-            PutSnowmanAccessory(output, ref count, SnowArt.Buttons, new Rect(childX - d * 0.33,
-                baseY - d * 0.63, d * 0.66, d * 1.4), a, layer, head, now);
+            PutSnowmanAccessory(output, ref count, SnowArt.Arms, new Rect(parentX - parentRadius * 1.75,
+                parentY - parentRadius * 1.34, parentRadius * 3.5, parentRadius * 2.3), a, layer, head, now);
+            PutSnowmanAccessory(output, ref count, SnowArt.Buttons, new Rect(parentX - parentRadius * 0.33,
+                parentY - parentRadius * 0.63, parentRadius * 0.66, parentRadius * 1.4), a, layer, head, now);
             // The art index steps by six per hat, plus Colour. The scarf on the next line uses the
             // same layout.
             PutSnowmanAccessory(output, ref count, SnowArt.HatStart + head.Hat * 6 + head.Colour,
