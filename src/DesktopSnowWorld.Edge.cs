@@ -711,10 +711,10 @@ internal sealed partial class DesktopSnowWorld
                 int center = Index(local);
                 int first = Math.Max(0, center - reach);
                 int last = Math.Min(Snow.Length - 1, center + reach);
-                double left = area;
+                double remaining = area;
                 // Cells that fill up drop out of the next pass's total, so the remainder is spread
                 // over the cells with room left.
-                for (int pass = 0; pass < 3 && left > 1e-5; pass++)
+                for (int pass = 0; pass < 3 && remaining > 1e-5; pass++)
                 {
                     double total = 0;
                     for (int n = first; n <= last; n++)
@@ -724,20 +724,20 @@ internal sealed partial class DesktopSnowWorld
                             total += Weight(n, local, reach);
                     }
                     if (total < 1e-5) break;
-                    double share = left;
+                    double share = remaining;
                     for (int n = first; n <= last; n++)
                     {
                         if (!(Exposed[n] || allowCovered) || (snowfall && !Sky[n])) continue;
                         double room = Math.Max(0, Capacity[n] * owner.Settings.Depth * (snowfall ? Lobes[n] : 1) - Snow[n]) * SampleWidth(n);
                         double put = Math.Min(room, share * Weight(n, local, reach) / total);
                         Snow[n] += put / SampleWidth(n);
-                        left -= put;
+                        remaining -= put;
                     }
                 }
-                if (left < area) Version++;
+                if (remaining < area) Version++;
                 // Returns the area that could not be placed; the caller decides what happens to
                 // it.
-                return left;
+                return remaining;
             }
 
             private double Weight(int i, double x, int reach)
