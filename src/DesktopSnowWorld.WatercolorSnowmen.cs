@@ -465,8 +465,8 @@ namespace DesktopFir
                 * (1 - Math.Exp(-dt / 0.035));
             double speed = Math.Abs(motion.LooseSpeed) / Unit();
             // Zero below 30 units/s, rising toward 1. At 250 it is 220/470 ≈ 0.47.
-            double path = Math.Max(0, (speed - 30) / (speed + 220));
-            double target = 0.3 * path * instantaneous;
+            double carry = Math.Max(0, (speed - 30) / (speed + 220));
+            double target = 0.3 * carry * instantaneous;
             double alpha = 1 - Math.Exp(-dt / 0.105);
             // Distance covered over dt while the carry speed relaxes toward the target with a
             // 0.105 s time constant, which is the exact integral of the update below.
@@ -475,8 +475,8 @@ namespace DesktopFir
             motion.LooseCarrySpeed += (target - motion.LooseCarrySpeed) * alpha;
             // Roll is relative to the window: the carry distance minus the share of the window's
             // own movement.
-            motion.LooseRoll = advanced - 0.98 * path * dx;
-            motion.LooseExitSpeed = (1 - 0.98 * path) * instantaneous
+            motion.LooseRoll = advanced - 0.98 * carry * dx;
+            motion.LooseExitSpeed = (1 - 0.98 * carry) * instantaneous
                 + motion.LooseCarrySpeed;
         }
         private double WindowReleaseParcelTarget(double width)
