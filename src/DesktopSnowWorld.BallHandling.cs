@@ -198,18 +198,18 @@ sealed partial class DesktopSnowWorld {
         double reference=3*Unit();
         foreach(var edge in Edges){
             if(edge.Suppressed||!edge.Active(Settings)||oldX<edge.X||oldX>=edge.X+edge.Width||x<edge.X||x>=edge.X+edge.Width)continue;
-            double oldY0=edge.BaseY(oldX-edge.X)-edge.At(oldX-edge.X),endY=edge.BaseY(x-edge.X)-edge.At(x-edge.X);
+            double startSurfaceY=edge.BaseY(oldX-edge.X)-edge.At(oldX-edge.X),endSurfaceY=edge.BaseY(x-edge.X)-edge.At(x-edge.X);
             // Rolling only happens when the ball rests within 3u of the surface at both the start
             // and the end of the move.
-            if(Math.Abs(oldY+b.R-oldY0)>reference||Math.Abs(y+b.R-endY)>reference)continue;
+            if(Math.Abs(oldY+b.R-startSurfaceY)>reference||Math.Abs(y+b.R-endSurfaceY)>reference)continue;
             // Steps are about half a cell wide, with at most 128 steps.
             int steps=Math.Min(128,Math.Max(1,(int)Math.Ceiling(Math.Abs(deltaX)/Math.Max(1,edge.Spacing*.5))));
-            double stepX=deltaX/steps,before=b.R;bool rolled=false;
+            double stepX=deltaX/steps,startRadius=b.R;bool rolled=false;
             for(int s=1;s<=steps;s++){
                 double candidateX=oldX+stepX*s,local=candidateX-edge.X;int i=edge.Index(local);
                 // Uses the starting radius so that growth during the loop does not push later
                 // steps off the surface test.
-                double candidateY=oldY+deltaY*s/steps+before,surfaceY=edge.BaseY(local)-edge.At(local);
+                double candidateY=oldY+deltaY*s/steps+startRadius,surfaceY=edge.BaseY(local)-edge.At(local);
                 if(!edge.Exposed[i]||Math.Abs(candidateY-surfaceY)>reference||
                    !Visibility.Visible(edge.Id,candidateX,surfaceY))continue;
                 b.X=candidateX;RollSnow(b,edge,i,Math.Abs(stepX)*WeatherLayerFadeSeconds);
@@ -217,7 +217,7 @@ sealed partial class DesktopSnowWorld {
                 b.Angle+=stepX/Math.Max(1,b.R)*57.3;rolled=true;
             }
             b.X=x;
-            if(rolled&&b.R>before){
+            if(rolled&&b.R>startRadius){
                 // A grown ball would sink into the surface, so the whole held group is lifted by
                 // the difference.
                 double delta=edge.BaseY(x-edge.X)-edge.At(x-edge.X)-b.R-y;
