@@ -265,11 +265,11 @@ namespace DesktopFir
                         -armH * (arm == 0 ? k.LeftY : k.RightY), armW, armH), alpha, head.Layer, pose);
                 }
             } else if (phase == 1) for (int i = 0; i < 3; i++) {
-                double word = body * 0.20, y = lowerY - body * 0.22 + i * body * 0.42 - word / 2;
+                double buttonWidth = body * 0.20, y = lowerY - body * 0.22 + i * body * 0.42 - buttonWidth / 2;
                 Matrix trunk = Matrix.Identity; trunk.RotateAt(frame.BodyAngle, lowerX, lowerY);
                 PutPose(output, ref n, first + SnowArt.WatercolorButton1 + i,
-                    new Rect(lowerX + body * 0.12 - word / 2 + motion.GazeX * motion.Reach * 0.8, y, word,
-                        word * SnowArt.WatercolorAspect(kit, SnowArt.WatercolorButton1 + i)), alpha, head.Layer, trunk);
+                    new Rect(lowerX + body * 0.12 - buttonWidth / 2 + motion.GazeX * motion.Reach * 0.8, y, buttonWidth,
+                        buttonWidth * SnowArt.WatercolorAspect(kit, SnowArt.WatercolorButton1 + i)), alpha, head.Layer, trunk);
             } else {
                 double scarf = R * 54 / 56, scarfWidth = scarf * k.ScarfWidth;
                 if (phase == 3) {
