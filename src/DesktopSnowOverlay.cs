@@ -873,7 +873,7 @@ internal sealed class DesktopSnowOverlay : IDisposable {
         double last=SnowFlight.Now,nextRefreshProbe=0,nextWindowRead=0,nextScreenCheck=0,nextInputCheck=0,nextVisibility=0;
         double hiddenSince=-1,offscreenUnusedSince=-1,nextFrame=0,nextStatus=0;
         FixedSnowClock fixedClock=new FixedSnowClock();
-        var glissadeImpacts=new Dictionary<long,Rect>();
+        var supportSnapshot=new Dictionary<long,Rect>();
         var changedMasks=new HashSet<SnowSpriteMask>();
         int prepared=0;
         bool preparedFrame=false;
@@ -1070,14 +1070,14 @@ internal sealed class DesktopSnowOverlay : IDisposable {
                 // Any support in the snapshot that vanished or became suppressed makes the
                 // prepared frame unusable. It also forces an immediate full frame on every
                 // monitor.
-                if(world.PresentationPaused||!TransportSupportsPresent(glissadeImpacts,world.Edges)) {
+                if(world.PresentationPaused||!TransportSupportsPresent(supportSnapshot,world.Edges)) {
                     preparedFrame=false;
                     nextFrame=0;
                     foreach(MonitorFrames frame in monitors)frame.Cadence.Reset();
-                } else if(!TransportSupportsMatch(glissadeImpacts,world.Edges))
+                } else if(!TransportSupportsMatch(supportSnapshot,world.Edges))
                     preparedFrame=false;
                 else if(windows.GeometryBuildCount!=geometryVersion) {
-                    MoveCachedSupportSprites(sprites,prepared,glissadeImpacts,
+                    MoveCachedSupportSprites(sprites,prepared,supportSnapshot,
                         world.Edges,changedMasks);
                     int transportCount=prepared;
                     if(active.WindowGarlands)
@@ -1279,7 +1279,7 @@ internal sealed class DesktopSnowOverlay : IDisposable {
                 treeWindow.Append(now,sprites,count,world,gpuFrame,false,false);
             count+=treeCount;
             prepared=count;
-            SnapshotSupports(glissadeImpacts,world.Edges);
+            SnapshotSupports(supportSnapshot,world.Edges);
             preparedFrame=true;
             if(active.WindowGarlands&&!garlandsProtectedFullscreen)
                 count=WindowGarland.Append(snapshot,sprites,count,
