@@ -319,7 +319,7 @@ sealed partial class DesktopSnowWorld {
             if(lower==upper||carried.Contains(lower)||!StableStack(lower)||
                upper.R>lower.R*1.15||Math.Abs(lower.Vx)>100*u||Math.Abs(lower.Vy)>100*u||
                !FreeStackTop(lower,upper)||!Visibility.Visible(lower.Layer,upper.X,upper.Y))continue;
-            double dx=upper.X-lower.X,topOffset=lower.Y-(lower.R+upper.R)*.96,dy=upper.Y-topOffset;
+            double dx=upper.X-lower.X,contactY=lower.Y-(lower.R+upper.R)*.96,dy=upper.Y-contactY;
             double migrationThreshold=Math.Max(BallCompaction*u,lower.R*WindowTossFraction+upper.R*.55);
             double belowThreshold=Math.Max(70*u,(lower.R+upper.R)*1.4),aboveThreshold=Math.Max(22*u,upper.R);
             double targetSpace=lower.R+upper.R;
