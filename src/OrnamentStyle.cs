@@ -127,15 +127,15 @@ namespace DesktopFir {
             }
             // Entries live only while the source bitmap is alive. The bitmaps are weakly held, so
             // they can be collected and rebuilt.
-            var byStyle = cache.GetOrCreateValue(source);
-            lock (byStyle) {
+            var byShape = cache.GetOrCreateValue(source);
+            lock (byShape) {
                 string staticKey = shape ?? "";
-                Dictionary<OrnamentStyle, WeakReference> byShape;
-                if (!byStyle.TryGetValue(staticKey, out byShape))
-                    byStyle.Add(staticKey, byShape = new Dictionary<OrnamentStyle, WeakReference>());
+                Dictionary<OrnamentStyle, WeakReference> byStyle;
+                if (!byShape.TryGetValue(staticKey, out byStyle))
+                    byShape.Add(staticKey, byStyle = new Dictionary<OrnamentStyle, WeakReference>());
 
                 WeakReference cached;
-                if (byShape.TryGetValue(this, out cached)) {
+                if (byStyle.TryGetValue(this, out cached)) {
                     var value = cached.Target as BitmapSource;
                     if (value != null) return value;
                 }
@@ -168,8 +168,8 @@ namespace DesktopFir {
                 bitmap.Freeze();
                 // The cap is 2 styles per shape above 200000 pixels, otherwise 6. The whole set is
                 // dropped once the cap is reached.
-                if (byShape.Count >= (width * height > 200000 ? 2 : 6)) byShape.Clear();
-                byShape[this] = new WeakReference(bitmap);
+                if (byStyle.Count >= (width * height > 200000 ? 2 : 6)) byStyle.Clear();
+                byStyle[this] = new WeakReference(bitmap);
                 return bitmap;
             }
         }
