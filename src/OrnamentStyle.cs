@@ -48,17 +48,17 @@ namespace DesktopFir {
             }
 
             /// <summary>
-            /// origB reads byte k+2, which is red in Bgra32, and takes the tint's red, so each tint
+            /// origR reads byte k+2, which is red in Bgra32, and takes the tint's red, so each tint
             /// component lands on its own channel. The result is premultiplied by alpha with
             /// rounding: tone 200 at alpha 128 gives (25600 + 127) / 255 = 100.
             /// </summary>
             public void Apply(byte[] p, int k, int a, double weight) {
-                double origB = p[k + 2], origG = p[k + 1], origR = p[k];
-                double blue = origB, green = origG, red = origR;
+                double origR = p[k + 2], origG = p[k + 1], origB = p[k];
+                double red = origR, green = origG, blue = origB;
                 if (tint) {
-                    double high = Math.Max(origB, Math.Max(origG, origR));
-                    double shoulder = Math.Min(origB, Math.Min(origG, origR));
-                    double luma = high * 0.83 + (0.213 * origB + 0.715 * origG + 0.072 * origR) * 0.17;
+                    double high = Math.Max(origR, Math.Max(origG, origB));
+                    double shoulder = Math.Min(origR, Math.Min(origG, origB));
+                    double luma = high * 0.83 + (0.213 * origR + 0.715 * origG + 0.072 * origB) * 0.17;
                     double quality = Math.Min(this.red, Math.Min(this.green, this.blue));
                     // Pale tints lift the dark floor to 255 * paleShoulder * quality and flatten
                     // the curve, so a white tint never leaves black areas.
@@ -68,18 +68,18 @@ namespace DesktopFir {
                     // plain luma so highlights stay white, while mid tones take the full tint
                     // (shoulder 128 gives fill of about 0.06).
                     double fill = bright * bright * bright * bright;
-                    blue = luma * (this.red + (1.0 - this.red) * fill);
+                    red = luma * (this.red + (1.0 - this.red) * fill);
                     green = luma * (this.green + (1.0 - this.green) * fill);
-                    red = luma * (this.blue + (1.0 - this.blue) * fill);
+                    blue = luma * (this.blue + (1.0 - this.blue) * fill);
                     // Weight 0 keeps the original colour and 1 takes the full tint.
-                    blue = origB + (blue - origB) * weight;
-                    green = origG + (green - origG) * weight;
                     red = origR + (red - origR) * weight;
+                    green = origG + (green - origG) * weight;
+                    blue = origB + (blue - origB) * weight;
                 }
-                double y = 0.213 * blue + 0.715 * green + 0.072 * red;
-                p[k] = (byte)((tone[Byte(y + (red - y) * saturation)] * a + 127) / 255);
+                double y = 0.213 * red + 0.715 * green + 0.072 * blue;
+                p[k] = (byte)((tone[Byte(y + (blue - y) * saturation)] * a + 127) / 255);
                 p[k + 1] = (byte)((tone[Byte(y + (green - y) * saturation)] * a + 127) / 255);
-                p[k + 2] = (byte)((tone[Byte(y + (blue - y) * saturation)] * a + 127) / 255);
+                p[k + 2] = (byte)((tone[Byte(y + (red - y) * saturation)] * a + 127) / 255);
             }
         }
 
