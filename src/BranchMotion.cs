@@ -329,11 +329,11 @@ namespace DesktopFir {
     b.Left=Columns;b.Top=Rows;b.Right=b.Bottom=0;
    }
    for(int plane=0;plane<3;plane++)
-    for(int i=0;i<restPoints.Length;i++){var p=restPoints[i];Nearest(p,plane,out var b,out var first,out var other,out var second);
-     // The out names shift here: b and other are the two boughs, first and second their scores.
+    for(int i=0;i<restPoints.Length;i++){var p=restPoints[i];Nearest(p,plane,out var best,out var bestScore,out var runnerUp,out var runnerUpScore);
+     // best and runnerUp are the two boughs, bestScore and runnerUpScore their scores.
      // With scores 0.4 and 0.2, near = Smooth(0.84) ≈ 0.931, the squared shares are 0.8 and 0.2,
      // and the weights are ≈ 0.745 and 0.186. A lone bough takes all of near.
-     if(b!=null){double near=Smooth(Math.Min(1,first*2.1));first*=first;second*=second;b.Weights[i]=near*first/(first+second);if(other!=null)other.Weights[i]=near*second/(first+second);}
+     if(best!=null){double near=Smooth(Math.Min(1,bestScore*2.1));bestScore*=bestScore;runnerUpScore*=runnerUpScore;best.Weights[i]=near*bestScore/(bestScore+runnerUpScore);if(runnerUp!=null)runnerUp.Weights[i]=near*runnerUpScore/(bestScore+runnerUpScore);}
     }
    var smoothed=new double[restPoints.Length];
    int across=Columns+1;
