@@ -237,10 +237,10 @@ namespace DesktopFir {
   static double Smooth(double x){x=Math.Max(0,Math.Min(1,x));return x*x*(3-2*x);}
   // X is centred on the photograph; the hinge sits just beside the trunk on the tip's side.
   void AddBough(int plane,Point tip,double rootY){
-   double towardCentre=Math.Sign(tip.X-.5);
+   double tipSide=Math.Sign(tip.X-.5);
    // A tip exactly at X = 0.5 has sign 0 and hinges at 0.497. A tip at X = 0.2 wants an offset of
    // 0.036, which is capped to 0.024, giving 0.473.
-   AddBough(plane,tip,new Point(.497+towardCentre*Math.Min(.024,Math.Abs(tip.X-.5)*.12),rootY),false);
+   AddBough(plane,tip,new Point(.497+tipSide*Math.Min(.024,Math.Abs(tip.X-.5)*.12),rootY),false);
   }
   void AddBough(int plane,Point tip,Point hinge,bool facesViewer){
    // X is scaled by the aspect so lengths and normals are isotropic. Deform divides X offsets by
