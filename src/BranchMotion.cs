@@ -519,15 +519,15 @@ namespace DesktopFir {
    // A 45 ms blend gives a physical cursor force while rejecting the temporal
    // shimmer an instant nearest-branch reclassification would inject every frame.
    double forceBlend=1-Math.Exp(-dt/.045);
-   bool hoverAttraction=motionEnabled&&freeHover&&to is Point;
-   var cursorImage=hoverAttraction?new Point(to.Value.X*photoAspect,to.Value.Y):default(Point);
+   bool hoverRepulsion=motionEnabled&&freeHover&&to is Point;
+   var cursorImage=hoverRepulsion?new Point(to.Value.X*photoAspect,to.Value.Y):default(Point);
    foreach(var bough in boughs){
-    var pull=hoverAttraction&&bough.Skin.Count>0?
+    var push=hoverRepulsion&&bough.Skin.Count>0?
      BranchCursorRepulsion.Sample(cursorImage,bough.Root,bough.Axis,bough.Normal,
       bough.Length,bough.Curve,ref bough.CursorSide)*
       BranchCursorRepulsion.DepthGain(bough.Plane):default(Vector);
-    if(!hoverAttraction)bough.CursorSide=0;
-    bough.Repulsion+=(pull-bough.Repulsion)*forceBlend;
+    if(!hoverRepulsion)bough.CursorSide=0;
+    bough.Repulsion+=(push-bough.Repulsion)*forceBlend;
     if(bough.Repulsion.LengthSquared<1e-12)bough.Repulsion=default;
     if(bough.Repulsion.LengthSquared>1e-12)bough.Active=true;
    }
