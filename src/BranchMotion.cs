@@ -181,10 +181,9 @@ namespace DesktopFir {
    var s=tree as BitmapSource;photoAspect=s==null?.756:s.PixelWidth/(double)s.PixelHeight;
    sourcePixelHeight=s==null?int.MaxValue:s.PixelHeight;
    mask=MakeAlphaMask(s);
-   restPoints=new Point[41*57];
-   // The vertex grid is (Columns+1) × (Rows+1) = 41 × 57, indexed y·41+x. Bind and the literal
-   // sizes here must change together with Columns and Rows.
-   for(int y=0;y<=Rows;y++)for(int x=0;x<=Columns;x++)restPoints[y*41+x]=new Point(x/(double)Columns,y/(double)Rows);
+   restPoints=new Point[(Columns+1)*(Rows+1)];
+   // The vertex grid is (Columns+1) × (Rows+1) = 41 × 57, indexed y·(Columns+1)+x.
+   for(int y=0;y<=Rows;y++)for(int x=0;x<=Columns;x++)restPoints[y*(Columns+1)+x]=new Point(x/(double)Columns,y/(double)Rows);
    for(int p=0;p<3;p++){offsets[p]=new Vector[restPoints.Length];displayedOffsets[p]=new Vector[restPoints.Length];}
    int rasterHeight=s==null?movementResolution:Math.Min(movementResolution,s.PixelHeight);
    for(int r=0;r<3;r++)rasters[r]=new BranchRaster(Math.Max(2,(int)Math.Round(photoAspect*rasterHeight)),Math.Max(2,rasterHeight),Columns,Rows);
@@ -359,7 +358,7 @@ namespace DesktopFir {
    // Weights under 0.002 are dropped. The bounding box grows only for kept vertices, and it is the
    // dirty region passed to Present.
    if(weight<.002)return;
-   int x=index%41,y=index/41;
+   int x=index%(Columns+1),y=index/(Columns+1);
    b.Left=Math.Min(b.Left,x);b.Right=Math.Max(b.Right,x);b.Top=Math.Min(b.Top,y);b.Bottom=Math.Max(b.Bottom,y);
    Vector r=p-b.Root,outer=p-b.Joint;double along=r*b.Axis;
    // TipWeight is 0 up to half the length and reaches 1 at 73 %, so the extra bend acts only on
