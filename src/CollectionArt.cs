@@ -153,8 +153,8 @@ namespace DesktopFir {
     /// </summary>
     private static BitmapSource CleanCutout(BitmapSource source, Point hanger) {
       int width = source.PixelWidth, height = source.PixelHeight;
-      byte[] b = new byte[width * height * 4];
-      source.CopyPixels(b, width * 4, 0);
+      byte[] pixels = new byte[width * height * 4];
+      source.CopyPixels(pixels, width * 4, 0);
       int[] label = new int[width * height];
       // Slot 0 stands for unlabelled pixels and is never kept, so label values index size and keep
       // directly.
@@ -165,7 +165,7 @@ namespace DesktopFir {
       int[] queue = new int[width * height];
       int largest = 0;
       for (int start = 0; start < label.Length; start++) {
-        if (label[start] != 0 || b[start * 4 + 3] < 20) { continue; }
+        if (label[start] != 0 || pixels[start * 4 + 3] < 20) { continue; }
         int id = size.Count, head = 0, tail = 1, count = 0;
         bool anchored = false;
         queue[0] = start;
@@ -180,7 +180,7 @@ namespace DesktopFir {
           for (int yy = Math.Max(0, y - 1); yy <= Math.Min(height - 1, y + 1); yy++) {
             for (int xx = Math.Max(0, x - 1); xx <= Math.Min(width - 1, x + 1); xx++) {
               int near = yy * width + xx;
-              if (label[near] != 0 || b[near * 4 + 3] < 20) { continue; }
+              if (label[near] != 0 || pixels[near * 4 + 3] < 20) { continue; }
               label[near] = id;
               queue[tail++] = near;
             }
@@ -196,27 +196,27 @@ namespace DesktopFir {
         // If the largest piece has 20000 pixels the bar is 80; it never drops below 10.
         if (size[id] >= Math.Max(10, largest * 0.004)) { keep[id] = true; }
       }
-      bool[] lampCore = new bool[width * height];
-      for (int y = 0; y < label.Length; y++) {
-        if (keep[label[y]]) { lampCore[y] = true; }
+      bool[] kept = new bool[width * height];
+      for (int index = 0; index < label.Length; index++) {
+        if (keep[label[index]]) { kept[index] = true; }
       }
       // Faint pixels next to a kept piece stay; everything else not kept is cleared.
-      for (int y = 0; y < label.Length; y++) {
-        if (lampCore[y]) { continue; }
+      for (int index = 0; index < label.Length; index++) {
+        if (kept[index]) { continue; }
         bool adjoins = false;
         // Only faint pixels (alpha 1 to 19) can be saved, and only when a kept pixel lies in the 3
         // by 3 block around them.
-        if (b[y * 4 + 3] > 0 && b[y * 4 + 3] < 20) {
-          int x = y % width, yy = y / width;
-          for (int my = Math.Max(0, yy - 1); my <= Math.Min(height - 1, yy + 1); my++) {
-            for (int mx = Math.Max(0, x - 1); mx <= Math.Min(width - 1, x + 1); mx++) { adjoins |= lampCore[my * width + mx]; }
+        if (pixels[index * 4 + 3] > 0 && pixels[index * 4 + 3] < 20) {
+          int x = index % width, y = index / width;
+          for (int my = Math.Max(0, y - 1); my <= Math.Min(height - 1, y + 1); my++) {
+            for (int mx = Math.Max(0, x - 1); mx <= Math.Min(width - 1, x + 1); mx++) { adjoins |= kept[my * width + mx]; }
           }
         }
         // Zeroing all four bytes gives full transparency in premultiplied format.
-        if (!adjoins) { Array.Clear(b, y * 4, 4); }
+        if (!adjoins) { Array.Clear(pixels, index * 4, 4); }
       }
       // The result is 96 dpi whatever the resolution of the sheet.
-      BitmapSource cut = BitmapSource.Create(width, height, 96, 96, PixelFormats.Pbgra32, null, b, width * 4);
+      BitmapSource cut = BitmapSource.Create(width, height, 96, 96, PixelFormats.Pbgra32, null, pixels, width * 4);
       cut.Freeze();
       return cut;
     }
