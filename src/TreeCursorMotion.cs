@@ -38,10 +38,10 @@ namespace DesktopFir {
 					double mask=Smooth((fx-.452)/.006)*Smooth((.526-fx)/.007);
 					double g=pixels[o+1],r=pixels[o+2];
 					// Trunk wood is ruddy brown (red dominant); pixels greener than red survive.
-					double ruddy=(g-r)/Math.Max(18.0,r+g);
-					// Pixels with ruddy ≥ 0.12 are kept fully; at -0.012 or below they get no
+					double greenness=(g-r)/Math.Max(18.0,r+g);
+					// Pixels with greenness ≥ 0.12 are kept fully; at -0.012 or below they get no
 					// protection.
-					double twig=Smooth((ruddy+.012)/.132)*(1.0-pot);
+					double twig=Smooth((greenness+.012)/.132)*(1.0-pot);
 					double removal=vertical*mask*(1.0-twig);
 					double alpha=pixels[o+3]*(1.0-removal);
 					pixels[o+3]=(byte)Math.Round(alpha);
