@@ -45,15 +45,15 @@ internal static class BaseArt
     {
         BitmapSource sheet = Picture("gifts");
         int width = sheet.PixelWidth, height = sheet.PixelHeight;
-        byte[] premultiplied = new byte[width * height * 4];
+        byte[] pixels = new byte[width * height * 4];
         new FormatConvertedBitmap(sheet,
-            System.Windows.Media.PixelFormats.Bgra32, null, 0).CopyPixels(premultiplied, width * 4, 0);
+            System.Windows.Media.PixelFormats.Bgra32, null, 0).CopyPixels(pixels, width * 4, 0);
         byte[] regions = new byte[width * height];
         for (int y = 0; y < height; y++)
         for (int x = 0; x < width; x++)
         {
             int pixel = y * width + x, offset = pixel * 4;
-            if (premultiplied[offset + 3] == 0) continue;
+            if (pixels[offset + 3] == 0) continue;
             // The colour tests use the mean of the 5x5 neighbourhood, counting only pixels with
             // alpha of at least 128. This keeps isolated pixels from flipping regions.
             double red = 0, green = 0, blue = 0, count = 0;
@@ -61,23 +61,23 @@ internal static class BaseArt
             for (int xx = Math.Max(0, x - 2); xx <= Math.Min(width - 1, x + 2); xx++)
             {
                 int sample = (yy * width + xx) * 4;
-                if (premultiplied[sample + 3] < 128) continue;
-                red += premultiplied[sample + 2]; green += premultiplied[sample + 1];
-                blue += premultiplied[sample]; count++;
+                if (pixels[sample + 3] < 128) continue;
+                red += pixels[sample + 2]; green += pixels[sample + 1];
+                blue += pixels[sample]; count++;
             }
             if (count > 0) { red /= count; green /= count; blue /= count; }
             // Decor is decided on the pixel's own colour, not the average, and wins over every
             // rule below.
-            if (GiftDecor(x, y, premultiplied[offset + 2], premultiplied[offset + 1],
-                premultiplied[offset])) continue;
+            if (GiftDecor(x, y, pixels[offset + 2], pixels[offset + 1],
+                pixels[offset])) continue;
             // Example: a mean of (200, 120, 100) is ribbon, since 200 > 177.6 and 200 > 135.
             bool ribbon = red > green * 1.48 && red > blue * 1.35;
             bool paper = green > red * 1.05 && green > blue * 1.03;
             bool foreground = y >= 139 && x >= 228 && x <= 530;
             bool leftFold = x >= 365 && y < 175 || x > 654;
             bool sprig = x >= 530 && y >= 125 && x <= 700;
-            bool berry = sprig && premultiplied[offset + 2] > premultiplied[offset + 1] * 1.12 &&
-                premultiplied[offset + 2] > premultiplied[offset] * 1.15;
+            bool berry = sprig && pixels[offset + 2] > pixels[offset + 1] * 1.12 &&
+                pixels[offset + 2] > pixels[offset] * 1.15;
             // The branches are ordered by precedence. The bow loop and its rectangle come first,
             // then the sprig area, then the colour tests, then position alone.
             if (GiftBowLoop(x, y) || x >= 380 && x <= 404 && y >= 153 && y <= 166) regions[pixel] = 2;
@@ -154,21 +154,21 @@ internal static class BaseArt
             var scaled = new TransformedBitmap(source,
                 new System.Windows.Media.ScaleTransform(
                     (double)w / source.PixelWidth, (double)h / source.PixelHeight));
-            byte[] alpha = new byte[w * h * 4];
+            byte[] pixels = new byte[w * h * 4];
             new FormatConvertedBitmap(scaled,
-                System.Windows.Media.PixelFormats.Pbgra32, null, 0).CopyPixels(alpha, w * 4, 0);
+                System.Windows.Media.PixelFormats.Pbgra32, null, 0).CopyPixels(pixels, w * 4, 0);
             // Per column, the first and last rows whose alpha exceeds 64. A column with none keeps
             // top = h and bottom = 0.
             var top = new double[w]; var bottom = new double[w];
             for (int x = 0; x < w; x++) { top[x] = h;
                 for (int y = 0; y < h; y++)
-                    if (alpha[(y * w + x) * 4 + 3] > 64) { top[x] = Math.Min(top[x], y); bottom[x] = y; }
+                    if (pixels[(y * w + x) * 4 + 3] > 64) { top[x] = Math.Min(top[x], y); bottom[x] = y; }
             }
             cached = new Relief(w * h);
             for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
             {
-                int i = y * w + x; if (alpha[i * 4 + 3] < 10) continue;
+                int i = y * w + x; if (pixels[i * 4 + 3] < 10) continue;
                 // v runs from 0 at the column's top edge to 1 at its bottom. Weak pixels above the
                 // top give v < 0, and the clamps below turn that into height 0.
                 double v = (y - top[x]) / Math.Max(1, bottom[x] - top[x]);
@@ -195,9 +195,9 @@ internal static class BaseArt
                 int below = Math.Min(h - 1, y + span) * w + x;
                 // A slope is taken only when both neighbours are solid. Otherwise it is 0, so
                 // normals at edges face the viewer.
-                double dx = alpha[left * 4 + 3] > 64 && alpha[right * 4 + 3] > 64
+                double dx = pixels[left * 4 + 3] > 64 && pixels[right * 4 + 3] > 64
                     ? (cached.Height[right] - cached.Height[left]) / (2 * span) : 0;
-                double dy = alpha[above * 4 + 3] > 64 && alpha[below * 4 + 3] > 64
+                double dy = pixels[above * 4 + 3] > 64 && pixels[below * 4 + 3] > 64
                     ? (cached.Height[below] - cached.Height[above]) / (2 * span) : 0;
                 cached.Normals[i] = new Relighting.Normal(-dx, -dy, 1);
             }
