@@ -335,7 +335,7 @@ internal static class BaseArt
         var pixels = new byte[width * height * 4];
         bgra.CopyPixels(pixels, width * 4, 0);
         byte[] regions = kind == "gifts" ? GiftRegions : null;
-        BitmapSource vector = regions == null ? null : Picture("gifts");
+        BitmapSource giftsPicture = regions == null ? null : Picture("gifts");
         for (int i = 0; i < pixels.Length; i += 4)
         {
             int alpha = pixels[i + 3];
@@ -344,9 +344,9 @@ internal static class BaseArt
             int pixel = i / 4;
             // Nearest-pixel lookup into the region map when the sizes differ. Example: row 10,
             // column 20 of a 366x145 bitmap against 733x290 gives 20 * 733 + 40 = 14700.
-            int sx = vector == null ? 0 : pixel / width * vector.PixelHeight / height * vector.PixelWidth +
-                pixel % width * vector.PixelWidth / width;
-            byte region = regions == null ? (byte)1 : regions[sx];
+            int regionIndex = giftsPicture == null ? 0 : pixel / width * giftsPicture.PixelHeight / height * giftsPicture.PixelWidth +
+                pixel % width * giftsPicture.PixelWidth / width;
+            byte region = regions == null ? (byte)1 : regions[regionIndex];
             // Region 0 is left undyed. Bases other than gifts are dyed everywhere with the base
             // dye.
             System.Windows.Media.Color? dye = region == 2 ? ribbonDye : region == 1 ? baseDye : null;
@@ -381,9 +381,9 @@ internal static class BaseArt
             // white.
             double sheen = kind == "tinsel" || kind == "tinsel-gold"
                 ? 0.1 * Math.Pow(Math.Max(0, (s0 - 0.92) / 0.08), 2) : 0;
-            // Gloss is the weight of the dyed colour. It is 0 at s0 <= 0.04 and at s0 = 1, and
+            // dyeWeight is the weight of the dyed colour. It is 0 at s0 <= 0.04 and at s0 = 1, and
             // full between 0.22 and 0.84. Example: s0 = 0.9 gives 0.625.
-            double gloss = Math.Min(1, Math.Max(0, (s0 - 0.04) / 0.18)) *
+            double dyeWeight = Math.Min(1, Math.Max(0, (s0 - 0.04) / 0.18)) *
                 Math.Min(1, Math.Max(0, (1 - s0) / 0.16));
             if (regions != null)
             {
@@ -400,11 +400,11 @@ internal static class BaseArt
             double b0 = 255 * r0 * (k0 + (1 - k0) * sheen);
             // Clamped to alpha so the premultiplied output stays valid.
             pixels[i] = (byte)Math.Max(0, Math.Min(alpha,
-                (b0 * gloss + blue0 * (1 - gloss)) * alpha / 255.0 + 0.5));
+                (b0 * dyeWeight + blue0 * (1 - dyeWeight)) * alpha / 255.0 + 0.5));
             pixels[i + 1] = (byte)Math.Max(0, Math.Min(alpha,
-                (g0 * gloss + green0 * (1 - gloss)) * alpha / 255.0 + 0.5));
+                (g0 * dyeWeight + green0 * (1 - dyeWeight)) * alpha / 255.0 + 0.5));
             pixels[i + 2] = (byte)Math.Max(0, Math.Min(alpha,
-                (r * gloss + red0 * (1 - gloss)) * alpha / 255.0 + 0.5));
+                (r * dyeWeight + red0 * (1 - dyeWeight)) * alpha / 255.0 + 0.5));
         }
         var dyed = BitmapSource.Create(width, height, 96, 96,
             System.Windows.Media.PixelFormats.Pbgra32, null, pixels, width * 4);
