@@ -38,9 +38,9 @@ namespace DesktopFir
             pressedTrigger.Setters.Add(new Setter(Border.BackgroundProperty, Pressed, "Face"));
             template.Triggers.Add(pressedTrigger);
             // A disabled button keeps its fill colour and only fades to 52% opacity.
-            Trigger available = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
-            available.Setters.Add(new Setter(UIElement.OpacityProperty, .52, "Face"));
-            template.Triggers.Add(available);
+            Trigger disabled = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
+            disabled.Setters.Add(new Setter(UIElement.OpacityProperty, .52, "Face"));
+            template.Triggers.Add(disabled);
             // The new template replaces the theme chrome, so only the states defined here change
             // the look.
             button.Template = template;
