@@ -56,18 +56,18 @@ namespace DesktopFir {
             int sumWidth = width + 1;
             // Summed-area tables carry an extra zero row and column, so Box needs no edge checks.
             var coverageIntegral = new int[sumWidth * (height + 1)];
-            var colorIntegral = new int[coverageIntegral.Length];
+            var greenIntegral = new int[coverageIntegral.Length];
             for (int row = 0; row < height; row++) {
-                int rowCoverage = 0, rowColor = 0;
+                int rowCoverage = 0, rowGreen = 0;
                 for (int x = 0; x < width; x++) {
                     int offset = (row * width + x) * 4;
                     int index = (row + 1) * sumWidth + x + 1;
                     rowCoverage += pixels[offset + 3];
                     // Pbgra32 is premultiplied, so green is summed alongside alpha and divided by
                     // it later to get the straight colour.
-                    rowColor += pixels[offset + 1];
+                    rowGreen += pixels[offset + 1];
                     coverageIntegral[index] = coverageIntegral[index - sumWidth] + rowCoverage;
-                    colorIntegral[index] = colorIntegral[index - sumWidth] + rowColor;
+                    greenIntegral[index] = greenIntegral[index - sumWidth] + rowGreen;
                 }
             }
             var coverage = new byte[width * height];
@@ -86,11 +86,11 @@ namespace DesktopFir {
                     // Mean alpha of the clipped window, 0..1; edge windows are smaller rather than
                     // zero-padded.
                     double fill = alpha / (255.0 * (x1 - x0) * (y1 - y0));
-                    double orientation = 255.0 * Box(colorIntegral, x0, x1, y0, y1) / alpha;
+                    double meanGreen = 255.0 * Box(greenIntegral, x0, x1, y0, y1) / alpha;
                     // Compares this pixel's straight green with the window's alpha-weighted
                     // average. A pixel 21 or more levels greener than its surroundings gets full
                     // weight.
-                    double structure = Math.Min(1, Math.Max(0, (255.0 * pixels[offset + 1] / pixelAlpha - orientation + 1) / 22));
+                    double structure = Math.Min(1, Math.Max(0, (255.0 * pixels[offset + 1] / pixelAlpha - meanGreen + 1) / 22));
                     double lowFill = Math.Min(1, Math.Max(0, (0.90 - fill) * 2.4));
                     // Smoothstep of the fill, scaled 0.2..1 by structure. Example: fill 0.7 gives
                     // lowFill 0.48 and smoothstep 0.470. With structure 1 and alpha 255, that
