@@ -118,10 +118,10 @@ namespace DesktopFir {
                 opening[plane] = new WriteableBitmap(width, height, 96, 96, PixelFormats.Pbgra32, null);
                 RefreshSurface(plane);
                 warped[plane] = branches.CreatePlane(opening[plane]);
-                var brush = new DrawingGroup();
-                drawings[plane] = brush;
+                var drawing = new DrawingGroup();
+                drawings[plane] = drawing;
                 liveMasks[plane] = branches.CreateAlphaMask(3 + plane);
-                masks[plane] = new DrawingBrush(brush) { ViewboxUnits = BrushMappingMode.Absolute,
+                masks[plane] = new DrawingBrush(drawing) { ViewboxUnits = BrushMappingMode.Absolute,
                     ViewportUnits = BrushMappingMode.Absolute, Stretch = Stretch.Fill };
                 canvases[plane].SizeChanged += (_, __) => Fit(capturedPlane);
                 Fit(plane);
