@@ -95,11 +95,11 @@ namespace DesktopFir {
 		private readonly BitmapSource bloom;
 		internal readonly Point Center;
 		internal readonly Color Color;
-		private static readonly Dictionary<string, TopperGlow> materials = new Dictionary<string, TopperGlow>();
+		private static readonly Dictionary<string, TopperGlow> glows = new Dictionary<string, TopperGlow>();
 		/// <summary>
 		/// One instance is kept per shape string for the life of the process.
 		/// </summary>
-		internal static TopperGlow Get(string shape) { TopperGlow glow; if (!materials.TryGetValue(shape, out glow)) materials.Add(shape, glow = new TopperGlow(shape)); return glow; }
+		internal static TopperGlow Get(string shape) { TopperGlow glow; if (!glows.TryGetValue(shape, out glow)) glows.Add(shape, glow = new TopperGlow(shape)); return glow; }
 		/// <summary>
 		/// A tint equal to the base colour reuses the base instance. Each base keeps at most six
 		/// tints, and the whole set is dropped when a seventh arrives.
