@@ -35,9 +35,9 @@ internal static class WindowGarland {
       int cableSpans = 4, wireSpans = lampSpans * cableSpans;
       int spacing = Math.Max(MinimumSpacing, Math.Min(MaximumSpacing, settings.WindowGarlandSpacing));
       int lampCount = Math.Max(1, (int)Math.Floor(width / spacing));
-      double spacingWidth = width / lampSpans;
+      double spanWidth = width / lampSpans;
       // The sag is 4.5% of the span width, kept between 2 and 6; a 100 px span gives 4.5.
-      double depth = Math.Min(6d, Math.Max(2d, spacingWidth * 0.045));
+      double depth = Math.Min(6d, Math.Max(2d, spanWidth * 0.045));
       for (int i = 0; i < wireSpans && count < boundary; i++) {
         double x0 = x + width * i / wireSpans, x1 = x + width * (i + 1) / wireSpans;
         // The integer part of the position picks the span and the fraction places the point in it,
@@ -51,7 +51,7 @@ internal static class WindowGarland {
       bool active = cursor.HasValue && (visibility == null || visibility.Visible(edge.Id, cursor.Value.X, cursor.Value.Y, true));
       for (int i = 0; i < lampCount && count < boundary; i++) {
         // Uses the same sag curve as the wire, so lamps sit on the cable.
-        double lx = x + (i + 0.5) * width / lampCount, ly = y + Sag((lx - x) / spacingWidth, depth);
+        double lx = x + (i + 0.5) * width / lampCount, ly = y + Sag((lx - x) / spanWidth, depth);
         if (!double.IsNaN(top)) ly = Math.Max(ly, top + 7);
         if (!IntersectsVisible(new Rect(lx - 24d, ly - 24d, 48d, 52d), pieces, screens)) continue;
         // A colour setting of 0 cycles lamps through colours 1 to 5. Other settings shift down by
