@@ -44,7 +44,7 @@ internal static class WindowGarland {
         // so the sag restarts at each span.
         double y0 = y + Sag(i / (double)cableSpans, depth), y1 = y + Sag((i + 1) / (double)cableSpans, depth);
         double dx = x1 - x0, dy = y1 - y0, length = Math.Sqrt(dx * dx + dy * dy);
-        Add(output, ref count, 336, new Rect((x0 + x1 - length) * 0.5, (y0 + y1) * 0.5 - 0.6, length, 1.2),
+        Add(output, ref count, SnowArt.WindowWire, new Rect((x0 + x1 - length) * 0.5, (y0 + y1) * 0.5 - 0.6, length, 1.2),
           1f, Math.Atan2(dy, dx) * 180d / Math.PI, edge.Id, boundary, pieces, screens);
       }
       int style = Style(settings.WindowGarlandStyle);
@@ -63,10 +63,10 @@ internal static class WindowGarland {
         int luminance = Math.Max(0, Math.Min(15, (int)Math.Round(power * 15)));
         // There are 16 brightness levels per colour and 6 colours per style; style 1, colour 2,
         // level 15 gives 191.
-        int art = 48 + (style * 6 + color) * 16 + luminance;
+        int art = SnowArt.WindowBulb + (style * SnowArt.WindowColors + color) * SnowArt.WindowLevels + luminance;
         double angle = motion == null ? 0 : motion.Angle(edge.Id, i, lampCount, new Point(lx, ly), 8.75, active);
         double cordX = lx + Math.Sin(angle) * 5, cordY = ly + Math.Cos(angle) * 5;
-        Add(output, ref count, 336, new Rect((lx + cordX - 5) * 0.5, (ly + cordY) * 0.5 - 0.55, 5, 1.1),
+        Add(output, ref count, SnowArt.WindowWire, new Rect((lx + cordX - 5) * 0.5, (ly + cordY) * 0.5 - 0.55, 5, 1.1),
           1f, Math.Atan2(cordY - ly, cordX - lx) * 180d / Math.PI, edge.Id, boundary, pieces, screens);
         // 8.75 matches the pendulum length given to Angle, so the drawn lamp is where the swing is
         // computed.
