@@ -83,7 +83,7 @@ namespace DesktopFir {
             for(int style=0;style<WindowStyles;style++)for(int color=0;color<WindowColors;color++){int index=WindowBulb+style*WindowColors+color,x=index%8*Cell,y=index/8*Cell;
                 for(int level=0;level<WindowLevels;level++){int dx=x+level%4*32,dy=y+level/4*32,rect=WindowBulb+(style*WindowColors+color)*WindowLevels+level;Rects[rect]=new Rect(dx,dy,32,32);}}
             // The wire uses cell 66, right after the 18 bulb cells, at (256,1024).
-            int wire=WindowBulb+WindowStyles*WindowColors,wx=wire%8*Cell,wy=wire/8*Cell;Rects[WindowWire]=new Rect(wx,wy,128,128);
+            int wire=WindowBulb+WindowStyles*WindowColors,wx=wire%8*Cell,wy=wire/8*Cell;Rects[WindowWire]=new Rect(wx,wy,Cell,Cell);
             PopulateWatercolorRects();
             PopulateShadowRects();
             // The embedded atlas must inflate to exactly 1024×1152×4 = 4718592 bytes. A short or
@@ -104,7 +104,7 @@ namespace DesktopFir {
                     // Bulbs are drawn at 128 px and scaled by 0.25 into their 32 px cells.
                     // level/15 maps levels 0-15 onto power 0-1.
                     for(int level=0;level<WindowLevels;level++){int dx=x+level%4*32,dy=y+level/4*32;c.PushTransform(new TranslateTransform(dx,dy));c.PushTransform(new ScaleTransform(.25,.25));DrawWindowBulb(c,style,color,level/15.0);c.Pop();c.Pop();}}
-                {int x=wire%8*Cell,y=wire/8*Cell;c.PushTransform(new TranslateTransform(x,y));c.DrawRectangle(Brush(Color.FromArgb(165,60,72,58)),null,new Rect(0,0,128,128));c.Pop();}
+                {int x=wire%8*Cell,y=wire/8*Cell;c.PushTransform(new TranslateTransform(x,y));c.DrawRectangle(Brush(Color.FromArgb(165,60,72,58)),null,new Rect(0,0,Cell,Cell));c.Pop();}
             }
             // At 96 DPI one drawing unit is one pixel, so the coordinates above are pixel
             // positions.
