@@ -146,7 +146,7 @@ internal sealed class OrnamentHardware{
  internal readonly System.Windows.Rect HardwareBounds;
  internal readonly int CacheKey;
  OrnamentHardware(System.Windows.Rect bounds){ HardwareBounds=bounds; CacheKey=nextCacheKey++; }
- static readonly Dictionary<string,OrnamentHardware> masks=new Dictionary<string,OrnamentHardware>();
+ static readonly Dictionary<string,OrnamentHardware> hardwareById=new Dictionary<string,OrnamentHardware>();
  /// <summary>
  /// Bounds are fractions of the picture. Top spans the full width from the top down to bottom.
  /// </summary>
@@ -159,7 +159,7 @@ internal sealed class OrnamentHardware{
   if(string.IsNullOrEmpty(id)||!Catalog.Contains(id)||Catalog.IsStrand(id)||Catalog.IsTopper(id)) return null;
   // A null from Build is cached too, so unsupported ids are built only once. The constructor runs
   // only inside this lock, which keeps CacheKey values unique.
-  lock(masks){ OrnamentHardware mask; if(!masks.TryGetValue(id,out mask)) masks.Add(id,mask=Build(id)); return mask; }
+  lock(hardwareById){ OrnamentHardware hardware; if(!hardwareById.TryGetValue(id,out hardware)) hardwareById.Add(id,hardware=Build(id)); return hardware; }
  }
  static OrnamentHardware Build(string id){
   string family=Catalog.FamilyOf(id);
