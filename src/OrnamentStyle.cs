@@ -159,9 +159,9 @@ namespace DesktopFir {
                         raster.At((k / 4) % width, (k / 4) / width, width, height) / 255.0;
                     colorTransform.Apply(pixels, k, a, weight);
                 }
-                var protectedBitmap = OrnamentHardware.For(shape);
-                if (protectedBitmap != null)
-                    protectedBitmap.Protect(source, pixels);
+                var hardware = OrnamentHardware.For(shape);
+                if (hardware != null)
+                    hardware.Protect(source, pixels);
                 var bitmap = BitmapSource.Create(width, height, 96, 96, PixelFormats.Pbgra32, null,
                     pixels, width * 4);
                 // Frozen bitmaps can be shared across threads and returned from the cache.
