@@ -192,7 +192,7 @@ namespace DesktopFir
             }
             if (report != null)
             {
-                MenuItem report0 = Item(AppLanguage.IsEnglish ? "Report" : "Пожаловаться", theme);
+                MenuItem reportItem = Item(AppLanguage.IsEnglish ? "Report" : "Пожаловаться", theme);
                 // These three arrays are parallel and must keep the same length and order. Only
                 // the reason id reaches the callback.
                 string[] reasons = { "offensive", "other" };
@@ -205,9 +205,9 @@ namespace DesktopFir
                     string reason = reasons[i];
                     MenuItem item = Item(AppLanguage.IsEnglish ? en[i] : ru[i], theme);
                     item.Click += delegate { report(reason); };
-                    report0.Items.Add(item);
+                    reportItem.Items.Add(item);
                 }
-                menu.Items.Add(report0);
+                menu.Items.Add(reportItem);
             }
             return menu;
         }
