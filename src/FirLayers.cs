@@ -23,7 +23,7 @@ internal sealed class FirLayers {
   public FirLayers() {
     Layers = new[] { Load("fir-back"), Load("fir-middle"), Load("fir-front") };
     int w = Layers[0].PixelWidth, h = Layers[0].PixelHeight;
-    byte[] back = new byte[w * h * 4];
+    byte[] composite = new byte[w * h * 4];
     // Маски и освещение считаются в рабочем разрешении, а не по полному
     // снимку.
     height = Math.Min(h, 448);
@@ -37,21 +37,21 @@ internal sealed class FirLayers {
             AppLanguage.T("У фотографий ветвей должны совпадать"
                           + " размеры холста."));
       byte[] px = ReadPixels(L, w, h);
-      // Premultiplied "over" blending: each later layer covers what is already in back, so out =
-      // src + back·(255−srcA)/255, rounded. With srcA 200 and back 255, 55 is added to the source
-      // channel. Fully transparent source pixels are skipped.
-      for (int p = 0; p < back.Length; p += 4) {
+      // Premultiplied "over" blending: each later layer covers what is already in composite, so
+      // out = src + composite·(255−srcA)/255, rounded. With srcA 200 and composite 255, 55 is added
+      // to the source channel. Fully transparent source pixels are skipped.
+      for (int p = 0; p < composite.Length; p += 4) {
         int keep = 255 - px[p + 3];
         if (keep == 255) continue;
         for (int c = 0; c < 4; c++)
-          back[p + c] = (byte)(px[p + c]
-                               + (back[p + c] * keep + 127) / 255);
+          composite[p + c] = (byte)(px[p + c]
+                               + (composite[p + c] * keep + 127) / 255);
       }
       lighting[i] = ReadPixels(L, width, height);
       masks[i] = new PlaneMask(lighting[i], width, height);
     }
     Composite = BitmapSource.Create(w, h, 96, 96, PixelFormats.Pbgra32,
-                                    null, back, w * 4);
+                                    null, composite, w * 4);
     Composite.Freeze();
   }
 
