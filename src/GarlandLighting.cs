@@ -163,7 +163,7 @@ namespace DesktopFir {
      if(strand!=null){
       bulbs.Clear();
       if(!rest)strand.AppendBulbs(bulbs);else if(at.HasValue)strand.AppendRestBulbsAt(bulbs,at.Value);else strand.AppendRestBulbs(bulbs);
-      var shift=new Vector(Place(Canvas.GetLeft(strand)),Place(Canvas.GetTop(strand)));
+      var shift=new Vector(FiniteOrZero(Canvas.GetLeft(strand)),FiniteOrZero(Canvas.GetTop(strand)));
       foreach(var b in bulbs)if(b.Intensity>.004)
        lamps.Add(new Lamp{At=b.Position+shift,Color=b.Color,Reach=b.Radius*LampReach,Power=b.Intensity,Plane=plane,Source=strand});
       continue;
@@ -175,7 +175,7 @@ namespace DesktopFir {
     }
    }
   }
-  static double Place(double v)=>Scene.IsFinite(v)?v:0;
+  static double FiniteOrZero(double v)=>Scene.IsFinite(v)?v:0;
 
   void UpdateFoliage(double? at){
    double w=layers[0].ActualWidth,h=layers[0].ActualHeight;
@@ -385,7 +385,7 @@ namespace DesktopFir {
    var pose=Matrix.Identity;
    pose.Translate(-ox,-oy);
    if(e.RenderTransform!=null)pose.Append(e.RenderTransform.Value);
-   pose.Translate(ox+Place(Canvas.GetLeft(e)),oy+Place(Canvas.GetTop(e)));
+   pose.Translate(ox+FiniteOrZero(Canvas.GetLeft(e)),oy+FiniteOrZero(Canvas.GetTop(e)));
    return pose;
   }
  }
