@@ -327,7 +327,7 @@ namespace DesktopFir {
                 int plane, string material, double contrast) {
             if (litPhoto == null || branchColor.A == 0) return litPhoto;
             plane = Math.Max(0, Math.Min(2, plane));
-            bool needlewoven = material == "eu-bow-gold" || material == "eu-bow-velvet";
+            bool isBow = material == "eu-bow-gold" || material == "eu-bow-velvet";
             // Only negative contrast counts: −0.5 gives tier 50, and positive values give 0.
             int tier = (int)Math.Round(100 * Math.Max(0, Math.Min(1, -contrast)));
 
@@ -337,7 +337,7 @@ namespace DesktopFir {
             // Branch colour, plane, material flag and tier in the low word; the
             // hardware's own key in the high word.
             var key = (long)(uint)(rCode | gCode << 6 | bCode << 12 | plane << 18 |
-                (needlewoven ? 1 : 0) << 20 | tier << 21) |
+                (isBow ? 1 : 0) << 20 | tier << 21) |
                 (hardware == null ? 0L : (long)hardware.CacheKey << 32);
             var bySource = BranchVariants.GetOrCreateValue(litPhoto);
             lock (bySource) {
@@ -353,7 +353,7 @@ namespace DesktopFir {
                 // Neutral level, scaled by the plane (0 = 0.8 ... 2 = 1.0).
                 double neutral = (0.18 + 0.97 * Math.Sqrt(Math.Min(1, luminance / 0.4))) * (0.8 + 0.1 * plane);
                 double calibratedNeutral = 0.18 / (0.2 + luminance);
-                double tierTransition = needlewoven ? 0.12 : 1;
+                double tierTransition = isBow ? 0.12 : 1;
                 double anchor = calibratedNeutral * tierTransition;
                 // Tier 100 keeps about 34% of the anchor's colour strength.
                 double normalization = anchor * Math.Pow(2, -1.55 * tier / 100.0);
