@@ -65,8 +65,8 @@ namespace DesktopFir {
             s.WindowGarlands = (string)root.Attribute("windowGarlands") == "1";
             s.WindowGarlandsInFullscreen = (string)root.Attribute("windowGarlandsInFullscreen") != "0";
             s.WindowGarlandMode = GarlandModes.Normalize("globes",(string)root.Attribute("windowGarlandMode"));
-            string lineStyle = (string)root.Attribute("windowGarlandStyle");
-            s.WindowGarlandStyle = lineStyle=="lights"||lineStyle=="retro"?lineStyle:"globes";
+            string garlandStyle = (string)root.Attribute("windowGarlandStyle");
+            s.WindowGarlandStyle = garlandStyle=="lights"||garlandStyle=="retro"?garlandStyle:"globes";
             // The int cast truncates, so "2.9" becomes 2.
             s.WindowGarlandColor = (int)Number(root,"windowGarlandColor",0,6,0);
             s.WindowGarlandSpacing = (int)Number(root,"windowGarlandSpacing",12,96,32);
