@@ -103,7 +103,7 @@ namespace DesktopFir {
             s.Hat=(int)Number(root,"hat",0,3,0); s.Scarf=(int)Number(root,"scarf",0,5,0); s.ScarfStyle=(int)Number(root,"scarfStyle",0,1,0);
             // A missing density reads as 0.5 here, not the field default of 1.0. In the same way,
             // a missing snowLayers reads as 3, not 4.
-            s.Density = Number(root,"density",0,5,0.5); s.Wind=Number(root,"wind",0,1,0.1);
+            s.Density = Number(root,"density",0,MaximumSnowIntensity,0.5); s.Wind=Number(root,"wind",0,1,0.1);
             s.Depth=Number(root,"depth",0,1,0.65);
             // GraphicsQuality is already final here and is passed in. CaptureCustom runs last, so
             // it gets s with every other field loaded.

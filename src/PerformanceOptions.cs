@@ -145,7 +145,7 @@ namespace DesktopFir
                     CultureInfo.InvariantCulture, out intensity) || !Scene.IsFinite(intensity) || intensity < 0)
                 return null;
             // Intensity is capped at 5, and window particles are later clamped to 0..1.5.
-            intensity = Math.Min(5, intensity);
+            intensity = Math.Min(DesktopSnowSettings.MaximumSnowIntensity, intensity);
             if (!int.TryParse((string)value.Attribute("layers"), out layers) || layers < 1 || layers > 4) layers = 3;
             bool lightingDefault = (string)value.Attribute("lighting") != "0";
             int quality;
