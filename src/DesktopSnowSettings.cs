@@ -69,7 +69,7 @@ namespace DesktopFir {
             s.WindowGarlandStyle = garlandStyle=="lights"||garlandStyle=="retro"?garlandStyle:"globes";
             // The int cast truncates, so "2.9" becomes 2.
             s.WindowGarlandColor = (int)Number(root,"windowGarlandColor",0,6,0);
-            s.WindowGarlandSpacing = (int)Number(root,"windowGarlandSpacing",12,96,32);
+            s.WindowGarlandSpacing = (int)Number(root,"windowGarlandSpacing",WindowGarland.MinimumSpacing,WindowGarland.MaximumSpacing,32);
             s.WindowGarlandBrightness = Number(root,"windowGarlandBrightness",0,1,1);
             // A missing or unparsable version leaves 0, so such files count as older than both 2
             // and 3.
