@@ -14,7 +14,7 @@ namespace DesktopFir
         internal static void SetReleaseAppearance(List<SnowFlight.Particle> batch)
         {
             double exposed = 0d, mass = 0d;
-            foreach (SnowFlight.Particle item in batch) { exposed += 0.10883118872549019 * item.VisualDiameter * item.VisualDiameter; mass += item.Mass; }
+            foreach (SnowFlight.Particle item in batch) { exposed += SnowArt.TreePowderCoverage * item.VisualDiameter * item.VisualDiameter; mass += item.Mass; }
             if (exposed <= 0d || mass <= 0d) return;
             // Coverage grows with diameter squared, hence the square root. Flakes only shrink,
             // until exposed coverage is at most 75% of mass. An empty batch or one with no mass is
@@ -56,7 +56,7 @@ namespace DesktopFir
         /// <summary>Projects transient round tiles into the same exposed-pixel coverage as resting material.</summary>
         internal static double ProjectRound(SnowFlight.Sprite particle, double unit, out double diameter, out float alpha)
         {
-            if (particle.VisualDiameter > 0d) { diameter = particle.VisualDiameter * (particle.ScaleY > 0d ? particle.ScaleY : 1d); alpha = 1f; return 0.10883118872549019 * diameter * diameter; }
+            if (particle.VisualDiameter > 0d) { diameter = particle.VisualDiameter * (particle.ScaleY > 0d ? particle.ScaleY : 1d); alpha = 1f; return SnowArt.TreePowderCoverage * diameter * diameter; }
             double size = Math.Max(0d, particle.Size), depth = size / (size + 3d * unit), unitDiameter = DesktopSnowWorld.FlakeDrawSize(1, 1, unit), farDiameter = DesktopSnowWorld.FlakeDrawSize(0, 2, unit);
             diameter = unitDiameter + (farDiameter - unitDiameter) * depth;
             double targetCoverage = RoundTileCoverage * diameter * diameter, baseAlpha = DesktopSnowWorld.ParallaxOpacity(0) + depth * (DesktopSnowWorld.ParallaxOpacity(2) - DesktopSnowWorld.ParallaxOpacity(0));
