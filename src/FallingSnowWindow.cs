@@ -167,7 +167,7 @@ namespace DesktopFir {
                 RepresentedVisualArea += visualArea;
                 MaximumDrawDiameter = Math.Max(MaximumDrawDiameter, diameter);
                 output[offset + drawn++] = new DesktopSnowWorld.Sprite {
-                    Art = sprite.VisualDiameter > 0 ? 390 : 4,
+                    Art = sprite.VisualDiameter > 0 ? SnowArt.TreePowder : SnowArt.Flake,
                     Bounds = new Rect(x - diameter * 0.5, y - diameter * 0.5, diameter, diameter),
                     Alpha = alpha,
                     Layer = Layer
