@@ -214,7 +214,7 @@ namespace DesktopFir {
             // High.
             if (profile == 0) ProfileValue.Text += " · " + new[] { L("Низкий", "Low"), L("Средний", "Medium"),
                                                            L("Высокий", "High") }[Math.Max(0, Math.Min(2, qualityLevel))];
-            FpsValue.Text = fpsMode == 0 ? L("По монитору", "Monitor maximum") : fpsMode.ToString(CultureInfo.CurrentCulture);
+            FpsValue.Text = fpsMode == FrameRatePolicy.Auto ? L("По монитору", "Monitor maximum") : fpsMode.ToString(CultureInfo.CurrentCulture);
             WindowParticlesValue.Text = Math.Round(WindowParticles.Value).ToString(CultureInfo.CurrentCulture) + "%";
             LayersValue.Text = Math.Round(Layers.Value).ToString(CultureInfo.CurrentCulture);
         }
