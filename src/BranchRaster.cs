@@ -272,8 +272,7 @@ namespace DesktopFir {
                 FitMask(p);
             }
             // The GPU mask is used whenever the GPU views are shown, otherwise the image brush.
-            Brush maskSource = !hardware || (resting && !WarpAtRest) ? p.Mask : (Brush)p.GpuMask;
-            Brush mask = maskSource;
+            Brush mask = !hardware || (resting && !WarpAtRest) ? p.Mask : (Brush)p.GpuMask;
             // The unit rectangle matches the live mask's absolute 0..1 viewbox, so the brush fills
             // it.
             using (DrawingContext draw = p.MaskDrawing.Open())
