@@ -449,7 +449,7 @@ namespace DesktopFir {
         private void Synchronize(Plane p) {
             // A buffer that is not the one on screen may be stale everywhere, so it is rewritten
             // whole.
-            bool texture = p.View.Source != (ImageSource)p.Surface;
+            bool rewriteAll = p.View.Source != (ImageSource)p.Surface;
             Int32Rect dirty = Int32Rect.Empty;
             if (p.Dirty) {
                 BitmapSource source = CpuTexture(p);
@@ -457,11 +457,11 @@ namespace DesktopFir {
                 // surface is rewritten.
                 if (!RasterPixels.Copy(source, p.Original, ref p.SourceVersion, out dirty)) {
                     source.CopyPixels(p.Original, width*4, 0);
-                    texture = true;
+                    rewriteAll = true;
                 }
                 p.Dirty = false;
             }
-            if (texture) dirty = new Int32Rect(0, 0, width, height);
+            if (rewriteAll) dirty = new Int32Rect(0, 0, width, height);
             if (!dirty.IsEmpty) p.Surface.WritePixels(dirty, p.Original, width*4, dirty.X, dirty.Y);
         }
 
