@@ -391,11 +391,11 @@ namespace DesktopFir {
     Point p=to.Value-raw*((i+.5)/count);
     if(mask!=null&&MaskAt(mask,p)<.12)continue;
     // Move along the plane the user can see at this point.
-    Nearest(p,VisiblePlane(p),out var b,out var best,out var second,out var secondScore);if(b==null||best<.09)continue;
+    Nearest(p,VisiblePlane(p),out var best,out var bestScore,out var runnerUp,out var runnerUpScore);if(best==null||bestScore<.09)continue;
     var image=new Point(p.X*photoAspect,p.Y);
-    Push(b,image,step,.46*Math.Min(1,best*1.7));
+    Push(best,image,step,.46*Math.Min(1,bestScore*1.7));
     // Gentle propagation to an overlapping twig keeps its leaves together.
-    if(second!=null&&secondScore>.19*best)Push(second,image,step,.20*Math.Min(1,secondScore*1.5));
+    if(runnerUp!=null&&runnerUpScore>.19*bestScore)Push(runnerUp,image,step,.20*Math.Min(1,runnerUpScore*1.5));
    }
   }
   void Push(Bough b,Point at,Vector stroke,double grip){
