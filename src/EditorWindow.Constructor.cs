@@ -68,7 +68,7 @@ public sealed partial class EditorWindow : Window {
 		windowGarlandStyle=new ComboBox{ItemsSource=new[]{AppLanguage.T("Шарики"),AppLanguage.T("Тёплая нить"),AppLanguage.T("Ретролампы")}};windowGarlandMode=new ComboBox{ItemsSource=GarlandModes.Names};
 		windowGarlandColor=new ComboBox{ItemsSource=new[]{AppLanguage.T("Разноцветные"),AppLanguage.T("Тёплый белый"),AppLanguage.T("Красный"),AppLanguage.T("Зелёный"),AppLanguage.T("Синий"),AppLanguage.T("Жёлтый"),AppLanguage.T("Фиолетовый")}};
 		// Spacing snaps to ticks 2 apart, so only even values from 12 to 96 can be chosen.
-		windowGarlandBrightness=new Slider{Minimum=0,Maximum=100,IsMoveToPointEnabled=true};windowGarlandSpacing=new Slider{Minimum=12,Maximum=96,TickFrequency=2,IsSnapToTickEnabled=true,IsMoveToPointEnabled=true};
+		windowGarlandBrightness=new Slider{Minimum=0,Maximum=100,IsMoveToPointEnabled=true};windowGarlandSpacing=new Slider{Minimum=WindowGarland.MinimumSpacing,Maximum=WindowGarland.MaximumSpacing,TickFrequency=2,IsSnapToTickEnabled=true,IsMoveToPointEnabled=true};
 
 		// The size caps are read from the work area once, here, so the window never opens larger
 		// than the usable screen at that moment.

@@ -102,7 +102,7 @@ namespace DesktopFir {
    Range(node,"hat",0,3,true);Range(node,"scarf",0,5,true);
    Range(node,"scarfStyle",0,1,true);
    Range(node,"windowGarlandColor",0,6,true);
-   Range(node,"windowGarlandSpacing",12,96,true);
+   Range(node,"windowGarlandSpacing",WindowGarland.MinimumSpacing,WindowGarland.MaximumSpacing,true);
    string fps=(string)node.Attribute("snowFps");
    string garland=(string)node.Attribute("windowGarlandStyle");
    string mode=(string)node.Attribute("windowGarlandMode");
