@@ -67,7 +67,7 @@ namespace DesktopFir
             HatScaleY = 1 - 0.18 * far;
             // Horizontal gaze foreshortens the oval; vertical gaze tilts it.
             NoseScaleX = 1 - Motion.Attention
-                + Motion.Attention * Motion.GazeX;
+                + Motion.Attention * Math.Sqrt(Math.Max(0, 1 - Motion.GazeX * Motion.GazeX));
             NosePitch = 12 * Motion.GazeY * Motion.Attention;
             NoseBase = new Point(
                 Head.X + HeadRadius * 0.02,

@@ -36,5 +36,20 @@ public class DesktopSnowTests {
         Assert.True(DesktopSnowWindows.AllScreensOccluded(occlusion, Screens));
         Assert.Empty(DesktopSnowWindows.GarlandOcclusionFromEdges(full, Screens, true));
     }
+
+    [Fact]
+    public void SnowmanNoseForeshortensAlikeToEitherSide() {
+        var frame = new LiveSnowmanFrame(1);
+        var head = new DesktopSnowWorld.Ball { X = 500, Y = 500, R = 20 };
+        double Nose(double dx, double dy) {
+            for (int i = 0; i < 60; i++) frame.Motion.Step(dx, dy, 0.1, true);
+            frame.Project(head);
+            return frame.NoseScaleX;
+        }
+        Assert.Equal(1, Nose(0, -300), 3);
+        double left = Nose(-300, 0), right = Nose(300, 0);
+        Assert.InRange(left, 0.1, 0.9);
+        Assert.Equal(right, left, 3);
+    }
 }
 }
