@@ -437,9 +437,9 @@ namespace DesktopFir
                 history.Push(() =>
                 {
                     RestoreDesign(before, previousSnow); currentSavedTree = previousId;
-                    currentImportedTree = previousOrigin; WriteCurrentOrigin(); editor.SetSavedTrees(library.Entries, currentSavedTree);
+                    currentImportedTree = previousOrigin; WriteCurrentOrigin(); if (library != null) editor.SetSavedTrees(library.Entries, currentSavedTree);
                 });
-                editor.SetSavedTrees(library.Entries, currentSavedTree);
+                if (library != null) editor.SetSavedTrees(library.Entries, currentSavedTree);
                 editor.LibraryMessage(AppLanguage.T("Загружено: «") + entry.Name + AppLanguage.T("». Кнопка «Отменить» вернёт предыдущую ёлку."));
                 // The load is reported as successful only after the scene has been saved.
                 SaveScene(); return true;
